@@ -57,4 +57,6 @@ internal static class Ui
             System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
             .SetValue(lv, true);
     }
+
+    public static TabControl Tabs() => new() { Dock = DockStyle.Fill, Font = Theme.Normal, Padding = new Point(12, 6) };
 }
