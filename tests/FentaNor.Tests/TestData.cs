@@ -1,0 +1,18 @@
+using System.Runtime.CompilerServices;
+
+namespace FentaNor.Tests;
+
+/// <summary>Every run keeps its data in a temp folder: FENTANOR_DATA is set before Storage is first used.</summary>
+internal static class TestData
+{
+    public static readonly string Folder = Path.Combine(Path.GetTempPath(), "fentanor-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Folder);
+        Environment.SetEnvironmentVariable("FENTANOR_DATA", Folder);
+    }
+
+    public static string File(string name) => Path.Combine(Folder, name);
+}
