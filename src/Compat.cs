@@ -31,11 +31,32 @@ internal static class Compat
 
     extension(TextBox box)
     {
-        /// <summary>Mono's TextBox has no placeholder; the text stays empty and the hint goes to the tooltip-free AccessibleDescription.</summary>
+        /// <summary>Mono's TextBox has no placeholder: a grey label inside the box shows it while the box is empty.</summary>
         public string PlaceholderText
         {
-            get => box.AccessibleDescription ?? "";
-            set => box.AccessibleDescription = value;
+            get => box.Controls.OfType<Label>().FirstOrDefault()?.Text ?? "";
+            set
+            {
+                var hint = box.Controls.OfType<Label>().FirstOrDefault();
+                if (hint == null)
+                {
+                    hint = new Label { AutoSize = true, Location = new Point(1, 1), ForeColor = SystemColors.GrayText, Cursor = Cursors.IBeam };
+                    hint.Click += (_, _) => box.Focus();
+                    box.TextChanged += (_, _) => hint.Visible = box.TextLength == 0;
+                    box.Controls.Add(hint);
+                }
+                hint.Text = value;
+                hint.Visible = box.TextLength == 0;
+            }
         }
     }
+
+    extension(Control control)
+    {
+        /// <summary>Mono draws at 96 DPI: the logical value is the device value.</summary>
+        public int LogicalToDeviceUnits(int value) => value;
+    }
+
+    /// <summary>For the unqualified calls inside a form (global using static below).</summary>
+    public static int LogicalToDeviceUnits(int value) => value;
 }
