@@ -67,6 +67,8 @@ namespace SIPSorcery.Media
             timestamp = (uint)rnd[6] << 16 | (uint)rnd[7] << 8;
 
             rtp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            // o Mono liga SO_REUSEADDR por padrão: duas chamadas acabariam na mesma porta
+            rtp.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
             var range = config.RtpPortRange;
             for (int i = 0; range != null && i < range.Count; i++)
             {
@@ -117,6 +119,8 @@ namespace SIPSorcery.Media
             if (ans == null || ans.Port == 0) return false;
             var common = Common(ans);
             if (common.Count == 0) return false;
+            // quem oferece segue a ordem da resposta (RFC 3264 6.1): os dois lados usam o mesmo codec
+            common = common.OrderBy(f => ans.Payloads.IndexOf(f.FormatID)).ToList();
             string? tag = null;
             if (!ApplyCrypto(ans, ref tag)) return false;
             dtmfPayload = DtmfPayload(ans);
