@@ -20,6 +20,16 @@ internal static class Compat
             ?? Process.GetCurrentProcess().MainModule?.FileName;
     }
 
+    extension(Environment)
+    {
+        public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
+    }
+
+    extension(Array)
+    {
+        public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+    }
+
     extension(File)
     {
         public static void Move(string source, string dest, bool overwrite)

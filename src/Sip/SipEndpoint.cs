@@ -7,4 +7,4 @@ public enum RegState { Offline, Registering, Online, Error, Local }
 /// <summary>
 /// Lifecycle of a single call, ending in Ended.
 /// </summary>
-public enum CallState { Calling, Ringing, Incoming, Connecting, Connected, Ended }
+public enum CallState { Idle, Calling, Ringing, Incoming, Connecting, Connected, Ended }

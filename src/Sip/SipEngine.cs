@@ -419,7 +419,7 @@ public sealed class SipEngine : IDisposable
             }
             uas.Reject(SIPResponseStatusCodesEnum.BusyHere, null);
             ua.Dispose();
-            CallEnded?.Invoke(null, new CallRecord { Kind = settings.DoNotDisturb ? CallKind.DoNotDisturb : CallKind.Busy, Number = number, Name = name, Time = DateTime.Now, Info = settings.DoNotDisturb ? "Não perturbe" : "Ocupado", Account = AccountId });
+            CallEnded?.Invoke(null, new CallRecord { Kind = settings.DoNotDisturb ? CallKind.DndRejected : CallKind.Rejected, Number = number, Name = name, Time = DateTime.Now, Info = settings.DoNotDisturb ? "Não perturbe" : "Ocupado", Account = AccountId });
             return;
         }
 
