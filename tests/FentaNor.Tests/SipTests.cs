@@ -112,4 +112,194 @@ public class SipTests
         Assert.True(rb.DurationSeconds >= 1);
         Assert.Empty(b.Ui.Run(() => b.Sip.Calls));
     }
+
+    [Fact]
+    public void IncomingRulesAnswerWithTheirStatusAndRecord()
+    {
+        using var a = new Phone("ana", 5183);
+        using var b = new Phone("bia", 5184);
+        var cases = new (Action<AppSettings> rule, string caller, CallKind kind, string info)[]
+        {
+            (s => s.DoNotDisturb = true, "Ocupado", CallKind.DndRejected, "Não perturbe"),
+            (s => s.DenyIncoming = true, "Recusada", CallKind.Rejected, "Bloqueada"),
+            (s => { s.ForwardMode = "Sempre"; s.ForwardNumber = "carla@127.0.0.1:5199"; }, "302 Moved Temporarily", CallKind.Missed, "Encaminhada para carla@127.0.0.1:5199"),
+            (s => b.Sip.ForaDeEscala = true, "Indisponível", CallKind.OutOfSchedule, "Fora da escala de ligações"),
+        };
+        foreach (var (rule, caller, kind, info) in cases)
+        {
+            b.Ui.Run(() =>
+            {
+                b.Settings.DoNotDisturb = b.Settings.DenyIncoming = b.Sip.ForaDeEscala = false;
+                b.Settings.ForwardMode = "Desligado";
+                rule(b.Settings);
+            });
+            a.Ui.Run(() => a.Sip.Dial(b.Uri));
+            var rb = Record(b);
+            var ra = Record(a);
+            Assert.Equal((kind, info, "ana"), (rb.Kind, rb.Info, rb.Number));
+            Assert.Equal((CallKind.Outgoing, caller), (ra.Kind, ra.Info));
+        }
+    }
+
+    [Fact]
+    public void CallerGivingUpIsMissedAndRejectIsBusy()
+    {
+        using var a = new Phone("ana", 5185);
+        using var b = new Phone("bia", 5186);
+        var out1 = a.Ui.Run(() => a.Sip.Dial(b.Uri))!;
+        b.WaitCall(c => c.State == CallState.Incoming);
+        Assert.True(WaitFor(() => out1.State == CallState.Ringing));
+        a.Ui.Run(() => a.Sip.Hangup(out1));
+        var rb = Record(b);
+        Assert.Equal((CallKind.Missed, "Chamada perdida"), (rb.Kind, rb.Info));
+        Record(a);
+
+        a.Ui.Run(() => a.Sip.Dial(b.Uri));
+        var in2 = b.WaitCall(c => c.State == CallState.Incoming);
+        b.Ui.Run(() => b.Sip.Reject(in2));
+        Assert.Equal(CallKind.Rejected, Record(b).Kind);
+        Assert.Equal("Ocupado", Record(a).Info);
+    }
+
+    private static (Phone a, Phone b, Phone c, SipCall aCall, SipCall bCall) Connected3(int port)
+    {
+        var a = new Phone("ana", port);
+        var b = new Phone("bia", port + 1);
+        var c = new Phone("carla", port + 2, s => s.AutoAnswer = true);
+        var aCall = a.Ui.Run(() => a.Sip.Dial(b.Uri))!;
+        var bCall = b.WaitCall(x => x.State == CallState.Incoming);
+        b.Ui.Run(() => b.Sip.AnswerAsync(bCall));
+        Assert.True(WaitFor(() => aCall.State == CallState.Connected && bCall.State == CallState.Connected));
+        return (a, b, c, aCall, bCall);
+    }
+
+    [Fact]
+    public void BlindTransferMovesTheCallerToTheTarget()
+    {
+        var (a, b, c, aCall, bCall) = Connected3(5187);
+        using (a) using (b) using (c)
+        {
+            var ok = b.Ui.Run(() => b.Sip.BlindTransferAsync(bCall, c.Uri));
+            Assert.True(ok.Wait(15000) && ok.Result);
+            var rb = Record(b);
+            Assert.Equal((c.Uri, "Transferida para " + c.Uri), (rb.TransferredTo, rb.Info));
+            var cCall = c.WaitCall(x => x.State == CallState.Connected);
+            Assert.Equal("ana", cCall.Number);
+            Assert.True(WaitFor(() => aCall.Number == "carla" && aCall.State == CallState.Connected));
+            Assert.True(WaitFor(() => cCall.Audio.FramesReceived > 5));
+            a.Ui.Run(() => a.Sip.Hangup(aCall));
+            Assert.Equal("Desligada pelo outro lado", Record(c).Info);
+        }
+    }
+
+    [Fact]
+    public void AttendedTransferReplacesTheConsultCall()
+    {
+        var (a, b, c, aCall, bCall) = Connected3(5190);
+        using (a) using (b) using (c)
+        {
+            var consult = b.Ui.Run(() => b.Sip.StartConsult(bCall, c.Uri))!;
+            Assert.True(WaitFor(() => consult.State == CallState.Connected && aCall.RemoteHold));
+            var cConsult = c.WaitCall(x => x.Number == "bia");
+            var ok = b.Ui.Run(() => b.Sip.CompleteAttendedTransferAsync(bCall, consult));
+            Assert.True(ok.Wait(15000) && ok.Result);
+            // C: a chamada de A substitui a consulta (INVITE com Replaces)
+            var cCall = c.WaitCall(x => x.Number == "ana" && x.State == CallState.Connected);
+            Assert.Equal("Substituída por transferência", Record(c).Info);
+            Assert.True(WaitFor(() => cConsult.State == CallState.Ended && aCall.Number == "carla" && !aCall.RemoteHold));
+            Assert.True(WaitFor(() => b.Ui.Run(() => b.Sip.Calls.Count) == 0));
+            Assert.True(WaitFor(() => cCall.Audio.FramesReceived > 5 && aCall.State == CallState.Connected));
+        }
+    }
+
+    /// <summary>sipp as registrar: 401 with a digest challenge, verifyauth, 200 with expires=2, then the refresh.</summary>
+    private const string Registrar = @"<?xml version=""1.0"" encoding=""ISO-8859-1"" ?>
+<scenario name=""registrar"">
+  <recv request=""REGISTER"" />
+  <send><![CDATA[
+SIP/2.0 401 Unauthorized
+[last_Via:]
+[last_From:]
+[last_To:];tag=[pid]reg[call_number]
+[last_Call-ID:]
+[last_CSeq:]
+WWW-Authenticate: Digest realm=""fentanor.test"", nonce=""[pid]n[call_number]"", qop=""auth"", algorithm=MD5
+Content-Length: 0
+
+]]></send>
+  <recv request=""REGISTER"">
+    <action><verifyauth assign_to=""ok"" username=""200"" password=""segredo"" /></action>
+  </recv>
+  <nop test=""ok"" next=""good"" />
+  <send next=""end""><![CDATA[
+SIP/2.0 401 Unauthorized
+[last_Via:]
+[last_From:]
+[last_To:];tag=[pid]reg[call_number]
+[last_Call-ID:]
+[last_CSeq:]
+WWW-Authenticate: Digest realm=""fentanor.test"", nonce=""[pid]m[call_number]"", qop=""auth"", algorithm=MD5
+Content-Length: 0
+
+]]></send>
+  <label id=""good"" />
+  <send><![CDATA[
+SIP/2.0 200 OK
+[last_Via:]
+[last_From:]
+[last_To:];tag=[pid]reg[call_number]
+[last_Call-ID:]
+[last_CSeq:]
+[last_Contact:];expires=2
+Content-Length: 0
+
+]]></send>
+  <recv request=""REGISTER"" />
+  <send><![CDATA[
+SIP/2.0 200 OK
+[last_Via:]
+[last_From:]
+[last_To:];tag=[pid]reg[call_number]
+[last_Call-ID:]
+[last_CSeq:]
+[last_Contact:];expires=60
+Content-Length: 0
+
+]]></send>
+  <label id=""end"" />
+</scenario>";
+
+    private static Process Sipp(int port, string scenario)
+    {
+        var file = TestData.File("sipp-" + port + ".xml");
+        File.WriteAllText(file, scenario);
+        return Process.Start(new ProcessStartInfo("sipp", $"-sf {file} -i 127.0.0.1 -p {port} -bind_local -m 1 -nostdin -timeout 20s")
+        {
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = TestData.Folder
+        })!;
+    }
+
+    [Fact]
+    public void RegistrationWithDigestRefreshesAndAWrongPasswordFails()
+    {
+        using (var sipp = Sipp(5291, Registrar))
+        {
+            Thread.Sleep(300);
+            using var p = new Phone("200", 5193, s => { s.Accounts[0].Server = "127.0.0.1:5291"; s.Accounts[0].Password = "segredo"; });
+            Assert.True(WaitFor(() => p.Sip.RegState == RegState.Online), p.Sip.RegText);
+            Assert.Equal("Online — 200@127.0.0.1:5291", p.Sip.RegText);
+            // o 200 dá expires=2: o registro é renovado antes disso e o sipp termina o cenário
+            Assert.True(sipp.WaitForExit(10000));
+            Assert.Equal(0, sipp.ExitCode);
+            Assert.Equal(RegState.Online, p.Sip.RegState);
+        }
+        using (var sipp = Sipp(5292, Registrar))
+        {
+            Thread.Sleep(300);
+            using var p = new Phone("200", 5194, s => { s.Accounts[0].Server = "127.0.0.1:5292"; s.Accounts[0].Password = "errada"; });
+            Assert.True(WaitFor(() => p.Sip.RegState == RegState.Error), p.Sip.RegText);
+            Assert.Equal("Erro de registro: 401 usuário ou senha incorretos", p.Sip.RegText);
+            sipp.WaitForExit(5000);
+        }
+    }
 }
