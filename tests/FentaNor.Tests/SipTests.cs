@@ -1,5 +1,8 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using FentaNor.Audio;
 using FentaNor.Core;
 using FentaNor.Sip;
@@ -142,10 +145,10 @@ public class SipTests
     }
 
     [Fact]
-    public void CallerGivingUpIsMissedAndRejectIsBusy()
+    public void CallerGivingUpIsMissedAndRejectIsBusyOverTcp()
     {
-        using var a = new Phone("ana", 5185);
-        using var b = new Phone("bia", 5186);
+        using var a = new Phone("ana", 5185, s => s.Accounts[0].Transport = "TCP");
+        using var b = new Phone("bia", 5186, s => s.Accounts[0].Transport = "TCP");
         var out1 = a.Ui.Run(() => a.Sip.Dial(b.Uri))!;
         b.WaitCall(c => c.State == CallState.Incoming);
         Assert.True(WaitFor(() => out1.State == CallState.Ringing));
@@ -301,5 +304,64 @@ Content-Length: 0
             Assert.Equal("Erro de registro: 401 usuário ou senha incorretos", p.Sip.RegText);
             sipp.WaitForExit(5000);
         }
+    }
+
+    [Fact]
+    public void MessagesOptionsAndVoicemailNotifyAreAnswered()
+    {
+        using var a = new Phone("ana", 5195);
+        using var b = new Phone("bia", 5196);
+        var got = new TaskCompletionSource<(string, string)>();
+        b.Sip.MessageReceived += (from, text) => got.TrySetResult((from, text));
+        Assert.True(a.Ui.Run(() => a.Sip.SendMessage(b.Uri, "olá, tudo bem?")));
+        Assert.True(got.Task.Wait(5000));
+        Assert.Equal(("ana", "olá, tudo bem?"), got.Task.Result);
+
+        using var raw = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        raw.Client.ReceiveTimeout = 3000;
+        int port = ((IPEndPoint)raw.Client.LocalEndPoint).Port;
+        string Send(string method, string extra, string body)
+        {
+            var msg = $"{method} sip:bia@127.0.0.1:5196 SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:{port};branch=z9hG4bK{Guid.NewGuid():N}\r\n" +
+                      $"From: <sip:vm@127.0.0.1:{port}>;tag=1\r\nTo: <sip:bia@127.0.0.1>\r\nCall-ID: {Guid.NewGuid():N}\r\nCSeq: 1 {method}\r\n" +
+                      extra + $"Content-Length: {Encoding.UTF8.GetByteCount(body)}\r\n\r\n" + body;
+            var bytes = Encoding.UTF8.GetBytes(msg);
+            raw.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, 5196));
+            IPEndPoint? from = null;
+            return Encoding.UTF8.GetString(raw.Receive(ref from)).Split('\r')[0];
+        }
+        Assert.Equal("SIP/2.0 200 OK", Send("OPTIONS", "", ""));
+        Assert.Equal("SIP/2.0 200 OK", Send("NOTIFY", "Event: message-summary\r\nContent-Type: application/simple-message-summary\r\n",
+            "Messages-Waiting: yes\r\nVoice-Message: 2/5 (0/1)\r\n"));
+        Assert.True(WaitFor(() => b.Sip.VoicemailNew == 2));
+        Assert.Equal("SIP/2.0 405 Method Not Allowed", Send("SUBSCRIBE", "Event: presence\r\n", ""));
+    }
+
+    [Fact]
+    public void UdpInviteIsRetransmittedAndABusyAnswerIsAcked()
+    {
+        using var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 5197));
+        peer.Client.ReceiveTimeout = 3000;
+        using var a = new Phone("ana", 5198);
+        a.Ui.Run(() => a.Sip.Dial("ze@127.0.0.1:5197"));
+        IPEndPoint? from = null;
+        var sw = Stopwatch.StartNew();
+        var first = Encoding.UTF8.GetString(peer.Receive(ref from));
+        var times = new List<long>();
+        string last = first;
+        for (int i = 0; i < 2; i++) { last = Encoding.UTF8.GetString(peer.Receive(ref from)); times.Add(sw.ElapsedMilliseconds); }
+        // RFC 3261 timer A: T1 = 500 ms, depois 1 s
+        Assert.InRange(times[0], 350, 800);
+        Assert.InRange(times[1] - times[0], 800, 1300);
+        Assert.Equal(first, last);
+        string Header(string msg, string name) => msg.Split(new[] { "\r\n" }, StringSplitOptions.None).First(l => l.StartsWith(name + ":")).Substring(name.Length + 1).Trim();
+        var busy = "SIP/2.0 486 Busy Here\r\nVia: " + Header(first, "Via") + "\r\nFrom: " + Header(first, "From") + "\r\nTo: " + Header(first, "To") +
+                   ";tag=ze1\r\nCall-ID: " + Header(first, "Call-ID") + "\r\nCSeq: " + Header(first, "CSeq") + "\r\nContent-Length: 0\r\n\r\n";
+        var bytes = Encoding.UTF8.GetBytes(busy);
+        peer.Send(bytes, bytes.Length, from);
+        var ack = Encoding.UTF8.GetString(peer.Receive(ref from));
+        Assert.StartsWith("ACK sip:ze@127.0.0.1:5197 SIP/2.0", ack);
+        Assert.Equal(Header(first, "Via"), Header(ack, "Via"));
+        Assert.Equal("Ocupado", Record(a).Info);
     }
 }

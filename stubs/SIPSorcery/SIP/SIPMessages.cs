@@ -188,10 +188,16 @@ public class SIPUserField
         }
         else
         {
-            // sem <>: os parâmetros após ';' são do campo, não da URI (RFC 3261 20.10)
-            int sc = s.IndexOf(';');
-            f.URI = SIPURI.ParseSIPURIRelaxed(sc < 0 ? s : s.Substring(0, sc));
-            rest = sc < 0 ? "" : s.Substring(sc);
+            // sem <>: tag, expires e q são do campo (RFC 3261 20.10); os demais (transport...) ficam na URI,
+            // pois quem chama passa uma URI simples como To
+            var uri = SIPURI.ParseSIPURIRelaxed(s);
+            foreach (var k in uri.Parameters.Keys.Where(k => k is "tag" or "expires" or "q").ToList())
+            {
+                f.Parameters[k] = uri.Parameters[k];
+                uri.Parameters.Remove(k);
+            }
+            f.URI = uri;
+            rest = "";
         }
         foreach (var p in rest.Split(';'))
         {
