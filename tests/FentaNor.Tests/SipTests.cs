@@ -272,11 +272,11 @@ Content-Length: 0
   <label id=""end"" />
 </scenario>";
 
-    private static Process Sipp(int port, string scenario)
+    private static Process Sipp(int port, string scenario, string args = "")
     {
         var file = TestData.File("sipp-" + port + ".xml");
         File.WriteAllText(file, scenario);
-        return Process.Start(new ProcessStartInfo("sipp", $"-sf {file} -i 127.0.0.1 -p {port} -bind_local -m 1 -nostdin -timeout 20s")
+        return Process.Start(new ProcessStartInfo("sipp", $"-sf {file} -i 127.0.0.1 -p {port} -bind_local -m 1 -nostdin -timeout 20s {args}")
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = TestData.Folder
         })!;
@@ -363,5 +363,172 @@ Content-Length: 0
         Assert.StartsWith("ACK sip:ze@127.0.0.1:5197 SIP/2.0", ack);
         Assert.Equal(Header(first, "Via"), Header(ack, "Via"));
         Assert.Equal("Ocupado", Record(a).Info);
+    }
+
+    // sipp como par real: chama o motor tocando um pcap G.711 e depois desliga
+    private const string SippCaller = @"<?xml version=""1.0"" encoding=""ISO-8859-1"" ?>
+<scenario name=""chamador"">
+  <send retrans=""500""><![CDATA[
+INVITE sip:[service]@[remote_ip]:[remote_port] SIP/2.0
+Via: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]
+From: ""Sipp"" <sip:sipp@[local_ip]:[local_port]>;tag=[pid]c[call_number]
+To: <sip:[service]@[remote_ip]:[remote_port]>
+Call-ID: [call_id]
+CSeq: 1 INVITE
+Contact: sip:sipp@[local_ip]:[local_port]
+Max-Forwards: 70
+Content-Type: application/sdp
+Content-Length: [len]
+
+v=0
+o=user1 53655765 2353687637 IN IP4 [local_ip]
+s=-
+c=IN IP4 [local_ip]
+t=0 0
+m=audio [auto_media_port] RTP/AVP 8 101
+a=rtpmap:8 PCMA/8000
+a=rtpmap:101 telephone-event/8000
+]]></send>
+  <recv response=""100"" optional=""true"" />
+  <recv response=""180"" optional=""true"" />
+  <recv response=""200"" />
+  <send><![CDATA[
+ACK sip:[service]@[remote_ip]:[remote_port] SIP/2.0
+Via: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]
+From: ""Sipp"" <sip:sipp@[local_ip]:[local_port]>;tag=[pid]c[call_number]
+To: <sip:[service]@[remote_ip]:[remote_port]>[peer_tag_param]
+Call-ID: [call_id]
+CSeq: 1 ACK
+Max-Forwards: 70
+Content-Length: 0
+
+]]></send>
+  <nop><action><exec play_pcap_audio=""/usr/share/sip-tester/g711a.pcap"" /></action></nop>
+  <pause milliseconds=""2500"" />
+  <send retrans=""500""><![CDATA[
+BYE sip:[service]@[remote_ip]:[remote_port] SIP/2.0
+Via: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]
+From: ""Sipp"" <sip:sipp@[local_ip]:[local_port]>;tag=[pid]c[call_number]
+To: <sip:[service]@[remote_ip]:[remote_port]>[peer_tag_param]
+Call-ID: [call_id]
+CSeq: 2 BYE
+Max-Forwards: 70
+Content-Length: 0
+
+]]></send>
+  <recv response=""200"" />
+</scenario>";
+
+    // sipp como par real: pede digest (401) no INVITE, atende e devolve o RTP (-rtp_echo) até o BYE
+    private const string SippCallee = @"<?xml version=""1.0"" encoding=""ISO-8859-1"" ?>
+<scenario name=""atendedor"">
+  <recv request=""INVITE"" />
+  <send><![CDATA[
+SIP/2.0 401 Unauthorized
+[last_Via:]
+[last_From:]
+[last_To:];tag=[pid]a[call_number]
+[last_Call-ID:]
+[last_CSeq:]
+WWW-Authenticate: Digest realm=""fentanor.test"", nonce=""[pid]x[call_number]"", qop=""auth""
+Content-Length: 0
+
+]]></send>
+  <recv request=""ACK"" />
+  <recv request=""INVITE"">
+    <action><verifyauth assign_to=""ok"" username=""ana"" password=""segredo"" /></action>
+  </recv>
+  <nop test=""ok"" next=""good"" />
+  <send next=""end""><![CDATA[
+SIP/2.0 403 Forbidden
+[last_Via:]
+[last_From:]
+[last_To:];tag=[pid]a[call_number]
+[last_Call-ID:]
+[last_CSeq:]
+Content-Length: 0
+
+]]></send>
+  <label id=""good"" />
+  <send><![CDATA[
+SIP/2.0 180 Ringing
+[last_Via:]
+[last_From:]
+[last_To:];tag=[pid]a[call_number]
+[last_Call-ID:]
+[last_CSeq:]
+Content-Length: 0
+
+]]></send>
+  <send retrans=""500""><![CDATA[
+SIP/2.0 200 OK
+[last_Via:]
+[last_From:]
+[last_To:];tag=[pid]a[call_number]
+[last_Call-ID:]
+[last_CSeq:]
+Contact: <sip:[local_ip]:[local_port]>
+Content-Type: application/sdp
+Content-Length: [len]
+
+v=0
+o=user1 53655765 2353687637 IN IP4 [local_ip]
+s=-
+c=IN IP4 [local_ip]
+t=0 0
+m=audio [media_port] RTP/AVP 8 101
+a=rtpmap:8 PCMA/8000
+a=rtpmap:101 telephone-event/8000
+]]></send>
+  <recv request=""ACK"" />
+  <recv request=""BYE"" />
+  <send><![CDATA[
+SIP/2.0 200 OK
+[last_Via:]
+[last_From:]
+[last_To:]
+[last_Call-ID:]
+[last_CSeq:]
+Content-Length: 0
+
+]]></send>
+  <label id=""end"" />
+</scenario>";
+
+    [Fact]
+    public void CallsWithSippBothWaysCarryAudio()
+    {
+        var folder = TestData.File("gravacoes");
+        using var a = new Phone("ana", 5199, s => { s.AutoAnswer = true; s.AutoRecord = true; s.RecordingFolder = folder; s.Accounts[0].Password = "segredo"; });
+        using (var caller = Sipp(5280, SippCaller, "127.0.0.1:5199 -s ana"))
+        {
+            var call = a.WaitCall(c => c.State == CallState.Connected);
+            Assert.Equal(("sipp", "Sipp"), (call.Number, call.Name));
+            var r = Record(a);
+            Assert.Equal((CallKind.Incoming, "Desligada pelo outro lado"), (r.Kind, r.Info));
+            Assert.True(caller.WaitForExit(10000), "sipp não terminou");
+            Assert.True(caller.ExitCode == 0, caller.StandardOutput.ReadToEnd() + caller.StandardError.ReadToEnd());
+            Assert.True(call.Audio.FramesReceived > 50, call.Audio.FramesReceived.ToString());
+            // a gravação tem a voz do pcap
+            var wav = Directory.GetFiles(folder, "*sipp.wav").Single();
+            using var reader = new NAudio.Wave.WaveFileReader(wav);
+            var buf = new byte[reader.Length];
+            reader.Read(buf, 0, buf.Length);
+            int peak = 0;
+            for (int i = 0; i + 1 < buf.Length; i += 2) peak = Math.Max(peak, Math.Abs((int)BitConverter.ToInt16(buf, i)));
+            Assert.True(peak > 2000, "pico " + peak);
+        }
+        using (var callee = Sipp(5281, SippCallee, "-rtp_echo -mp 5282"))
+        {
+            Thread.Sleep(300);
+            var call = a.Ui.Run(() => a.Sip.Dial("300@127.0.0.1:5281"))!;
+            Assert.True(WaitFor(() => call.State == CallState.Connected));
+            // o que o motor envia volta pelo eco do sipp
+            Assert.True(WaitFor(() => call.Audio.FramesReceived > 20 && call.Audio.FramesSent > 20), call.Audio.FramesReceived.ToString());
+            Assert.Equal("PCMA", call.Audio.CodecInUse);
+            a.Ui.Run(() => a.Sip.Hangup(call));
+            Assert.True(callee.WaitForExit(10000), "sipp não terminou");
+            Assert.True(callee.ExitCode == 0, callee.StandardOutput.ReadToEnd() + callee.StandardError.ReadToEnd());
+        }
     }
 }
