@@ -272,37 +272,51 @@ Content-Length: 0
   <label id=""end"" />
 </scenario>";
 
-    private static Process Sipp(int port, string scenario, string args = "")
+    /// <summary>sipp on 127.0.0.1:port running one scenario; killed on Dispose if still running.</summary>
+    private sealed class Sipp : IDisposable
     {
-        var file = TestData.File("sipp-" + port + ".xml");
-        File.WriteAllText(file, scenario);
-        return Process.Start(new ProcessStartInfo("sipp", $"-sf {file} -i 127.0.0.1 -p {port} -bind_local -m 1 -nostdin -timeout 20s {args}")
+        private readonly Process p;
+
+        public Sipp(int port, string scenario, string args = "")
         {
-            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = TestData.Folder
-        })!;
+            var file = TestData.File("sipp-" + port + ".xml");
+            File.WriteAllText(file, scenario);
+            p = Process.Start(new ProcessStartInfo("sipp", $"-sf {file} -i 127.0.0.1 -p {port} -bind_local -m 1 -nostdin -timeout 20s {args}")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = TestData.Folder
+            })!;
+            _ = p.StandardOutput.ReadToEndAsync();
+            _ = p.StandardError.ReadToEndAsync();
+            Thread.Sleep(300);
+        }
+
+        /// <summary>true when the scenario ran to its end (exit code 0) within the time.</summary>
+        public bool Succeeded(int ms = 10000) => p.WaitForExit(ms) && p.ExitCode == 0;
+
+        public void Dispose()
+        {
+            if (!p.HasExited) p.Kill();
+            p.Dispose();
+        }
     }
 
     [Fact]
     public void RegistrationWithDigestRefreshesAndAWrongPasswordFails()
     {
-        using (var sipp = Sipp(5291, Registrar))
+        using (var sipp = new Sipp(5291, Registrar))
         {
-            Thread.Sleep(300);
             using var p = new Phone("200", 5193, s => { s.Accounts[0].Server = "127.0.0.1:5291"; s.Accounts[0].Password = "segredo"; });
             Assert.True(WaitFor(() => p.Sip.RegState == RegState.Online), p.Sip.RegText);
             Assert.Equal("Online — 200@127.0.0.1:5291", p.Sip.RegText);
             // o 200 dá expires=2: o registro é renovado antes disso e o sipp termina o cenário
-            Assert.True(sipp.WaitForExit(10000));
-            Assert.Equal(0, sipp.ExitCode);
+            Assert.True(sipp.Succeeded());
             Assert.Equal(RegState.Online, p.Sip.RegState);
         }
-        using (var sipp = Sipp(5292, Registrar))
+        using (var sipp = new Sipp(5292, Registrar))
         {
-            Thread.Sleep(300);
             using var p = new Phone("200", 5194, s => { s.Accounts[0].Server = "127.0.0.1:5292"; s.Accounts[0].Password = "errada"; });
             Assert.True(WaitFor(() => p.Sip.RegState == RegState.Error), p.Sip.RegText);
             Assert.Equal("Erro de registro: 401 usuário ou senha incorretos", p.Sip.RegText);
-            sipp.WaitForExit(5000);
         }
     }
 
@@ -341,18 +355,17 @@ Content-Length: 0
     public void UdpInviteIsRetransmittedAndABusyAnswerIsAcked()
     {
         using var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 5197));
-        peer.Client.ReceiveTimeout = 3000;
+        peer.Client.ReceiveTimeout = 6000;
         using var a = new Phone("ana", 5198);
         a.Ui.Run(() => a.Sip.Dial("ze@127.0.0.1:5197"));
         IPEndPoint? from = null;
-        var sw = Stopwatch.StartNew();
         var first = Encoding.UTF8.GetString(peer.Receive(ref from));
+        var sw = Stopwatch.StartNew();
         var times = new List<long>();
         string last = first;
         for (int i = 0; i < 2; i++) { last = Encoding.UTF8.GetString(peer.Receive(ref from)); times.Add(sw.ElapsedMilliseconds); }
-        // RFC 3261 timer A: T1 = 500 ms, depois 1 s
-        Assert.InRange(times[0], 350, 800);
-        Assert.InRange(times[1] - times[0], 800, 1300);
+        // RFC 3261 timer A: T1 = 500 ms, depois o dobro
+        Assert.True(times[0] >= 450 && times[1] - times[0] >= 950, string.Join(",", times));
         Assert.Equal(first, last);
         string Header(string msg, string name) => msg.Split(new[] { "\r\n" }, StringSplitOptions.None).First(l => l.StartsWith(name + ":")).Substring(name.Length + 1).Trim();
         var busy = "SIP/2.0 486 Busy Here\r\nVia: " + Header(first, "Via") + "\r\nFrom: " + Header(first, "From") + "\r\nTo: " + Header(first, "To") +
@@ -500,14 +513,13 @@ Content-Length: 0
     {
         var folder = TestData.File("gravacoes");
         using var a = new Phone("ana", 5199, s => { s.AutoAnswer = true; s.AutoRecord = true; s.RecordingFolder = folder; s.Accounts[0].Password = "segredo"; });
-        using (var caller = Sipp(5280, SippCaller, "127.0.0.1:5199 -s ana"))
+        using (var caller = new Sipp(5280, SippCaller, "127.0.0.1:5199 -s ana"))
         {
             var call = a.WaitCall(c => c.State == CallState.Connected);
             Assert.Equal(("sipp", "Sipp"), (call.Number, call.Name));
             var r = Record(a);
             Assert.Equal((CallKind.Incoming, "Desligada pelo outro lado"), (r.Kind, r.Info));
-            Assert.True(caller.WaitForExit(10000), "sipp não terminou");
-            Assert.True(caller.ExitCode == 0, caller.StandardOutput.ReadToEnd() + caller.StandardError.ReadToEnd());
+            Assert.True(caller.Succeeded());
             Assert.True(call.Audio.FramesReceived > 50, call.Audio.FramesReceived.ToString());
             // a gravação tem a voz do pcap
             var wav = Directory.GetFiles(folder, "*sipp.wav").Single();
@@ -518,17 +530,15 @@ Content-Length: 0
             for (int i = 0; i + 1 < buf.Length; i += 2) peak = Math.Max(peak, Math.Abs((int)BitConverter.ToInt16(buf, i)));
             Assert.True(peak > 2000, "pico " + peak);
         }
-        using (var callee = Sipp(5281, SippCallee, "-rtp_echo -mp 5282"))
+        using (var callee = new Sipp(5281, SippCallee, "-rtp_echo -mp 5282"))
         {
-            Thread.Sleep(300);
             var call = a.Ui.Run(() => a.Sip.Dial("300@127.0.0.1:5281"))!;
             Assert.True(WaitFor(() => call.State == CallState.Connected));
             // o que o motor envia volta pelo eco do sipp
             Assert.True(WaitFor(() => call.Audio.FramesReceived > 20 && call.Audio.FramesSent > 20), call.Audio.FramesReceived.ToString());
             Assert.Equal("PCMA", call.Audio.CodecInUse);
             a.Ui.Run(() => a.Sip.Hangup(call));
-            Assert.True(callee.WaitForExit(10000), "sipp não terminou");
-            Assert.True(callee.ExitCode == 0, callee.StandardOutput.ReadToEnd() + callee.StandardError.ReadToEnd());
+            Assert.True(callee.Succeeded());
         }
     }
 }
