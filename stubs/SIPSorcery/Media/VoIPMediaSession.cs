@@ -52,7 +52,7 @@ namespace SIPSorcery.Media
         public bool AcceptRtpFromAny { get; set; }
         public bool IsClosed => closed;
         public int LocalRtpPort { get; }
-        /// <summary>evento RFC 4733 recebido: tom (0-9, 10 = *, 11 = #) e duração em ms</summary>
+        /// <summary>evento RFC 4733 recebido: tom (0-9, 10 = *, 11 = #) e a duração (ms) do primeiro pacote</summary>
         public event Action<byte, int>? OnDtmfTone;
 
         public VoIPMediaSession(VoIPMediaSessionConfig config)
@@ -283,8 +283,8 @@ namespace SIPSorcery.Media
             uint ts = (uint)(p[4] << 24 | p[5] << 16 | p[6] << 8 | p[7]);
             if (pt == dtmfPayload)
             {
-                // RFC 4733: um aviso por evento (mesmo timestamp), no pacote com o bit E
-                if (payload.Length >= 4 && (payload[1] & 0x80) != 0 && ts != lastDtmfTimestamp)
+                // RFC 4733: um aviso por evento (mesmo timestamp), já no primeiro pacote que chegar
+                if (payload.Length >= 4 && ts != lastDtmfTimestamp)
                 {
                     lastDtmfTimestamp = ts;
                     OnDtmfTone?.Invoke(payload[0], ((payload[2] << 8) | payload[3]) / 8);
