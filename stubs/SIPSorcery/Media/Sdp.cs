@@ -15,12 +15,17 @@ internal sealed class SdpAudio
     public Dictionary<int, string> Fmtp = new();
     public List<(string Tag, string Suite, string Key)> Crypto = new();
     public string Direction = "sendrecv";
+    // as outras linhas m= da oferta (vídeo etc.), na ordem: a resposta as recusa com porta 0 (RFC 3264 6)
+    public List<string> OtherMedia = new();
+    public int AudioIndex;
 
     public static SdpAudio? Parse(string sdp)
     {
         SdpAudio? a = null;
         IPAddress? sessionAddr = null;
-        bool inAudio = false, done = false;
+        bool inAudio = false, done = false, seenM = false;
+        var others = new List<string>();
+        int audioIndex = 0;
         string sessionDir = "sendrecv";
         foreach (var raw in sdp.Split('\n'))
         {
@@ -31,10 +36,15 @@ internal sealed class SdpAudio
             if (t == 'm')
             {
                 if (a != null) done = true;
-                if (done) { inAudio = false; continue; }
+                seenM = true;
                 var f = v.Split(' ');
-                inAudio = f[0] == "audio" && f.Length >= 3;
-                if (!inAudio) continue;
+                inAudio = !done && f[0] == "audio" && f.Length >= 3;
+                if (!inAudio)
+                {
+                    if (f.Length >= 4) others.Add($"{f[0]} 0 {f[2]} {f[3]}");
+                    continue;
+                }
+                audioIndex = others.Count;
                 a = new SdpAudio { Port = int.TryParse(f[1].Split('/')[0], out var port) ? port : 0, Proto = f[2], Direction = sessionDir };
                 foreach (var pt in f.Skip(3)) if (int.TryParse(pt, out var n)) a.Payloads.Add(n);
                 continue;
@@ -44,14 +54,14 @@ internal sealed class SdpAudio
                 var f = v.Split(' ');
                 if (f.Length >= 3 && IPAddress.TryParse(f[2].Split('/')[0], out var ip))
                 {
-                    if (inAudio) a!.Address = ip; else if (a == null) sessionAddr = ip;
+                    if (inAudio) a!.Address = ip; else if (!seenM) sessionAddr = ip;
                 }
                 continue;
             }
             if (t != 'a') continue;
             if (v is "sendrecv" or "sendonly" or "recvonly" or "inactive")
             {
-                if (inAudio) a!.Direction = v; else if (a == null) sessionDir = v;
+                if (inAudio) a!.Direction = v; else if (!seenM) sessionDir = v;
                 continue;
             }
             if (!inAudio) continue;
@@ -74,7 +84,7 @@ internal sealed class SdpAudio
                 if (f.Length >= 3 && f[2].StartsWith("inline:")) a!.Crypto.Add((f[0], f[1], f[2][7..].Split('|')[0]));
             }
         }
-        if (a != null) a.Address ??= sessionAddr;
+        if (a != null) { a.Address ??= sessionAddr; a.OtherMedia = others; a.AudioIndex = audioIndex; }
         return a;
     }
 

@@ -109,7 +109,7 @@ namespace SIPSorcery.Media
             bool send = Sends(LocalDirection) && Receives(offer.Direction), recv = Receives(LocalDirection) && Sends(offer.Direction);
             string dir = send && recv ? "sendrecv" : send ? "sendonly" : recv ? "recvonly" : "inactive";
             canSend = send;
-            return BuildSdp(localAddress, common, dtmfPayload, tag, dir);
+            return BuildSdp(localAddress, common, dtmfPayload, tag, dir, offer);
         }
 
         /// <summary>Resposta à nossa oferta; false se não der para usar.</summary>
@@ -186,7 +186,7 @@ namespace SIPSorcery.Media
             sink?.SetAudioSinkFormat(format);
         }
 
-        private string BuildSdp(IPAddress addr, List<AudioFormat> formats, int dtmf, string? cryptoTag, string direction)
+        private string BuildSdp(IPAddress addr, List<AudioFormat> formats, int dtmf, string? cryptoTag, string direction, SdpAudio? offer = null)
         {
             if (addr.Equals(IPAddress.Any)) addr = IPAddress.Loopback;
             var pts = formats.Select(f => f.FormatID).ToList();
@@ -197,6 +197,7 @@ namespace SIPSorcery.Media
             sb.Append("s=-\r\n");
             sb.Append($"c=IN IP4 {addr}\r\n");
             sb.Append("t=0 0\r\n");
+            for (int i = 0; offer != null && i < offer.AudioIndex; i++) sb.Append($"m={offer.OtherMedia[i]}\r\n");
             sb.Append($"m=audio {LocalRtpPort} {(secure ? "RTP/SAVP" : "RTP/AVP")} {string.Join(" ", pts)}\r\n");
             foreach (var f in formats)
             {
@@ -207,6 +208,7 @@ namespace SIPSorcery.Media
             if (secure) sb.Append($"a=crypto:{cryptoTag ?? "1"} {SrtpContext.Suite} inline:{Convert.ToBase64String(localKey)}\r\n");
             sb.Append("a=ptime:20\r\n");
             sb.Append($"a={direction}\r\n");
+            for (int i = offer?.AudioIndex ?? 0; offer != null && i < offer.OtherMedia.Count; i++) sb.Append($"m={offer.OtherMedia[i]}\r\n");
             return sb.ToString();
         }
 
