@@ -14,6 +14,7 @@ internal sealed class SrtpContext
     private readonly HMACSHA1 hmac;
     private uint roc;                                       // rollover counter
     private int lastSeq = -1;
+    private uint lastSsrc;
 
     /// <summary>keySalt: 16 bytes de chave mestra + 14 de sal mestre (o "inline:" do a=crypto).</summary>
     public SrtpContext(byte[] keySalt)
@@ -112,9 +113,11 @@ internal sealed class SrtpContext
             if (length < 12 + TagLength) return null;
             int len = length - TagLength;
             int seq = (srtp[2] << 8) | srtp[3];
+            uint ssrc = (uint)(srtp[8] << 24 | srtp[9] << 16 | srtp[10] << 8 | srtp[11]);
+            bool fresh = lastSeq < 0 || ssrc != lastSsrc;          // primeira fonte ou outra (ex.: após transferência)
             // estimativa do índice (RFC 3711, apêndice A)
-            uint v = roc;
-            if (lastSeq >= 0)
+            uint v = fresh ? 0 : roc;
+            if (!fresh)
             {
                 if (lastSeq < 32768) { if (seq - lastSeq > 32768 && roc > 0) v = roc - 1; }
                 else if (lastSeq - 32768 > seq) v = roc + 1;
@@ -126,7 +129,7 @@ internal sealed class SrtpContext
             var p = new byte[len];
             Array.Copy(srtp, p, len);
             Crypt(p, HeaderLength(p, len), len, v, (ulong)seq);
-            if (lastSeq < 0 || v > roc || (v == roc && seq > lastSeq)) { roc = v; lastSeq = seq; }
+            if (fresh || v > roc || (v == roc && seq > lastSeq)) { roc = v; lastSeq = seq; lastSsrc = ssrc; }
             return p;
         }
     }
