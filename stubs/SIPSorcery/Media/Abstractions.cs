@@ -45,8 +45,7 @@ public sealed class EncodedAudioFrame
 {
     public AudioFormat AudioFormat { get; }
     public byte[] EncodedAudio { get; }
-    public uint DurationMilliSeconds { get; }
-    public EncodedAudioFrame(AudioFormat format, byte[] encoded, uint durationMs) { AudioFormat = format; EncodedAudio = encoded; DurationMilliSeconds = durationMs; }
+    public EncodedAudioFrame(AudioFormat format, byte[] encoded) { AudioFormat = format; EncodedAudio = encoded; }
 }
 
 /// <summary>Quem entrega o áudio a enviar (já codificado, em OnAudioSourceEncodedSample).</summary>

@@ -11,7 +11,7 @@ using SIPSorceryMedia.Abstractions;
 
 namespace SIPSorcery.Net
 {
-    public enum RtpSecureMediaOptionEnum { None, SdpCryptoNegotiation, DtlsSrtp }
+    public enum RtpSecureMediaOptionEnum { None, SdpCryptoNegotiation }
 }
 
 namespace SIPSorcery.Media
@@ -25,7 +25,7 @@ namespace SIPSorcery.Media
 
     public class VoIPMediaSession
     {
-        public const int TelephoneEventPayloadType = 101;
+        private const int TelephoneEventPayloadType = 101;
 
         private readonly IAudioSource? source;
         private readonly IAudioSink? sink;
@@ -50,7 +50,6 @@ namespace SIPSorcery.Media
 
         /// <summary>aceita RTP de qualquer origem (não só do endereço do SDP remoto)</summary>
         public bool AcceptRtpFromAny { get; set; }
-        public bool IsClosed => closed;
         public int LocalRtpPort { get; }
         /// <summary>evento RFC 4733 recebido: tom (0-9, 10 = *, 11 = #) e a duração (ms) do primeiro pacote</summary>
         public event Action<byte, int>? OnDtmfTone;
