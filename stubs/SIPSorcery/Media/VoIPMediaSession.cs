@@ -11,7 +11,7 @@ using SIPSorceryMedia.Abstractions;
 
 namespace SIPSorcery.Net
 {
-    public enum RtpSecureMediaOptionEnum { None, SdpCryptoNegotiation, DtlsSrtp }
+    public enum RtpSecureMediaOptionEnum { None, SdpCryptoNegotiation }
 }
 
 namespace SIPSorcery.Media
@@ -25,7 +25,7 @@ namespace SIPSorcery.Media
 
     public class VoIPMediaSession
     {
-        public const int TelephoneEventPayloadType = 101;
+        private const int TelephoneEventPayloadType = 101;
 
         private readonly IAudioSource? source;
         private readonly IAudioSink? sink;
@@ -50,9 +50,8 @@ namespace SIPSorcery.Media
 
         /// <summary>aceita RTP de qualquer origem (não só do endereço do SDP remoto)</summary>
         public bool AcceptRtpFromAny { get; set; }
-        public bool IsClosed => closed;
         public int LocalRtpPort { get; }
-        /// <summary>evento RFC 4733 recebido: tom (0-9, 10 = *, 11 = #) e duração em ms</summary>
+        /// <summary>evento RFC 4733 recebido: tom (0-9, 10 = *, 11 = #) e a duração (ms) do primeiro pacote</summary>
         public event Action<byte, int>? OnDtmfTone;
 
         public VoIPMediaSession(VoIPMediaSessionConfig config)
@@ -109,7 +108,7 @@ namespace SIPSorcery.Media
             bool send = Sends(LocalDirection) && Receives(offer.Direction), recv = Receives(LocalDirection) && Sends(offer.Direction);
             string dir = send && recv ? "sendrecv" : send ? "sendonly" : recv ? "recvonly" : "inactive";
             canSend = send;
-            return BuildSdp(localAddress, common, dtmfPayload, tag, dir);
+            return BuildSdp(localAddress, common, dtmfPayload, tag, dir, offer);
         }
 
         /// <summary>Resposta à nossa oferta; false se não der para usar.</summary>
@@ -186,7 +185,7 @@ namespace SIPSorcery.Media
             sink?.SetAudioSinkFormat(format);
         }
 
-        private string BuildSdp(IPAddress addr, List<AudioFormat> formats, int dtmf, string? cryptoTag, string direction)
+        private string BuildSdp(IPAddress addr, List<AudioFormat> formats, int dtmf, string? cryptoTag, string direction, SdpAudio? offer = null)
         {
             if (addr.Equals(IPAddress.Any)) addr = IPAddress.Loopback;
             var pts = formats.Select(f => f.FormatID).ToList();
@@ -197,6 +196,7 @@ namespace SIPSorcery.Media
             sb.Append("s=-\r\n");
             sb.Append($"c=IN IP4 {addr}\r\n");
             sb.Append("t=0 0\r\n");
+            for (int i = 0; offer != null && i < offer.AudioIndex; i++) sb.Append($"m={offer.OtherMedia[i]}\r\n");
             sb.Append($"m=audio {LocalRtpPort} {(secure ? "RTP/SAVP" : "RTP/AVP")} {string.Join(" ", pts)}\r\n");
             foreach (var f in formats)
             {
@@ -207,6 +207,7 @@ namespace SIPSorcery.Media
             if (secure) sb.Append($"a=crypto:{cryptoTag ?? "1"} {SrtpContext.Suite} inline:{Convert.ToBase64String(localKey)}\r\n");
             sb.Append("a=ptime:20\r\n");
             sb.Append($"a={direction}\r\n");
+            for (int i = offer?.AudioIndex ?? 0; offer != null && i < offer.OtherMedia.Count; i++) sb.Append($"m={offer.OtherMedia[i]}\r\n");
             return sb.ToString();
         }
 
@@ -283,8 +284,8 @@ namespace SIPSorcery.Media
             uint ts = (uint)(p[4] << 24 | p[5] << 16 | p[6] << 8 | p[7]);
             if (pt == dtmfPayload)
             {
-                // RFC 4733: um aviso por evento (mesmo timestamp), no pacote com o bit E
-                if (payload.Length >= 4 && (payload[1] & 0x80) != 0 && ts != lastDtmfTimestamp)
+                // RFC 4733: um aviso por evento (mesmo timestamp), já no primeiro pacote que chegar
+                if (payload.Length >= 4 && ts != lastDtmfTimestamp)
                 {
                     lastDtmfTimestamp = ts;
                     OnDtmfTone?.Invoke(payload[0], ((payload[2] << 8) | payload[3]) / 8);
