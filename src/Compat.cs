@@ -67,6 +67,6 @@ internal static class Compat
         public int LogicalToDeviceUnits(int value) => value;
     }
 
-    /// <summary>For the unqualified calls inside a form (global using static below).</summary>
+    /// <summary>For the unqualified calls inside a form (the static Using in FentaNor.csproj).</summary>
     public static int LogicalToDeviceUnits(int value) => value;
 }
