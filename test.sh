@@ -13,6 +13,7 @@ fi
 dotnet build tests/FentaNor.Tests -nologo -v q
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
 export MONO_IOMAP=all
+export FENTANOR_DATA=$(mktemp -d)
 out=$(mktemp)
 set +e
 xvfb-run -a mono "$runner" tests/FentaNor.Tests/bin/Debug/net48/FentaNor.Tests.dll -noshadow 2>&1 | tee "$out"

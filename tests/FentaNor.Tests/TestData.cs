@@ -5,7 +5,9 @@ namespace FentaNor.Tests;
 /// <summary>Every run keeps its data in a temp folder: FENTANOR_DATA is set before Storage is first used.</summary>
 internal static class TestData
 {
-    public static readonly string Folder = Path.Combine(Path.GetTempPath(), "fentanor-tests-" + Guid.NewGuid().ToString("N"));
+    // test.sh exports it before the runner starts, since Mono may not run the module initializer first
+    public static readonly string Folder = Environment.GetEnvironmentVariable("FENTANOR_DATA") is { Length: > 0 } set
+        ? set : Path.Combine(Path.GetTempPath(), "fentanor-tests-" + Guid.NewGuid().ToString("N"));
 
     [ModuleInitializer]
     internal static void Init()
