@@ -11,6 +11,7 @@ if [ ${#need[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
 dotnet build tests/FentaNor.Tests -nologo -v q
+dotnet build stubs/PanelServer -nologo -v q
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
 export MONO_IOMAP=all
 out=$(mktemp)
