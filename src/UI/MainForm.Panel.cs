@@ -87,7 +87,7 @@ internal sealed partial class MainForm
     /// <summary>Grava no hosts o IP que o painel informa para o servidor SIP; sem permissão, pede e tenta de novo.</summary>
     async Task ApplyHostsAsync()
     {
-        var host = settings.Account?.Server.Trim() ?? "";
+        var host = settings.Account?.Server.Split(':')[0].Trim() ?? "";
         var (p, erro) = await panel.FetchProvisionAsync();
         if (erro != null) { ShowNotice(erro); return; }
         if (p == null || p.Ip.Length == 0 || host.Length == 0) { ShowNotice("O painel não informou o IP do servidor SIP."); return; }
