@@ -49,6 +49,109 @@ internal sealed class SettingsForm : Form
 
     public AppSettings Result { get; }
 
+    public SettingsForm(AppSettings current, bool canSeeTeam)
+    {
+        Result = current.Clone();
+        this.canSeeTeam = canSeeTeam;
+        AppSettings s = Result;
+        Text = "Configurações";
+        Font = Theme.Normal;
+        BackColor = Theme.Background;
+        FormBorderStyle = FormBorderStyle.FixedDialog;
+        MaximizeBox = MinimizeBox = false;
+        ShowInTaskbar = false;
+        StartPosition = FormStartPosition.CenterParent;
+        ClientSize = new DrawingSize(560, 600);
+        Icon = Theme.MakeAppIcon(Theme.Accent, 32);
+
+        // Áudio
+        var t = Page("Áudio");
+        var ins = new[] { "Padrão" }.Concat(AudioEngine.InputDevices()).ToList();
+        var outs = new[] { "Padrão" }.Concat(AudioEngine.OutputDevices()).ToList();
+        mic = Field(t, "Microfone", Combo(ins, s.MicDevice, "Padrão"));
+        speaker = Field(t, "Alto-falante", Combo(outs, s.SpeakerDevice, "Padrão"));
+        ringDev = Field(t, "Toque em", Combo(outs, s.RingDevice, "Padrão"));
+        ringVol = Field(t, "Volume do toque", new TrackBar { Minimum = 0, Maximum = 100, TickFrequency = 10, Value = Math.Clamp(s.RingVolume, 0, 100), AutoSize = false, Height = 30 });
+        ringFile = new TextBox { Text = s.RingtoneFile };
+        Field(t, "Arquivo de toque", Row(ringFile, SmallButton("...", BrowseRingtone)));
+        Full(t, Row(SmallButton("Testar toque", () =>
+        {
+            if (testRing.IsPlaying) testRing.Stop();
+            else testRing.Start(ringDev.SelectedIndex - 1, ringFile.Text.Trim(), ringVol.Value);
+        }), SmallButton("Toque padrão", ClearRingtone), new Panel()));
+        localDtmf = Check("Tocar o som das teclas (DTMF) no alto-falante", s.LocalDtmfTones);
+        Full(t, localDtmf);
+        Section(t, "Codecs (na ordem de preferência)");
+        codecs = new CheckedListBox { CheckOnClick = true, Height = 110, BorderStyle = BorderStyle.FixedSingle };
+        var avail = CallAudio.AvailableCodecs();
+        foreach (var n in s.Codecs.Where(avail.Contains)) codecs.Items.Add(new CodecItem(n), true);
+        foreach (var n in avail.Where(n => !s.Codecs.Contains(n))) codecs.Items.Add(new CodecItem(n), false);
+        Full(t, codecs);
+        Full(t, Row(SmallButton("▲", MoveCodecUp), SmallButton("▼", MoveCodecDown), new Panel()));
+
+        // Chamadas
+        t = Page("Chamadas");
+        autoAnswer = Check("Atender automaticamente", s.AutoAnswer);
+        Full(t, autoAnswer);
+        autoAnswerDelay = Field(t, "Atender após (s)", Number(s.AutoAnswerDelay, 0, 60));
+        dnd = Check("Não perturbe (recusa as chamadas recebidas)", s.DoNotDisturb);
+        deny = Check("Bloquear todas as chamadas recebidas", s.DenyIncoming);
+        single = Check("Apenas uma chamada por vez", s.SingleCallMode);
+        Full(t, dnd); Full(t, deny); Full(t, single);
+        Section(t, "Encaminhamento");
+        string[] modes = { "Desligado", "Sempre", "Ocupado", "SemResposta" };
+        forwardMode = Field(t, "Encaminhar", Combo(new[] { "Desligado", "Sempre", "Quando ocupado", "Quando não atender" }, null, "Desligado"));
+        forwardMode.Tag = modes;
+        forwardMode.SelectedIndex = Math.Max(0, Array.IndexOf(modes, s.ForwardMode));
+        forwardNumber = Field(t, "Para o número", new TextBox { Text = s.ForwardNumber });
+        forwardSeconds = Field(t, "Sem resposta após (s)", Number(s.ForwardNoAnswerSeconds, 5, 120));
+
+        // Avançado
+        t = Page("Avançado");
+        Section(t, "Gravação");
+        autoRec = Check("Gravar todas as chamadas automaticamente", s.AutoRecord);
+        Full(t, autoRec);
+        recFolder = new TextBox { Text = s.RecordingFolder };
+        Field(t, "Pasta das gravações", Row(recFolder, SmallButton("...", BrowseRecordingFolder)));
+        Section(t, "Rede");
+        sipPort = Field(t, "Porta SIP", Number(s.SipPort, 0, 65535));
+        rtpStart = Field(t, "Portas RTP de", Number(s.RtpPortStart, 0, 65535));
+        rtpEnd = Field(t, "até", Number(s.RtpPortEnd, 0, 65535));
+        Hint(t, "0 = porta escolhida automaticamente. Ao salvar, a conta é registrada de novo.");
+        Section(t, "Log");
+        enableLog = Check("Gravar log (SIP e erros)", s.EnableLog);
+        Full(t, Row(enableLog, SmallButton("Ver log", ShowLog), new Panel()));
+
+        // Geral
+        t = Page("Geral");
+        startup = Check("Iniciar com o Windows", s.RunAtStartup);
+        tray = Check("Ao fechar, manter na bandeja do sistema", s.MinimizeToTrayOnClose);
+        front = Check("Trazer a janela para a frente ao receber chamada", s.BringToFrontOnIncoming);
+        topmost = Check("Sempre visível (acima das outras janelas)", s.AlwaysOnTop);
+        telLinks = Check("Abrir links tel: e callto: com o FentaNor", s.HandleTelLinks);
+        foreach (var c in new[] { startup, tray, front, topmost, telLinks }) Full(t, c);
+        Section(t, "Chat interno");
+        chatGeneral = Check("Notificar mensagens do canal geral", s.NotifyChatGeneral);
+        chatDepartment = Check("Notificar mensagens do departamento", s.NotifyChatDepartment);
+        chatDirect = Check("Notificar mensagens diretas", s.NotifyChatDirect);
+        chatSound = Check("Tocar som ao receber mensagens", s.ChatSound);
+        foreach (var c in new[] { chatGeneral, chatDepartment, chatDirect, chatSound }) Full(t, c);
+        teamStatus = Check("Avisar quando alguém da equipe mudar de status", s.NotifyTeamStatus);
+        if (canSeeTeam) Full(t, teamStatus);
+
+        FlowLayoutPanel buttons = new()
+        { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 54, Padding = new Padding(12, 10, 12, 10), BackColor = Theme.Surface };
+        FlatButton ok = Ui.Primary("OK", Glyphs.Check), cancel = Ui.Button("Cancelar");
+        ok.Width = 110; cancel.Width = 100; cancel.Height = 34;
+        ok.Margin = cancel.Margin = new Padding(6, 0, 0, 0);
+        ok.Click += OnOk;
+        cancel.Click += OnCancel;
+        buttons.Controls.Add(ok); buttons.Controls.Add(cancel);
+        Controls.Add(tabs);
+        Controls.Add(buttons);
+        FormClosed += OnFormClosed;
+    }
+
     private void Save()
     {
         AppSettings s = Result;
