@@ -204,8 +204,8 @@ internal sealed partial class MainForm : Form
         // ---- página do histórico
         Ui.StyleList(historyList);
         historyList.Columns.Add("", 26);
-        historyList.Columns.Add("Nome / número", 150);
-        historyList.Columns.Add("Quando", 120);
+        historyList.Columns.Add("Nome / número", 125);
+        historyList.Columns.Add("Quando", 135);
         historyList.Columns.Add("Duração", 60);
         historyList.OwnerDraw = true;
         historyList.DrawColumnHeader += (_, e) => e.DrawDefault = true;
@@ -227,9 +227,9 @@ internal sealed partial class MainForm : Form
 
         // ---- página dos contatos
         Ui.StyleList(contactList);
-        contactList.Columns.Add("Nome", 140);
-        contactList.Columns.Add("Número", 110);
-        contactList.Columns.Add("Observação", 100);
+        contactList.Columns.Add("Nome", 130);
+        contactList.Columns.Add("Número", 130);
+        contactList.Columns.Add("Observação", 90);
         contactList.DoubleClick += (_, _) => { if (SelectedContact is { } c) Dial(c.Number); };
         var (searchHost, sbox) = Ui.StyledInput("Pesquisar contatos");
         search = sbox;

@@ -74,11 +74,11 @@ internal sealed class SettingsForm : Form
         ringVol = Field(t, "Volume do toque", new TrackBar { Minimum = 0, Maximum = 100, TickFrequency = 10, Value = Math.Clamp(s.RingVolume, 0, 100), AutoSize = false, Height = 30 });
         ringFile = new TextBox { Text = s.RingtoneFile };
         Field(t, "Arquivo de toque", Row(ringFile, SmallButton("...", BrowseRingtone)));
-        Full(t, Row(SmallButton("Testar toque", () =>
+        Field(t, "", Flow(SmallButton("Testar toque", () =>
         {
             if (testRing.IsPlaying) testRing.Stop();
             else testRing.Start(ringDev.SelectedIndex - 1, ringFile.Text.Trim(), ringVol.Value);
-        }), SmallButton("Toque padrão", ClearRingtone), new Panel()));
+        }), SmallButton("Toque padrão", ClearRingtone)));
         localDtmf = Check("Tocar o som das teclas (DTMF) no alto-falante", s.LocalDtmfTones);
         Full(t, localDtmf);
         Section(t, "Codecs (na ordem de preferência)");
@@ -87,7 +87,7 @@ internal sealed class SettingsForm : Form
         foreach (var n in s.Codecs.Where(avail.Contains)) codecs.Items.Add(new CodecItem(n), true);
         foreach (var n in avail.Where(n => !s.Codecs.Contains(n))) codecs.Items.Add(new CodecItem(n), false);
         Full(t, codecs);
-        Full(t, Row(SmallButton("▲", MoveCodecUp), SmallButton("▼", MoveCodecDown), new Panel()));
+        Field(t, "Prioridade", Flow(SmallButton("▲", MoveCodecUp), SmallButton("▼", MoveCodecDown)));
 
         // Chamadas
         t = Page("Chamadas");
@@ -120,7 +120,8 @@ internal sealed class SettingsForm : Form
         Hint(t, "0 = porta escolhida automaticamente. Ao salvar, a conta é registrada de novo.");
         Section(t, "Log");
         enableLog = Check("Gravar log (SIP e erros)", s.EnableLog);
-        Full(t, Row(enableLog, SmallButton("Ver log", ShowLog), new Panel()));
+        Full(t, enableLog);
+        Field(t, "", Flow(SmallButton("Ver log", ShowLog)));
 
         // Geral
         t = Page("Geral");
@@ -150,6 +151,14 @@ internal sealed class SettingsForm : Form
         Controls.Add(tabs);
         Controls.Add(buttons);
         FormClosed += OnFormClosed;
+    }
+
+    /// <summary>Botões lado a lado (a linha Row só estica com uma caixa de texto antes).</summary>
+    private static FlowLayoutPanel Flow(params Control[] controls)
+    {
+        FlowLayoutPanel f = new() { Height = 32, WrapContents = false, Margin = Padding.Empty };
+        foreach (var c in controls) { c.Margin = new Padding(0, 0, 6, 0); f.Controls.Add(c); }
+        return f;
     }
 
     private void Save()
