@@ -125,7 +125,7 @@ internal sealed partial class MainForm : Form
         numberRow.Controls.Add(numHost);
         numberRow.Controls.Add(back);
 
-        answer = Action("Atender", Glyphs.Phone, c => _ = sip.AnswerAsync(c), Theme.Green, Color.White);
+        answer = Action("Atender", Glyphs.Phone, c => { _ = sip.AnswerAsync(c); callList.Focus(); }, Theme.Green, Color.White);
         reject = Action("Recusar", Glyphs.HangUp, sip.Reject, Theme.Red, Color.White);
         silence = Action("Silenciar", Glyphs.VolumeMute, sip.SilenceRing);
         hangup = Action("Desligar", Glyphs.HangUp, c => sip.Hangup(c), Theme.Red, Color.White);
@@ -289,11 +289,12 @@ internal sealed partial class MainForm : Form
         tray.BalloonTipClicked += (_, _) => ShowWindow();
         tray.Visible = true;
 
-        // ---- teclado físico: dígitos discam ou viram DTMF na chamada
+        // ---- teclado físico: fora da caixa do número, os dígitos são teclas do teclado (DTMF na chamada)
         KeyPress += (_, e) =>
         {
-            if ("0123456789*#".IndexOf(e.KeyChar) < 0 || !dialPage.Visible) return;
-            if (ActiveCall != null || !numberBox.Focused) { Key(e.KeyChar); e.Handled = true; }
+            if ("0123456789*#".IndexOf(e.KeyChar) < 0 || !dialPage.Visible || numberBox.Focused) return;
+            Key(e.KeyChar);
+            e.Handled = true;
         };
 
         tick.Tick += (_, _) => OnTick();
@@ -329,7 +330,9 @@ internal sealed partial class MainForm : Form
         if (number.Length == 0) return;
         ShowPage(dialPage);
         ShowWindow();
-        if (sip.Dial(number) != null) numberBox.Clear();
+        if (sip.Dial(number) == null) return;
+        numberBox.Clear();
+        callList.Focus();   // os dígitos digitados a seguir vão como DTMF
     }
 
     public void ShowNotice(string text) => ShowNotice(text, 8000);
@@ -516,7 +519,6 @@ internal sealed partial class MainForm : Form
 
     // =================================================================== chamadas
     SipCall? Selected => callList.SelectedItem as SipCall;
-    SipCall? ActiveCall => Selected is { State: CallState.Connected } c ? c : null;
 
     void Key(char digit)
     {
@@ -529,13 +531,13 @@ internal sealed partial class MainForm : Form
     {
         var sel = Selected;
         var calls = sip.Calls;
-        callList.BeginUpdate();
+        // altura antes dos itens e rolagem no topo: o ListBox do Mono invalida pelo TopIndex antigo
+        callList.Height = Math.Min(3, calls.Count) * callList.ItemHeight;
+        if (callList.Items.Count > 0) callList.TopIndex = 0;
         callList.Items.Clear();
         foreach (var c in calls) callList.Items.Add(c);
         callList.SelectedItem = sel != null && calls.Contains(sel) ? sel
             : calls.FirstOrDefault(c => c.State == CallState.Incoming) ?? calls.LastOrDefault();
-        callList.EndUpdate();
-        callList.Height = Math.Min(3, calls.Count) * callList.ItemHeight;
         UpdateActions();
     }
 
