@@ -146,7 +146,7 @@ public class PanelTests : IDisposable
         var (panel, _, _) = await server.LoginAsync("ana", "ana123");
         var (conta, erro) = await panel.FetchProvisionAsync();
         Assert.Null(erro);
-        Assert.Equal("localhost:5072", conta!.Servidor);
+        Assert.Equal("localhost:5796", conta!.Servidor);
         Assert.Equal("201", conta.Usuario);
         Assert.Equal("127.0.0.1", conta.Ip);
 
