@@ -137,7 +137,7 @@ internal sealed partial class MainForm : Form
         });
         consult = Action("Consultar", Glyphs.Forward, c =>
         {
-            if (AskNumber("Consultar antes de transferir", "") is { } n) sip.StartConsult(c, n);
+            if (AskNumber("Consultar antes de transferir", "") is { } n && sip.StartConsult(c, n) is { } k) callList.SelectedItem = k;
         });
         complete = Action("Concluir", Glyphs.Check, c => _ = sip.CompleteAttendedTransferAsync(c.ConsultOf!, c));
         cancelConsult = Action("Cancelar", Glyphs.Cancel, sip.CancelConsult);
@@ -330,7 +330,8 @@ internal sealed partial class MainForm : Form
         if (number.Length == 0) return;
         ShowPage(dialPage);
         ShowWindow();
-        if (sip.Dial(number) == null) return;
+        if (sip.Dial(number) is not { } call) return;
+        callList.SelectedItem = call;
         numberBox.Clear();
         callList.Focus();   // os dígitos digitados a seguir vão como DTMF
     }
@@ -580,6 +581,7 @@ internal sealed partial class MainForm : Form
         if (settings.BringToFrontOnIncoming) { ShowPage(dialPage); ShowWindow(); }
         tray.ShowBalloonTip(6000, "Chamada recebida", call.Display + (call.Name.Length > 0 && call.Name != call.Number ? " (" + call.Number + ")" : ""), ToolTipIcon.Info);
         RefreshCalls();
+        callList.SelectedItem = call;
     }
 
     string? AskNumber(string title, string initial)
@@ -803,6 +805,7 @@ internal sealed class NumberDialog : DialogBase
         number = Field("Número ou contato", new ComboBox { DropDownStyle = ComboBoxStyle.DropDown, BackColor = Theme.Surface, Font = Theme.Normal });
         foreach (var c in contacts.All.Concat(contacts.DepartmentEntries)) number.Items.Add(c.Name + " <" + c.Number + ">");
         number.Text = initial;
+        number.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter && ValidateAndSave()) DialogResult = DialogResult.OK; };
         if (message)
         {
             var raw = Text_();
