@@ -204,9 +204,9 @@ internal sealed partial class MainForm : Form
         // ---- página do histórico
         Ui.StyleList(historyList);
         historyList.Columns.Add("", 26);
-        historyList.Columns.Add("Nome / número", 125);
-        historyList.Columns.Add("Quando", 135);
-        historyList.Columns.Add("Duração", 60);
+        historyList.Columns.Add("Nome / número", 115);
+        historyList.Columns.Add("Quando", 160);
+        historyList.Columns.Add("Duração", 55);
         historyList.OwnerDraw = true;
         historyList.DrawColumnHeader += (_, e) => e.DrawDefault = true;
         historyList.DrawItem += (_, e) => e.DrawDefault = false;
@@ -599,6 +599,7 @@ internal sealed partial class MainForm : Form
 
     void OnTick()
     {
+        if (callList.Items.Count == 0) micLevel = speakerLevel = 0;   // sem chamada o motor para de medir
         micBar.Level = micLevel;
         speakerBar.Level = speakerLevel;
         if (++ticks % 5 == 0 && callList.Items.Count > 0) callList.Invalidate();   // duração das chamadas
