@@ -56,7 +56,7 @@ internal sealed partial class MainForm
     }
 
     /// <summary>Conta SIP do painel: substitui a conta do painel que houver (ou acrescenta) e registra.</summary>
-    bool ApplyProvision(SipProvision p, IWin32Window owner)
+    internal bool ApplyProvision(SipProvision p, IWin32Window owner)
     {
         var account = new AccountConfig
         {
@@ -78,9 +78,7 @@ internal sealed partial class MainForm
         SaveSettings();
         UpdateHeader();
         _ = RestartSipAsync();
-        MessageBox.Show(owner, "Conta SIP " + p.Usuario + "@" + account.EffectiveDomain + " configurada pelo painel.\n\n" +
-            "Se o servidor não for encontrado pelo nome, use \"Gravar servidor SIP no arquivo hosts\" no menu.",
-            "Painel FentaNor", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        ShowNotice("Conta SIP " + p.Usuario + "@" + account.EffectiveDomain + " configurada pelo painel.");
         return true;
     }
 

@@ -2,7 +2,9 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using FentaNor.Core;
+using System.Reflection;
 using FentaNor.Online;
+using FentaNor.UI;
 
 namespace FentaNor.Tests;
 
@@ -67,6 +69,7 @@ internal sealed class PanelStandIn : IDisposable
     }
 }
 
+[Collection("MainForm")]   // the session file and settings.json are shared with the window's tests
 public class PanelTests : IDisposable
 {
     private readonly PanelStandIn server = new();
@@ -217,5 +220,90 @@ public class PanelTests : IDisposable
         Assert.False(PanelSync.InSchedule(escala, monday.AddHours(18)));
         Assert.False(PanelSync.InSchedule(escala, monday.AddDays(-1).AddHours(10)));   // sunday
         Assert.True(PanelSync.InSchedule(null, monday));
+    }
+}
+
+/// <summary>The panel as the main window joins it: team panel, company contacts, admin DND, a member request, the panel's SIP account.</summary>
+[Collection("MainForm")]
+public class PanelWindowTests : IDisposable
+{
+    private readonly PanelStandIn server = new();
+    public void Dispose() => server.Dispose();
+
+    static readonly WindowsFormsSynchronizationContext Ui = StartUi();
+
+    static WindowsFormsSynchronizationContext StartUi()
+    {
+        WindowsFormsSynchronizationContext? ctx = null;
+        var ready = new ManualResetEventSlim();
+        var t = new Thread(() => { ctx = new WindowsFormsSynchronizationContext(); SynchronizationContext.SetSynchronizationContext(ctx); ready.Set(); Application.Run(); }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        ready.Wait(10000);
+        return ctx!;
+    }
+
+    /// <summary>Runs on the window's thread and waits for the result (a Task is awaited there too).</summary>
+    static T Run<T>(Func<Task<T>> f)
+    {
+        var done = new TaskCompletionSource<T>();
+        Ui.Post(async _ => { try { done.SetResult(await f()); } catch (Exception ex) { done.SetException(ex); } }, null);
+        Assert.True(done.Task.Wait(20000), "UI parada");
+        return done.Task.Result;
+    }
+
+    static T Run<T>(Func<T> f) => Run(() => Task.FromResult(f()));
+
+    static bool WaitFor(Func<bool> cond)
+    {
+        var until = DateTime.Now.AddSeconds(10);
+        while (!cond()) { if (DateTime.Now > until) return false; Thread.Sleep(50); }
+        return true;
+    }
+
+    [Fact]
+    public void LoggedInWindowShowsTeamFollowsAdminSendsMemberRequestAndTakesPanelAccount()
+    {
+        Storage.Save("settings.json", new AppSettings { SipPort = 5481, WorkStart = "00:00", WorkEnd = "00:00", RunAtStartup = false, MinimizeToTrayOnClose = false });
+        var f = Run(() => { var w = new MainForm(); w.Show(); return w; });
+        try
+        {
+            Assert.Null(Run(() => f.panel.LoginAsync(server.Url, "ana", "ana123")));
+            Run(async () => { await f.panel.SyncAsync(); return 0; });
+            Assert.True(Run(() => f.teamHost.Visible));
+            Assert.Equal("Recepção", Run(() => f.contacts.FindName("200")));
+
+            var (admin, _, _) = server.LoginAsync("admin", "admin123").Result;
+            Assert.Null(admin.CallAsync("admin_config", new { login = "ana", dnd = true }).Result.erro);
+            Run(async () => { await f.panel.SyncAsync(); return 0; });
+            Assert.True(Run(() => f.settings.DoNotDisturb));
+            Assert.True(Storage.Load<AppSettings>("settings.json").DoNotDisturb);
+
+            // a click on Bruno's DND pill in the team list
+            Run(() =>
+            {
+                var list = f.teamHost.Controls[0].Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<TeamList>().Single();
+                int i = list.Items.IndexOf(list.Items.OfType<TeamMember>().Single(m => m.Nome == "Bruno Lima"));
+                var r = list.GetItemRectangle(i);
+                var click = new MouseEventArgs(MouseButtons.Left, 1, r.Right - 8 - 28 - 4 - 14, r.Top + 29 + 8, 0);
+                typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(list, [click]);
+                return 0;
+            });
+            Assert.True(WaitFor(() => admin.CallAsync("admin_dados").Result.resposta!["ramais"]!.AsArray()
+                .Any(u => (string)u!["login"]! == "bruno" && (bool)u["dnd"]!)), "pedido de DND não chegou");
+
+            var (conta, _) = Run(() => f.panel.FetchProvisionAsync());
+            Assert.True(Run(() => f.ApplyProvision(conta!, f)));
+            var account = Run(() => f.settings.Account!);
+            Assert.True(account.FromPanel);
+            Assert.Equal("201", account.Username);
+            Assert.Equal("s201", account.Password);
+            Run(() => f.ApplyProvision(conta!, f));   // again: replaced, not added
+            Assert.Equal(1, Run(() => f.settings.Accounts.Count(a => a.FromPanel)));
+
+            Run(async () => { await f.panel.LogoutAsync(); return 0; });
+            Assert.False(Run(() => f.teamHost.Visible));
+        }
+        finally { Run(() => { f.Close(); return 0; }); }
     }
 }
