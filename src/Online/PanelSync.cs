@@ -123,13 +123,14 @@ internal sealed class PanelSync
             if (node?["ok"]?.GetValue<bool>() == true) return (node, null);
             return (node, node?["erro"]?.GetValue<string>() ?? $"Resposta inválida do painel ({(int)resp.StatusCode}).");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or WebException)
-        {
-            return (null, "Não foi possível conectar ao painel.");
-        }
         catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException)
         {
             return (null, "Resposta inválida do painel.");
+        }
+        catch (Exception)
+        {
+            // rede, DNS, tempo esgotado: a consulta periódica tenta de novo
+            return (null, "Não foi possível conectar ao painel.");
         }
     }
 
@@ -309,9 +310,12 @@ internal sealed class PanelSync
     {
         if (escala == null) return true;
         if (escala["dias"] is JsonArray dias && !dias.Any(d => d?.GetValue<int>() == (int)now.DayOfWeek)) return false;
-        var hora = now.ToString("HH:mm");
-        return string.CompareOrdinal(hora, Text(escala, "inicio") is { Length: > 0 } i ? i : "00:00") >= 0
-            && string.CompareOrdinal(hora, Text(escala, "fim") is { Length: > 0 } f ? f : "24:00") < 0;
+        string hora = now.ToString("HH:mm"), inicio = Text(escala, "inicio") is { Length: > 0 } i ? i : "00:00",
+            fim = Text(escala, "fim") is { Length: > 0 } f ? f : "24:00";
+        // fim antes do início: a escala passa da meia-noite (22:00 → 06:00)
+        return string.CompareOrdinal(inicio, fim) <= 0
+            ? string.CompareOrdinal(hora, inicio) >= 0 && string.CompareOrdinal(hora, fim) < 0
+            : string.CompareOrdinal(hora, inicio) >= 0 || string.CompareOrdinal(hora, fim) < 0;
     }
 
     private static string Text(JsonNode? n, string name) => n?[name]?.GetValue<string>() ?? "";

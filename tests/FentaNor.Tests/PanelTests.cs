@@ -220,6 +220,10 @@ public class PanelTests : IDisposable
         Assert.False(PanelSync.InSchedule(escala, monday.AddHours(18)));
         Assert.False(PanelSync.InSchedule(escala, monday.AddDays(-1).AddHours(10)));   // sunday
         Assert.True(PanelSync.InSchedule(null, monday));
+        var night = System.Text.Json.Nodes.JsonNode.Parse("""{"inicio":"22:00","fim":"06:00"}""")!.AsObject();
+        Assert.True(PanelSync.InSchedule(night, monday.AddHours(23)));
+        Assert.True(PanelSync.InSchedule(night, monday.AddHours(5)));
+        Assert.False(PanelSync.InSchedule(night, monday.AddHours(12)));
     }
 }
 
