@@ -67,6 +67,7 @@ internal sealed class PanelStandIn : IDisposable
     }
 }
 
+[Collection("PanelStandIn")]   // shares panel_session.json with ChatTests: not in parallel
 public class PanelTests : IDisposable
 {
     private readonly PanelStandIn server = new();
