@@ -100,6 +100,15 @@ internal sealed class EmojiPicker : ToolStripDropDown
         catch { /* DWM sem cantos arredondados (Windows antigo) */ }
     }
 
+    /// <summary>Mono: Close() (a figurinha) deixa o seletor como Application.KeyboardCapture (só o clique fora
+    /// solta), e o próximo clique depois do Dispose lança ObjectDisposedException; solta aqui.</summary>
+    protected override void OnClosed(ToolStripDropDownClosedEventArgs e)
+    {
+        base.OnClosed(e);
+        var capture = typeof(Application).GetProperty("KeyboardCapture", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+        if (capture?.GetValue(null) == this) capture.SetValue(null, null);
+    }
+
     [DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int val, int sz);
     private const int DWMWA_WINDOW_CORNER_PREFERENCE = 33, DWMWA_BORDER_COLOR = 34, DWMWCP_ROUND = 2;

@@ -16,6 +16,7 @@ internal sealed class MessageList : Panel
     private static readonly Dictionary<string, Image?> images = new();
     private static readonly HashSet<string> loading = new();
 
+    private static readonly Font LinkFont = new(Theme.Normal, FontStyle.Underline);
     private readonly ChatService chat;
     private string? shownKey;
 
@@ -153,13 +154,14 @@ internal sealed class MessageList : Panel
             if (kind == "img") yy = Place(ImageFor(url), mine, left, right, yy) + 2;
             else
             {
-                var link = new LinkLabel
+                // link: baixa e abre (LinkLabel com Padding corta o texto no Mono)
+                var link = new Label
                 {
-                    Text = (kind == "audio" ? "🎤 Áudio: " : "📄 ") + fname, AutoSize = false, Font = Theme.Normal, BackColor = bubble,
-                    LinkColor = Theme.Accent, Padding = new Padding(12, 0, 12, 0), TextAlign = ContentAlignment.MiddleLeft,
+                    Text = (kind == "audio" ? "🎤 Áudio: " : "📄 ") + fname, AutoSize = false, Font = LinkFont, BackColor = bubble,
+                    ForeColor = Theme.Accent, Padding = new Padding(12, 0, 12, 0), TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.Hand,
                 };
-                link.Size = new Size(Math.Min(maxW, link.PreferredSize.Width + 24), 36);
-                link.LinkClicked += async (_, _) => await OpenFileAsync(url, fname);
+                link.Size = new Size(Math.Min(maxW, link.PreferredSize.Width + 24), 38);
+                link.Click += async (_, _) => await OpenFileAsync(url, fname);
                 yy = Place(link, mine, left, right, yy) + 2;
             }
         }
