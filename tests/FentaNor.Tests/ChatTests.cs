@@ -24,8 +24,8 @@ public class ChatTests : IDisposable
     {
         var ana = await ChatAsync("ana", "ana123");
         var bruno = await ChatAsync("bruno", "bruno123");
-        Assert.Contains(ana.Channels, c => c.Key == "dep:Vendas");
-        Assert.DoesNotContain(bruno.Channels, c => c.Key == "dep:Vendas");
+        Assert.True(ana.Channels.Any(c => c.Key == "dep:Vendas"));
+        Assert.False(bruno.Channels.Any(c => c.Key == "dep:Vendas"));
         Assert.Equal("202", ana.Channels.Single(c => c.Key == "dm:3").Person!.Ramal);
         Assert.Equal("Conversa não encontrada.", await bruno.SendAsync("dep:Vendas", "oi"));
 
