@@ -107,28 +107,34 @@ internal sealed class ChatService
     {
         var (r, err) = await panel.CallAsync("chat_novas", new { desde = lastId });
         if (err != null || r == null) return;
-        bool unknown = false;
+        bool unknown = false, changed = false;
         foreach (var m in r["mensagens"]!.Deserialize<List<ChatMessage>>(Json)!)
         {
             lastId = Math.Max(lastId, m.Id);
             if (!messages.TryGetValue(m.Canal, out var list)) messages[m.Canal] = list = new();
             if (list.Any(x => x.Id == m.Id)) continue;
             list.Add(m);
+            changed = true;
             var ch = channels.FirstOrDefault(c => c.Key == m.Canal);
             unknown |= ch == null;
             if (m.De != MyId && m.Canal != ActiveChannel) MessageReceived?.Invoke(ch, m);
         }
-        SetUnread(r["naoLidas"]);
+        changed |= SetUnread(r["naoLidas"]);
         // conversa nova (alguém que não estava na lista): recarrega os canais
         if (unknown) await LoadChannelsAsync();
         if (ActiveChannel != null) MarkRead(ActiveChannel);
-        UnreadChanged?.Invoke();
+        // nada novo: a janela não redesenha a cada busca
+        if (changed) UnreadChanged?.Invoke();
     }
 
-    private void SetUnread(JsonNode? node)
+    /// <summary>Troca as não lidas pelas do painel; true se mudou alguma.</summary>
+    private bool SetUnread(JsonNode? node)
     {
+        var novas = node!.AsObject().ToDictionary(kv => kv.Key, kv => (int)kv.Value!);
+        bool mudou = novas.Count != unread.Count || novas.Any(kv => Unread(kv.Key) != kv.Value);
         unread.Clear();
-        foreach (var kv in node!.AsObject()) unread[kv.Key] = (int)kv.Value!;
+        foreach (var kv in novas) unread[kv.Key] = kv.Value;
+        return mudou;
     }
 
     public IReadOnlyList<ChatMessage> Messages(string key) =>
