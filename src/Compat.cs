@@ -38,4 +38,22 @@ internal static class Compat
             set => box.AccessibleDescription = value;
         }
     }
+
+    extension(Convert)
+    {
+        public static string ToHexString(byte[] bytes) => BitConverter.ToString(bytes).Replace("-", "");
+    }
+
+    extension(System.Security.Cryptography.SHA256)
+    {
+        public static async Task<byte[]> HashDataAsync(Stream stream, CancellationToken ct = default)
+        {
+            using var sha = System.Security.Cryptography.SHA256.Create();
+            var buf = new byte[81920];
+            int n;
+            while ((n = await stream.ReadAsync(buf, 0, buf.Length, ct)) > 0) sha.TransformBlock(buf, 0, n, null, 0);
+            sha.TransformFinalBlock(buf, 0, 0);
+            return sha.Hash;
+        }
+    }
 }

@@ -50,8 +50,8 @@ internal sealed class BrowserCacheDialog : Form
             {
                 // The mouse capture taken by the clicked control must be released first, or
                 // Windows would not start the move loop.
-                ReleaseCapture();
-                SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero);
+                try { ReleaseCapture(); SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero); }
+                catch { } // sem user32 (Mono)
             }
         }
         header.MouseDown += DragMouseDown;
@@ -162,7 +162,7 @@ internal sealed class BrowserCacheDialog : Form
         {
             // Rounded corners are applied on Shown, once Width and Height are final; the +1 keeps
             // the right and bottom edges from being clipped.
-            Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 12, 12));
+            try { Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 12, 12)); } catch { }
             Activate();
             // Focus starts on Cancelar, so pressing Enter or Space aborts the clearing rather than
             // confirming it.

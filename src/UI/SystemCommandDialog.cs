@@ -43,7 +43,7 @@ internal sealed class SystemCommandDialog : Form
         {
             // Releasing the mouse capture and sending a caption hit lets Windows move the
             // borderless form as if its title bar were dragged.
-            if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle, WM_NCLBUTTONDOWN, (nint)HTCAPTION, 0); }
+            if (e.Button == MouseButtons.Left) try { ReleaseCapture(); SendMessage(Handle, WM_NCLBUTTONDOWN, (nint)HTCAPTION, 0); } catch { }
         };
         head.MouseDown += drag;
 
@@ -135,7 +135,7 @@ internal sealed class SystemCommandDialog : Form
         {
             // The region is set in Shown so Width and Height are final. The +1 covers the region's
             // exclusive right and bottom edges.
-            Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 12, 12));
+            try { Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 12, 12)); } catch { }
             Activate();
             // Initial focus goes to Cancel, so pressing Enter or Space by reflex aborts instead of
             // running the command.
