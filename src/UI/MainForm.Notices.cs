@@ -6,53 +6,44 @@ using FentaNor.Online;
 
 namespace FentaNor.UI;
 
-// Avisos, oferta de migração e comandos do painel (acao=avisos), e o que cada janela decide de volta.
+// Avisos, oferta de migração e comandos que chegam na sincronização do painel, e o que cada janela decide de volta.
 internal sealed partial class MainForm
 {
-    private readonly System.Windows.Forms.Timer noticeTimer = new() { Interval = 15000 };
     private readonly Dictionary<int, NoticePopupForm> noticesOpen = new();
     private readonly HashSet<int> noticesSeen = new(), noticesRead = new(), commandsSeen = new();
     private readonly HashSet<string> migrationsSeen = new();
     private static readonly HttpClient noticeHttp = new() { Timeout = TimeSpan.FromSeconds(15) };
-    private static readonly JsonSerializerOptions noticeJson = new() { PropertyNameCaseInsensitive = true };
-    private bool noticesBusy;
 
     partial void InitNotices()
     {
-        noticeTimer.Tick += async (_, _) => await PollNoticesAsync();
-        noticeTimer.Start();
+        panel.Synced += r => BeginInvoke(new Action(() => OnNoticesSynced(r)));
     }
 
     internal static void NoticeImgLog(string what, string url, Exception ex) =>
         Trace.WriteLine($"aviso: {what} ({url}): {ex.Message}");
 
-    /// <summary>Pergunta ao painel os avisos ativos, a oferta de migração e os comandos pendentes.</summary>
-    internal async Task PollNoticesAsync()
+    /// <summary>Avisos ativos, oferta de migração e comandos pendentes que vieram na sincronização.</summary>
+    internal void OnNoticesSynced(JsonObject r)
     {
-        if (noticesBusy || !panel.LoggedIn) return;
-        noticesBusy = true;
         try
         {
-            var (resp, err) = await panel.CallAsync("avisos", new { });
-            if (resp is null) return;
-            var avisos = resp["avisos"]?.Deserialize<PanelNotice[]>(noticeJson) ?? [];
+            var avisos = r["avisos"]?.Deserialize<PanelNotice[]>(PanelSync.Json) ?? [];
             // retirado pelo painel: o aviso some da lista
             foreach (var id in noticesOpen.Keys.Where(id => avisos.All(a => a.Id != id)).ToList())
                 noticesOpen[id].ForceDismiss();
             foreach (var a in avisos)
             {
-                // lido aqui, mas o painel não recebeu: manda de novo
+                // lido aqui, mas o painel ainda não recebeu: manda de novo
                 if (noticesRead.Contains(a.Id)) _ = panel.CallAsync("aviso_lido", new { id = a.Id });
-                else if (noticesSeen.Add(a.Id)) await ShowNoticeAsync(a);
+                else if (noticesSeen.Add(a.Id)) _ = ShowNoticeAsync(a);
             }
-            var offer = resp["migracao"]?.Deserialize<MigrationOffer>(noticeJson);
+            var offer = r["migracao"]?.Deserialize<MigrationOffer>(PanelSync.Json);
             if (offer is not null && migrationsSeen.Add(offer.Uid))
                 new MigrationForm(panel, offer, () => sip.Calls.Count > 0).Show();
-            foreach (var c in resp["comandos"]?.AsArray() ?? [])
+            foreach (var c in r["comandos"]?.AsArray() ?? [])
                 if (c is not null && commandsSeen.Add((int)c["id"]!)) RunPanelCommand(c);
         }
         catch (Exception ex) { Trace.WriteLine("avisos: " + ex.Message); }
-        finally { noticesBusy = false; }
     }
 
     private async Task ShowNoticeAsync(PanelNotice a)
