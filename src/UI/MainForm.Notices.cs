@@ -19,9 +19,6 @@ internal sealed partial class MainForm
         panel.Synced += r => BeginInvoke(new Action(() => OnNoticesSynced(r)));
     }
 
-    internal static void NoticeImgLog(string what, string url, Exception ex) =>
-        Trace.WriteLine($"aviso: {what} ({url}): {ex.Message}");
-
     /// <summary>Avisos ativos, oferta de migração e comandos pendentes que vieram na sincronização.</summary>
     internal void OnNoticesSynced(JsonObject r)
     {

@@ -12,7 +12,7 @@ internal sealed partial class MigrationForm
     /// Baixa offer.Url para um .part na pasta temporária (retomando o que já veio), confere com
     /// VerifyAsync e devolve o caminho do instalador.
     /// </summary>
-    private async Task<string> DownloadAsync()
+    internal async Task<string> DownloadAsync()
     {
         var file = Path.Combine(Path.GetTempPath(), "FentaNorDomain-" + offer.Uid + ".exe");
         var part = file + ".part";
