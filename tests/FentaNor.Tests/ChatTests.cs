@@ -3,7 +3,7 @@ using FentaNor.Online;
 namespace FentaNor.Tests;
 
 /// <summary>ChatService through logged-in PanelSync sessions against the panel stand-in.</summary>
-[Collection("PanelStandIn")]   // shares panel_session.json with PanelTests: not in parallel
+[Collection("MainForm")]   // the session file is shared with the panel's tests: not in parallel
 public class ChatTests : IDisposable
 {
     private readonly PanelStandIn server = new();
