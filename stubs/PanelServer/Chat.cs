@@ -13,7 +13,7 @@ public sealed partial class PanelState
     readonly List<Mensagem> mensagens = [];
     // última mensagem lida por usuário e canal (chave interna)
     readonly Dictionary<(int, string), long> lidas = [];
-    readonly Dictionary<string, (string Nome, byte[] Dados)> arquivos = [];
+    readonly Dictionary<string, (string Nome, byte[] Dados)> anexos = [];
 
     partial void MapChat(WebApplication app)
     {
@@ -72,7 +72,7 @@ public sealed partial class PanelState
             if (nome.Length == 0 || dados.Length == 0) throw new Erro("Arquivo vazio.");
             if (dados.Length > 25 * 1024 * 1024) throw new Erro("O arquivo é muito grande. O limite é 25 MB.");
             string id = Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
-            arquivos[id] = (nome, dados);
+            anexos[id] = (nome, dados);
             return new JsonObject { ["url"] = $"{app.Urls.First().TrimEnd('/')}/chat/arquivo/{id}/{Uri.EscapeDataString(nome)}" };
         };
         // administrador: posta como outro usuário, no canal como esse usuário o vê
@@ -85,7 +85,7 @@ public sealed partial class PanelState
         app.MapGet("/chat/arquivo/{id}/{nome}", (string id) =>
         {
             lock (this)
-                return arquivos.TryGetValue(id, out var a) ? Results.File(a.Dados, "application/octet-stream", a.Nome) : Results.NotFound();
+                return anexos.TryGetValue(id, out var a) ? Results.File(a.Dados, "application/octet-stream", a.Nome) : Results.NotFound();
         });
     }
 
