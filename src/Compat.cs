@@ -39,3 +39,59 @@ internal static class Compat
         }
     }
 }
+
+// Updater (issue 8)
+internal static class CompatUpdater
+{
+    extension(string s)
+    {
+        public bool EndsWith(char c) => s.Length > 0 && s[s.Length - 1] == c;
+    }
+
+    extension(Environment)
+    {
+        public static int ProcessId => Process.GetCurrentProcess().Id;
+    }
+
+    extension(Convert)
+    {
+        public static string ToHexString(byte[] bytes) => BitConverter.ToString(bytes).Replace("-", "");
+    }
+
+    extension(System.Security.Cryptography.SHA256)
+    {
+        public static Task<byte[]> HashDataAsync(Stream stream, CancellationToken ct) =>
+            Task.Run(() => { using var sha = System.Security.Cryptography.SHA256.Create(); return sha.ComputeHash(stream); }, ct);
+    }
+
+    extension(HttpClient client)
+    {
+        /// <summary>The status goes into the exception's Data, where HttpRequestException.StatusCode below reads it.</summary>
+        public async Task<string> GetStringAsync(string url, CancellationToken ct)
+        {
+            using var resp = await client.GetAsync(url, ct);
+            if (!resp.IsSuccessStatusCode)
+                throw new HttpRequestException($"{(int)resp.StatusCode} ({resp.ReasonPhrase})") { Data = { ["StatusCode"] = resp.StatusCode } };
+            return await resp.Content.ReadAsStringAsync();
+        }
+    }
+
+    extension(HttpRequestException ex)
+    {
+        public System.Net.HttpStatusCode? StatusCode => ex.Data["StatusCode"] as System.Net.HttpStatusCode?;
+    }
+
+    extension(HttpContent content)
+    {
+        public Task<Stream> ReadAsStreamAsync(CancellationToken ct) => content.ReadAsStreamAsync();
+    }
+
+    extension(Stream stream)
+    {
+        public Task<int> ReadAsync(byte[] buffer, CancellationToken ct) => stream.ReadAsync(buffer, 0, buffer.Length, ct);
+        public Task WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct) =>
+            System.Runtime.InteropServices.MemoryMarshal.TryGetArray(buffer, out var seg)
+                ? stream.WriteAsync(seg.Array!, seg.Offset, seg.Count, ct)
+                : stream.WriteAsync(buffer.ToArray(), 0, buffer.Length, ct);
+    }
+}
