@@ -12,8 +12,11 @@ internal static class Program
     [STAThread]
     static int Main(string[] args)
     {
+        if (Online.Updater.HandleStartup(args)) return 0;
         // Modo administrador pedido por HostsManager.TryGrantPermission: libera o arquivo hosts para os usuários
         if (args.Contains("/conceder-permissao-hosts")) return GrantHostsPermission() ? 0 : 1;
+        // Configurações > Aplicativos > Desinstalar
+        if (args.Contains("/desinstalar")) return Setup.Installer.Uninstall() ? 0 : 1;
         // link tel:/callto:/sip: (o Windows chama o exe com o link)
         var link = args.FirstOrDefault(a => a.StartsWith("tel:", StringComparison.OrdinalIgnoreCase)
             || a.StartsWith("callto:", StringComparison.OrdinalIgnoreCase) || a.StartsWith("sip:", StringComparison.OrdinalIgnoreCase));
