@@ -11,13 +11,11 @@ if [ ${#need[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
 dotnet build tests/FentaNor.Tests -nologo -v q
-dotnet build stubs/PanelServer -nologo -v q
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
 export MONO_IOMAP=all
 out=$(mktemp)
 set +e
-# one AppDomain: Environment.ProcessPath is then the runner .exe, as it is the program .exe in a real run
-xvfb-run -a mono "$runner" tests/FentaNor.Tests/bin/Debug/net48/FentaNor.Tests.dll -noshadow -appdomains denied 2>&1 | tee "$out"
+xvfb-run -a mono "$runner" tests/FentaNor.Tests/bin/Debug/net48/FentaNor.Tests.dll -noshadow 2>&1 | tee "$out"
 rc=${PIPESTATUS[0]}
 set -e
 total=$(grep -oE 'Total: [0-9]+' "$out" | tail -1 | grep -oE '[0-9]+' || echo 0)

@@ -89,28 +89,13 @@ internal static class Compat
     public static int LogicalToDeviceUnits(int value) => value;
 }
 
+
 // Updater (issue 8)
 internal static class CompatUpdater
 {
-    extension(string s)
-    {
-        public bool EndsWith(char c) => s.Length > 0 && s[s.Length - 1] == c;
-    }
-
     extension(Environment)
     {
         public static int ProcessId => Process.GetCurrentProcess().Id;
-    }
-
-    extension(Convert)
-    {
-        public static string ToHexString(byte[] bytes) => BitConverter.ToString(bytes).Replace("-", "");
-    }
-
-    extension(System.Security.Cryptography.SHA256)
-    {
-        public static Task<byte[]> HashDataAsync(Stream stream, CancellationToken ct) =>
-            Task.Run(() => { using var sha = System.Security.Cryptography.SHA256.Create(); return sha.ComputeHash(stream); }, ct);
     }
 
     extension(HttpClient client)
@@ -133,14 +118,5 @@ internal static class CompatUpdater
     extension(HttpContent content)
     {
         public Task<Stream> ReadAsStreamAsync(CancellationToken ct) => content.ReadAsStreamAsync();
-    }
-
-    extension(Stream stream)
-    {
-        public Task<int> ReadAsync(byte[] buffer, CancellationToken ct) => stream.ReadAsync(buffer, 0, buffer.Length, ct);
-        public Task WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct) =>
-            System.Runtime.InteropServices.MemoryMarshal.TryGetArray(buffer, out var seg)
-                ? stream.WriteAsync(seg.Array!, seg.Offset, seg.Count, ct)
-                : stream.WriteAsync(buffer.ToArray(), 0, buffer.Length, ct);
     }
 }

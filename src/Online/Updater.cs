@@ -133,8 +133,8 @@ public static class Updater
             // Falls back to the manifest size when the server sends no Content-Length; with both
             // zero no progress is reported.
             var total = resp.Content.Headers.ContentLength ?? info.Size;
-            using (var src = await resp.Content.ReadAsStreamAsync(ct))
-            using (var dst = File.Create(tmp))
+            await using (var src = await resp.Content.ReadAsStreamAsync(ct))
+            await using (var dst = File.Create(tmp))
             {
                 var buf = new byte[81920];
                 long done = 0;
@@ -167,7 +167,7 @@ public static class Updater
         // SHA-256 check.
         if (info.Sha256.Length == 64)
         {
-            using var f = File.OpenRead(file);
+            await using var f = File.OpenRead(file);
             var hash = Convert.ToHexString(await SHA256.HashDataAsync(f, ct)).ToLowerInvariant();
             if (hash != info.Sha256)
                 throw new InvalidDataException("O arquivo baixado está corrompido (SHA-256 não confere).");

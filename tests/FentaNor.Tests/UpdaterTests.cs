@@ -85,17 +85,31 @@ public class UpdaterTests
     [Fact]
     public void AtualizadoCleansOldFileAndDownloadFolder()
     {
-        var old = Environment.ProcessPath + ".old";   // o runner do xunit faz o papel do app
-        Assert.EndsWith(".exe.old", old);
-        File.WriteAllText(old, "antigo");
-        Directory.CreateDirectory(DownloadFolder);
-        File.WriteAllText(Path.Combine(DownloadFolder, "FentaNor-9.9.9.exe.part"), "x");
+        // o FentaNor.exe de verdade sobe com /atualizado como depois de Install; achando uma instância aberta
+        // (a porta que este teste escuta) ele só entrega o link e sai
+        var exe = typeof(Updater).Assembly.Location;
+        var data = Directory.CreateDirectory(Path.Combine(TestData.Folder, "atualizado")).FullName;
+        var tmp = Directory.CreateDirectory(Path.Combine(data, "tmp")).FullName;
+        var download = Directory.CreateDirectory(Path.Combine(tmp, "FentaNor-update")).FullName;
+        File.WriteAllText(Path.Combine(download, "FentaNor-9.9.9.exe.part"), "x");
+        File.WriteAllText(exe + ".old", "antigo");
+        var running = new TcpListener(IPAddress.Loopback, 0);
+        running.Start();
+        File.WriteAllText(Path.Combine(data, "instancia.porta"), ((IPEndPoint)running.LocalEndpoint).Port.ToString());
         using var gone = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false })!;
         gone.WaitForExit(5000);
-
-        Assert.False(Updater.HandleStartup(new[] { "/atualizado:" + gone.Id }));
-        Assert.False(File.Exists(old));
-        Assert.False(Directory.Exists(DownloadFolder));
+        try
+        {
+            var start = new ProcessStartInfo("mono", $"\"{exe}\" /atualizado:{gone.Id}") { UseShellExecute = false };
+            start.EnvironmentVariables["FENTANOR_DATA"] = data;
+            start.EnvironmentVariables["TMPDIR"] = tmp;
+            using var app = Process.Start(start)!;
+            Assert.True(app.WaitForExit(30000));
+            Assert.True(running.Pending());   // chegou à entrega para a instância aberta
+            Assert.False(File.Exists(exe + ".old"));
+            Assert.False(Directory.Exists(download));
+        }
+        finally { running.Stop(); }
     }
 
     /// <summary>Feed de atualização numa pasta temporária, servido em 127.0.0.1 (http ou https).</summary>
