@@ -64,9 +64,14 @@ internal static class Installer
     /// <summary>Copia o app para a pasta de programas do usuário, cria o atalho e a entrada de desinstalação. Retorna o exe instalado.</summary>
     static string Install()
     {
-        Directory.CreateDirectory(InstallFolder);
-        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
-            File.Copy(file, Path.Combine(InstallFolder, Path.GetFileName(file)), overwrite: true);
+        // a pasta inteira: as DLLs, runtimes\ (WebView2) e, se for portátil, Dados\
+        var origem = AppContext.BaseDirectory;
+        foreach (var file in Directory.GetFiles(origem, "*", SearchOption.AllDirectories))
+        {
+            var destino = Path.Combine(InstallFolder, file.Substring(origem.Length));
+            Directory.CreateDirectory(Path.GetDirectoryName(destino)!);
+            File.Copy(file, destino, overwrite: true);
+        }
         var exe = Path.Combine(InstallFolder, Path.GetFileName(Environment.ProcessPath!));
         CreateShortcut(exe);
         using var key = Registry.CurrentUser.CreateSubKey(UninstallKey);
