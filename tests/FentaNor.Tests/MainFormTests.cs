@@ -56,7 +56,7 @@ public class MainFormTests
         var s = new AppSettings
         {
             SipPort = port, RtpPortStart = 44000 + (port % 100) * 20, RtpPortEnd = 44019 + (port % 100) * 20,
-            WorkStart = "00:00", WorkEnd = "00:00", RunAtStartup = false, MinimizeToTrayOnClose = false,
+            WorkStart = "00:00", WorkEnd = "00:00", RunAtStartup = false, MinimizeToTrayOnClose = false, NeverOfferInstall = true,
             RecordingFolder = TestData.File("rec"),
         };
         setup?.Invoke(s);

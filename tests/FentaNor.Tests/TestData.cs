@@ -12,6 +12,8 @@ internal static class TestData
     {
         Directory.CreateDirectory(Folder);
         Environment.SetEnvironmentVariable("FENTANOR_DATA", Folder);
+        // the window checks for updates when shown: a closed port on this machine, never the real feed
+        Environment.SetEnvironmentVariable("FENTANOR_UPDATE_FEED", "http://127.0.0.1:9/update/");
     }
 
     public static string File(string name) => Path.Combine(Folder, name);
