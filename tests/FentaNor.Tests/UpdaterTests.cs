@@ -76,10 +76,10 @@ public class UpdaterTests
 
         feed.Manifest(Updater.Current.ToString(3), "setup.exe", bytes.Length, sha, "");
         var (info, _) = await Updater.CheckAsync(feed.Url);
-        double last = 0;
-        var path = await Updater.DownloadAsync(info!, new Progress<double>(p => last = p), CancellationToken.None);
+        var path = await Updater.DownloadAsync(info!, null, CancellationToken.None);
         Assert.Equal(final, path);
         Assert.Equal(bytes, File.ReadAllBytes(path));
+        Directory.Delete(DownloadFolder, true);
     }
 
     [Fact]
