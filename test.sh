@@ -13,7 +13,7 @@ fi
 dotnet build tests/FentaNor.Tests -nologo -v q
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
 export MONO_IOMAP=all MONO_WINFORMS_XIM_STYLE=disabled
-export FENTANOR_DATA=$(mktemp -d)
+export FENTANOR_DATA=$(mktemp -d) FENTANOR_UPDATE_FEED=http://127.0.0.1:9/update/
 out=$(mktemp)
 set +e
 xvfb-run -a mono "$runner" tests/FentaNor.Tests/bin/Debug/net48/FentaNor.Tests.dll -noshadow -parallel none 2>&1 | tee "$out"
