@@ -153,12 +153,18 @@ public class SIPTransport
     internal async Task<SIPResponse?> SendRequestAsync(SIPRequest req, SIPEndPoint dst, Action<SIPResponse>? provisional = null, int timeoutMs = SIPConstants.TimerB)
     {
         var tx = new ClientTx { Request = req, Dst = dst, Provisional = provisional };
-        try { await SendRequestRaw(req, dst); }
-        catch (Exception) { return null; }
+        if (req.Header.Vias.Count == 0)
+        {
+            var local = GetLocalEndPoint(dst);
+            req.Header.Vias.Add($"SIP/2.0/{dst.Protocol.ToString().ToUpperInvariant()} {local.Address}:{local.Port};branch={SIPConstants.NewBranch()};rport");
+        }
+        // registrada antes de enviar: por TCP/TLS a resposta pode chegar antes do envio terminar
         string key = req.Header.Branch + "|" + req.Method;
         clientTx[key] = tx;
         try
         {
+            try { await SendRequestRaw(req, dst); }
+            catch (Exception) { return null; }
             bool invite = req.Method == SIPMethodsEnum.INVITE;
             int wait = SIPConstants.T1, spent = 0;
             var start = DateTime.UtcNow;
@@ -172,7 +178,7 @@ public class SIPTransport
                 if (spent >= timeoutMs || shutdown) return null;
                 if (dst.Protocol == SIPProtocolsEnum.udp && !tx.GotResponse)
                     try { await SendRequestRaw(req, dst); } catch { }
-                wait = invite ? wait * 2 : Math.Min(wait * 2, tx.GotResponse ? SIPConstants.T2 : SIPConstants.T2);
+                wait = invite ? wait * 2 : Math.Min(wait * 2, SIPConstants.T2);
                 wait = Math.Min(wait, Math.Max(1, timeoutMs - spent));
             }
         }
