@@ -46,7 +46,7 @@ public class SipTests
         public Phone(string user, int port, Action<AppSettings>? setup = null)
         {
             Settings.SipPort = port;
-            Settings.RtpPortStart = 20000 + (port % 100) * 20;
+            Settings.RtpPortStart = 44000 + (port % 1000) * 20;
             Settings.RtpPortEnd = Settings.RtpPortStart + 19;
             Settings.Accounts.Add(new AccountConfig { Username = user });
             setup?.Invoke(Settings);
@@ -84,8 +84,8 @@ public class SipTests
     [Fact]
     public void CallRingsAnswersCarriesAudioDtmfHoldAndHangsUp()
     {
-        using var a = new Phone("ana", 5181);
-        using var b = new Phone("bia", 5182);
+        using var a = new Phone("ana", 15181);
+        using var b = new Phone("bia", 15182);
         var out1 = a.Ui.Run(() => a.Sip.Dial(b.Uri))!;
         var in1 = b.WaitCall(c => c.State == CallState.Incoming);
         Assert.Equal("ana", in1.Number);
@@ -119,13 +119,13 @@ public class SipTests
     [Fact]
     public void IncomingRulesAnswerWithTheirStatusAndRecord()
     {
-        using var a = new Phone("ana", 5183);
-        using var b = new Phone("bia", 5184);
+        using var a = new Phone("ana", 15183);
+        using var b = new Phone("bia", 15184);
         var cases = new (Action<AppSettings> rule, string caller, CallKind kind, string info)[]
         {
             (s => s.DoNotDisturb = true, "Ocupado", CallKind.DndRejected, "Não perturbe"),
             (s => s.DenyIncoming = true, "Recusada", CallKind.Rejected, "Bloqueada"),
-            (s => { s.ForwardMode = "Sempre"; s.ForwardNumber = "carla@127.0.0.1:5199"; }, "302 Moved Temporarily", CallKind.Missed, "Encaminhada para carla@127.0.0.1:5199"),
+            (s => { s.ForwardMode = "Sempre"; s.ForwardNumber = "carla@127.0.0.1:15199"; }, "302 Moved Temporarily", CallKind.Missed, "Encaminhada para carla@127.0.0.1:15199"),
             (s => b.Sip.ForaDeEscala = true, "Indisponível", CallKind.OutOfSchedule, "Fora da escala de ligações"),
         };
         foreach (var (rule, caller, kind, info) in cases)
@@ -147,8 +147,8 @@ public class SipTests
     [Fact]
     public void CallerGivingUpIsMissedAndRejectIsBusyOverTcp()
     {
-        using var a = new Phone("ana", 5185, s => s.Accounts[0].Transport = "TCP");
-        using var b = new Phone("bia", 5186, s => s.Accounts[0].Transport = "TCP");
+        using var a = new Phone("ana", 15185, s => s.Accounts[0].Transport = "TCP");
+        using var b = new Phone("bia", 15186, s => s.Accounts[0].Transport = "TCP");
         var out1 = a.Ui.Run(() => a.Sip.Dial(b.Uri))!;
         b.WaitCall(c => c.State == CallState.Incoming);
         Assert.True(WaitFor(() => out1.State == CallState.Ringing));
@@ -179,7 +179,7 @@ public class SipTests
     [Fact]
     public void BlindTransferMovesTheCallerToTheTarget()
     {
-        var (a, b, c, aCall, bCall) = Connected3(5187);
+        var (a, b, c, aCall, bCall) = Connected3(15187);
         using (a) using (b) using (c)
         {
             var ok = b.Ui.Run(() => b.Sip.BlindTransferAsync(bCall, c.Uri));
@@ -198,7 +198,7 @@ public class SipTests
     [Fact]
     public void AttendedTransferReplacesTheConsultCall()
     {
-        var (a, b, c, aCall, bCall) = Connected3(5190);
+        var (a, b, c, aCall, bCall) = Connected3(15190);
         using (a) using (b) using (c)
         {
             var consult = b.Ui.Run(() => b.Sip.StartConsult(bCall, c.Uri))!;
@@ -303,18 +303,18 @@ Content-Length: 0
     [Fact]
     public void RegistrationWithDigestRefreshesAndAWrongPasswordFails()
     {
-        using (var sipp = new Sipp(5291, Registrar))
+        using (var sipp = new Sipp(15291, Registrar))
         {
-            using var p = new Phone("200", 5193, s => { s.Accounts[0].Server = "127.0.0.1:5291"; s.Accounts[0].Password = "segredo"; });
+            using var p = new Phone("200", 15193, s => { s.Accounts[0].Server = "127.0.0.1:15291"; s.Accounts[0].Password = "segredo"; });
             Assert.True(WaitFor(() => p.Sip.RegState == RegState.Online), p.Sip.RegText);
-            Assert.Equal("Online — 200@127.0.0.1:5291", p.Sip.RegText);
+            Assert.Equal("Online — 200@127.0.0.1:15291", p.Sip.RegText);
             // o 200 dá expires=2: o registro é renovado antes disso e o sipp termina o cenário
             Assert.True(sipp.Succeeded());
             Assert.Equal(RegState.Online, p.Sip.RegState);
         }
-        using (var sipp = new Sipp(5292, Registrar))
+        using (var sipp = new Sipp(15292, Registrar))
         {
-            using var p = new Phone("200", 5194, s => { s.Accounts[0].Server = "127.0.0.1:5292"; s.Accounts[0].Password = "errada"; });
+            using var p = new Phone("200", 15194, s => { s.Accounts[0].Server = "127.0.0.1:15292"; s.Accounts[0].Password = "errada"; });
             Assert.True(WaitFor(() => p.Sip.RegState == RegState.Error), p.Sip.RegText);
             Assert.Equal("Erro de registro: 401 usuário ou senha incorretos", p.Sip.RegText);
         }
@@ -323,8 +323,8 @@ Content-Length: 0
     [Fact]
     public void MessagesOptionsAndVoicemailNotifyAreAnswered()
     {
-        using var a = new Phone("ana", 5195);
-        using var b = new Phone("bia", 5196);
+        using var a = new Phone("ana", 15195);
+        using var b = new Phone("bia", 15196);
         var got = new TaskCompletionSource<(string, string)>();
         b.Sip.MessageReceived += (from, text) => got.TrySetResult((from, text));
         Assert.True(a.Ui.Run(() => a.Sip.SendMessage(b.Uri, "olá, tudo bem?")));
@@ -336,11 +336,11 @@ Content-Length: 0
         int port = ((IPEndPoint)raw.Client.LocalEndPoint).Port;
         string Send(string method, string extra, string body)
         {
-            var msg = $"{method} sip:bia@127.0.0.1:5196 SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:{port};branch=z9hG4bK{Guid.NewGuid():N}\r\n" +
+            var msg = $"{method} sip:bia@127.0.0.1:15196 SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:{port};branch=z9hG4bK{Guid.NewGuid():N}\r\n" +
                       $"From: <sip:vm@127.0.0.1:{port}>;tag=1\r\nTo: <sip:bia@127.0.0.1>\r\nCall-ID: {Guid.NewGuid():N}\r\nCSeq: 1 {method}\r\n" +
                       extra + $"Content-Length: {Encoding.UTF8.GetByteCount(body)}\r\n\r\n" + body;
             var bytes = Encoding.UTF8.GetBytes(msg);
-            raw.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, 5196));
+            raw.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, 15196));
             IPEndPoint? from = null;
             return Encoding.UTF8.GetString(raw.Receive(ref from)).Split('\r')[0];
         }
@@ -354,10 +354,10 @@ Content-Length: 0
     [Fact]
     public void UdpInviteIsRetransmittedAndABusyAnswerIsAcked()
     {
-        using var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 5197));
+        using var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 15197));
         peer.Client.ReceiveTimeout = 6000;
-        using var a = new Phone("ana", 5198);
-        a.Ui.Run(() => a.Sip.Dial("ze@127.0.0.1:5197"));
+        using var a = new Phone("ana", 15198);
+        a.Ui.Run(() => a.Sip.Dial("ze@127.0.0.1:15197"));
         IPEndPoint? from = null;
         var first = Encoding.UTF8.GetString(peer.Receive(ref from));
         var sw = Stopwatch.StartNew();
@@ -373,7 +373,7 @@ Content-Length: 0
         var bytes = Encoding.UTF8.GetBytes(busy);
         peer.Send(bytes, bytes.Length, from);
         var ack = Encoding.UTF8.GetString(peer.Receive(ref from));
-        Assert.StartsWith("ACK sip:ze@127.0.0.1:5197 SIP/2.0", ack);
+        Assert.StartsWith("ACK sip:ze@127.0.0.1:15197 SIP/2.0", ack);
         Assert.Equal(Header(first, "Via"), Header(ack, "Via"));
         Assert.Equal("Ocupado", Record(a).Info);
     }
@@ -512,8 +512,8 @@ Content-Length: 0
     public void CallsWithSippBothWaysCarryAudio()
     {
         var folder = TestData.File("gravacoes");
-        using var a = new Phone("ana", 5199, s => { s.AutoAnswer = true; s.AutoRecord = true; s.RecordingFolder = folder; s.Accounts[0].Password = "segredo"; });
-        using (var caller = new Sipp(5280, SippCaller, "127.0.0.1:5199 -s ana"))
+        using var a = new Phone("ana", 15199, s => { s.AutoAnswer = true; s.AutoRecord = true; s.RecordingFolder = folder; s.Accounts[0].Password = "segredo"; });
+        using (var caller = new Sipp(15280, SippCaller, "127.0.0.1:15199 -s ana"))
         {
             var call = a.WaitCall(c => c.State == CallState.Connected);
             Assert.Equal(("sipp", "Sipp"), (call.Number, call.Name));
@@ -530,9 +530,9 @@ Content-Length: 0
             for (int i = 0; i + 1 < buf.Length; i += 2) peak = Math.Max(peak, Math.Abs((int)BitConverter.ToInt16(buf, i)));
             Assert.True(peak > 2000, "pico " + peak);
         }
-        using (var callee = new Sipp(5281, SippCallee, "-rtp_echo -mp 5282"))
+        using (var callee = new Sipp(15281, SippCallee, "-rtp_echo -mp 15282"))
         {
-            var call = a.Ui.Run(() => a.Sip.Dial("300@127.0.0.1:5281"))!;
+            var call = a.Ui.Run(() => a.Sip.Dial("300@127.0.0.1:15281"))!;
             Assert.True(WaitFor(() => call.State == CallState.Connected));
             // o que o motor envia volta pelo eco do sipp
             Assert.True(WaitFor(() => call.Audio.FramesReceived > 20 && call.Audio.FramesSent > 20), call.Audio.FramesReceived.ToString());
