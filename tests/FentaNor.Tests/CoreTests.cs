@@ -2,6 +2,7 @@ using FentaNor.Core;
 
 namespace FentaNor.Tests;
 
+[Collection("Pasta de dados")]   // history.json e contacts.json também são dos MainFormTests
 public class CoreTests
 {
     [Fact]

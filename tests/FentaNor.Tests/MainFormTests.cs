@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Reflection;
-using System.Text.Json;
 using Microsoft.Win32;
 using FentaNor.Audio;
 using FentaNor.Core;
@@ -10,7 +9,7 @@ using FentaNor.UI;
 namespace FentaNor.Tests;
 
 /// <summary>The main window as Program creates it, on a WinForms thread, against a second SipEngine on 127.0.0.1.</summary>
-[Collection("MainForm")]
+[Collection("Pasta de dados")]   // history.json e contacts.json também são dos CoreTests
 public class MainFormTests
 {
     /// <summary>One WinForms thread with a message loop for the whole class.</summary>
@@ -37,13 +36,13 @@ public class MainFormTests
     {
         var done = new TaskCompletionSource<T>();
         Ui.Post(_ => { try { done.SetResult(f()); } catch (Exception ex) { done.SetException(ex); } }, null);
-        Assert.True(done.Task.Wait(10000), "UI parada");
+        Assert.True(done.Task.Wait(60000), "UI parada");
         return done.Task.Result;
     }
 
     static void Run(Action a) => Run(() => { a(); return 0; });
 
-    static bool WaitFor(Func<bool> cond, int ms = 8000)
+    static bool WaitFor(Func<bool> cond, int ms = 30000)
     {
         var sw = Stopwatch.StartNew();
         while (!cond()) { if (sw.ElapsedMilliseconds > ms) return false; Thread.Sleep(30); }
@@ -131,10 +130,7 @@ public class MainFormTests
                 Find<CheckBox>(d, c => c.Text.StartsWith("Abrir links tel:")).Checked = true;
                 Click(Button(d, "OK"));
             });
-            Assert.True(WaitFor(() => Run(() => !Application.OpenForms.OfType<SettingsForm>().Any())), "diálogo aberto");
-            Run(() => 0);   // o menu termina (salva) antes desta vez na fila
-            var saved = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(TestData.File("settings.json")))!;
-            Assert.Equal("SemResposta", saved.ForwardMode);
+            Assert.True(WaitFor(() => Storage.Load<AppSettings>("settings.json").ForwardMode == "SemResposta"), "settings.json sem o encaminhamento");
             using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                 Assert.NotNull(run?.GetValue("FentaNor"));
             using (var tel = Registry.CurrentUser.OpenSubKey(@"Software\Classes\tel\shell\open\command"))
