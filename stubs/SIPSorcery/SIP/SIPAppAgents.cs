@@ -170,8 +170,6 @@ public class SIPRegistrationUserAgent
     public event Action<SIPURI, SIPResponse?, string>? RegistrationFailed;
     public event Action<SIPURI, SIPResponse?>? RegistrationRemoved;
 
-    public bool IsRegistered => registered;
-
     /// <param name="maxRegistrationAttemptTimeout">segundos de espera por resposta em cada tentativa</param>
     /// <param name="registerFailureRetryInterval">segundos até tentar de novo após falha temporária</param>
     /// <param name="maxRegisterAttempts">falhas seguidas até desistir (RegistrationFailed)</param>

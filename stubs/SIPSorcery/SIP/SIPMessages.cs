@@ -56,8 +56,6 @@ public class SIPEndPoint
 
     public IPEndPoint GetIPEndPoint() => new(Address, Port);
     public override string ToString() => $"{Protocol}:{Address}:{Port}";
-    public override bool Equals(object? obj) => obj is SIPEndPoint e && e.Protocol == Protocol && e.Address.Equals(Address) && e.Port == Port;
-    public override int GetHashCode() => ToString().GetHashCode();
 }
 
 /// <summary>sip:user@host:port;params?headers (RFC 3261 19.1).</summary>
@@ -262,7 +260,6 @@ public class SIPHeader
 
     public string? Replaces => Get("Replaces");
     public string? Event => Get("Event");
-    public string? ContentType => Get("Content-Type");
     public string? Contact => Get("Contact");
 
     /// <summary>branch of the top Via</summary>
@@ -418,7 +415,6 @@ public class SIPRequest : SIPMessageBase
 public class SIPResponse : SIPMessageBase
 {
     public int StatusCode { get; }
-    public SIPResponseStatusCodesEnum Status => (SIPResponseStatusCodesEnum)StatusCode;
     public string ReasonPhrase { get; set; }
     public bool IsSuccessStatusCode => StatusCode >= 200 && StatusCode < 300;
 

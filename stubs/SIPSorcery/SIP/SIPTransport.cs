@@ -66,8 +66,6 @@ public class SIPTransport
                 ?? throw new ApplicationException("Nenhum canal SIP " + protocol + " aberto.");
     }
 
-    internal bool HasChannel(SIPProtocolsEnum protocol) { lock (channels) return channels.Any(c => c.Protocol == protocol); }
-
     /// <summary>Endereço/porta locais que o outro lado vê para <paramref name="dst"/> (Via, Contact, SDP).</summary>
     internal SIPEndPoint GetLocalEndPoint(SIPEndPoint dst)
     {

@@ -17,7 +17,6 @@ public class SIPServerUserAgent
     /// <summary>The caller gave up (CANCEL): the INVITE got 487.</summary>
     public event Action<SIPServerUserAgent, SIPRequest>? CallCancelled;
 
-    public SIPRequest ClientTransaction => Invite;
     public bool IsCancelled { get; private set; }
 
     internal SIPServerUserAgent(SIPTransport transport, SIPRequest invite)
@@ -95,8 +94,6 @@ public class SIPUserAgent : IDisposable
 
     public SIPDialogue? Dialogue { get; private set; }
     public bool IsCallActive { get; private set; }
-    public bool IsOnLocalHold { get; private set; }
-    public bool IsOnRemoteHold => remoteOnHold;
 
     public event Action<SIPUserAgent, SIPResponse>? ClientCallTrying;
     public event Action<SIPUserAgent, SIPResponse>? ClientCallRinging;
@@ -448,17 +445,9 @@ public class SIPUserAgent : IDisposable
         finally { dialogLock.Release(); }
     }
 
-    public void PutOnHold()
-    {
-        IsOnLocalHold = true;
-        _ = ReInvite("sendonly");
-    }
+    public void PutOnHold() => _ = ReInvite("sendonly");
 
-    public void TakeOffHold()
-    {
-        IsOnLocalHold = false;
-        _ = ReInvite("sendrecv");
-    }
+    public void TakeOffHold() => _ = ReInvite("sendrecv");
 
     /// <summary>RFC 4733 telephone-event (0-9, * = 10, # = 11).</summary>
     public Task SendDtmf(byte key) => media?.SendDtmfEvent(key, 100) ?? Task.CompletedTask;
