@@ -215,62 +215,22 @@ public class SipTests
         }
     }
 
+    // blocos de cenário do sipp: resposta à última requisição (com tag), e o SDP de áudio PCMA
+    private static string Reply(string status, string extra = "", string attrs = "", string tag = ";tag=[pid]t[call_number]", string body = "") =>
+        $"<send{attrs}><![CDATA[\nSIP/2.0 {status}\n[last_Via:]\n[last_From:]\n[last_To:]{tag}\n[last_Call-ID:]\n[last_CSeq:]\n{extra}" +
+        $"{(body == "" ? "" : "Content-Type: application/sdp\n")}Content-Length: [len]\n\n{body}]]></send>\n";
+    private const string Sdp = "v=0\no=- 1 1 IN IP4 [local_ip]\ns=-\nc=IN IP4 [local_ip]\nt=0 0\nm=audio {0} RTP/AVP 8 101\na=rtpmap:8 PCMA/8000\na=rtpmap:101 telephone-event/8000\n";
+    private static string Scenario(string body) => "<?xml version=\"1.0\" encoding=\"ISO-8859-1\" ?>\n<scenario name=\"t\">\n" + body + "</scenario>";
+    private const string Challenge = "WWW-Authenticate: Digest realm=\"fentanor.test\", nonce=\"[pid]n[call_number]\", qop=\"auth\"\n";
+    private static string CheckAuth(string user, string fail) =>
+        $"<recv request=\"{(user == "200" ? "REGISTER" : "INVITE")}\"><action><verifyauth assign_to=\"ok\" username=\"{user}\" password=\"segredo\" /></action></recv>\n" +
+        "<nop test=\"ok\" next=\"good\" />\n" + fail + "<label id=\"good\" />\n";
+
     /// <summary>sipp as registrar: 401 with a digest challenge, verifyauth, 200 with expires=2, then the refresh.</summary>
-    private const string Registrar = @"<?xml version=""1.0"" encoding=""ISO-8859-1"" ?>
-<scenario name=""registrar"">
-  <recv request=""REGISTER"" />
-  <send><![CDATA[
-SIP/2.0 401 Unauthorized
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]reg[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-WWW-Authenticate: Digest realm=""fentanor.test"", nonce=""[pid]n[call_number]"", qop=""auth"", algorithm=MD5
-Content-Length: 0
-
-]]></send>
-  <recv request=""REGISTER"">
-    <action><verifyauth assign_to=""ok"" username=""200"" password=""segredo"" /></action>
-  </recv>
-  <nop test=""ok"" next=""good"" />
-  <send next=""end""><![CDATA[
-SIP/2.0 401 Unauthorized
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]reg[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-WWW-Authenticate: Digest realm=""fentanor.test"", nonce=""[pid]m[call_number]"", qop=""auth"", algorithm=MD5
-Content-Length: 0
-
-]]></send>
-  <label id=""good"" />
-  <send><![CDATA[
-SIP/2.0 200 OK
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]reg[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-[last_Contact:];expires=2
-Content-Length: 0
-
-]]></send>
-  <recv request=""REGISTER"" />
-  <send><![CDATA[
-SIP/2.0 200 OK
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]reg[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-[last_Contact:];expires=60
-Content-Length: 0
-
-]]></send>
-  <label id=""end"" />
-</scenario>";
+    private static readonly string Registrar = Scenario("<recv request=\"REGISTER\" />\n" + Reply("401 Unauthorized", Challenge) +
+        CheckAuth("200", Reply("401 Unauthorized", Challenge, " next=\"end\"")) +
+        Reply("200 OK", "[last_Contact:];expires=2\n") + "<recv request=\"REGISTER\" />\n" + Reply("200 OK", "[last_Contact:];expires=60\n") +
+        "<label id=\"end\" />\n");
 
     /// <summary>sipp on 127.0.0.1:port running one scenario; killed on Dispose if still running.</summary>
     private sealed class Sipp : IDisposable
@@ -379,134 +339,22 @@ Content-Length: 0
     }
 
     // sipp como par real: chama o motor tocando um pcap G.711 e depois desliga
-    private const string SippCaller = @"<?xml version=""1.0"" encoding=""ISO-8859-1"" ?>
-<scenario name=""chamador"">
-  <send retrans=""500""><![CDATA[
-INVITE sip:[service]@[remote_ip]:[remote_port] SIP/2.0
-Via: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]
-From: ""Sipp"" <sip:sipp@[local_ip]:[local_port]>;tag=[pid]c[call_number]
-To: <sip:[service]@[remote_ip]:[remote_port]>
-Call-ID: [call_id]
-CSeq: 1 INVITE
-Contact: sip:sipp@[local_ip]:[local_port]
-Max-Forwards: 70
-Content-Type: application/sdp
-Content-Length: [len]
-
-v=0
-o=user1 53655765 2353687637 IN IP4 [local_ip]
-s=-
-c=IN IP4 [local_ip]
-t=0 0
-m=audio [auto_media_port] RTP/AVP 8 101
-a=rtpmap:8 PCMA/8000
-a=rtpmap:101 telephone-event/8000
-]]></send>
-  <recv response=""100"" optional=""true"" />
-  <recv response=""180"" optional=""true"" />
-  <recv response=""200"" />
-  <send><![CDATA[
-ACK sip:[service]@[remote_ip]:[remote_port] SIP/2.0
-Via: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]
-From: ""Sipp"" <sip:sipp@[local_ip]:[local_port]>;tag=[pid]c[call_number]
-To: <sip:[service]@[remote_ip]:[remote_port]>[peer_tag_param]
-Call-ID: [call_id]
-CSeq: 1 ACK
-Max-Forwards: 70
-Content-Length: 0
-
-]]></send>
-  <nop><action><exec play_pcap_audio=""/usr/share/sip-tester/g711a.pcap"" /></action></nop>
-  <pause milliseconds=""2500"" />
-  <send retrans=""500""><![CDATA[
-BYE sip:[service]@[remote_ip]:[remote_port] SIP/2.0
-Via: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]
-From: ""Sipp"" <sip:sipp@[local_ip]:[local_port]>;tag=[pid]c[call_number]
-To: <sip:[service]@[remote_ip]:[remote_port]>[peer_tag_param]
-Call-ID: [call_id]
-CSeq: 2 BYE
-Max-Forwards: 70
-Content-Length: 0
-
-]]></send>
-  <recv response=""200"" />
-</scenario>";
+    private static string Request(string method, string cseq, string extra = "", string body = "") =>
+        $"<send retrans=\"500\"><![CDATA[\n{method} sip:[service]@[remote_ip]:[remote_port] SIP/2.0\nVia: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]\n" +
+        $"From: \"Sipp\" <sip:sipp@[local_ip]:[local_port]>;tag=[pid]c[call_number]\nTo: <sip:[service]@[remote_ip]:[remote_port]>{(method == "INVITE" ? "" : "[peer_tag_param]")}\n" +
+        $"Call-ID: [call_id]\nCSeq: {cseq} {method}\nContact: sip:sipp@[local_ip]:[local_port]\nMax-Forwards: 70\n{extra}Content-Length: [len]\n\n{body}]]></send>\n";
+    private static readonly string SippCaller = Scenario(
+        Request("INVITE", "1", "Content-Type: application/sdp\n", string.Format(Sdp, "[auto_media_port]")) +
+        "<recv response=\"100\" optional=\"true\" />\n<recv response=\"180\" optional=\"true\" />\n<recv response=\"200\" />\n" +
+        Request("ACK", "1").Replace(" retrans=\"500\"", "") +
+        "<nop><action><exec play_pcap_audio=\"/usr/share/sip-tester/g711a.pcap\" /></action></nop>\n<pause milliseconds=\"2500\" />\n" +
+        Request("BYE", "2") + "<recv response=\"200\" />\n");
 
     // sipp como par real: pede digest (401) no INVITE, atende e devolve o RTP (-rtp_echo) até o BYE
-    private const string SippCallee = @"<?xml version=""1.0"" encoding=""ISO-8859-1"" ?>
-<scenario name=""atendedor"">
-  <recv request=""INVITE"" />
-  <send><![CDATA[
-SIP/2.0 401 Unauthorized
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]a[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-WWW-Authenticate: Digest realm=""fentanor.test"", nonce=""[pid]x[call_number]"", qop=""auth""
-Content-Length: 0
-
-]]></send>
-  <recv request=""ACK"" />
-  <recv request=""INVITE"">
-    <action><verifyauth assign_to=""ok"" username=""ana"" password=""segredo"" /></action>
-  </recv>
-  <nop test=""ok"" next=""good"" />
-  <send next=""end""><![CDATA[
-SIP/2.0 403 Forbidden
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]a[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-Content-Length: 0
-
-]]></send>
-  <label id=""good"" />
-  <send><![CDATA[
-SIP/2.0 180 Ringing
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]a[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-Content-Length: 0
-
-]]></send>
-  <send retrans=""500""><![CDATA[
-SIP/2.0 200 OK
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]a[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-Contact: <sip:[local_ip]:[local_port]>
-Content-Type: application/sdp
-Content-Length: [len]
-
-v=0
-o=user1 53655765 2353687637 IN IP4 [local_ip]
-s=-
-c=IN IP4 [local_ip]
-t=0 0
-m=audio [media_port] RTP/AVP 8 101
-a=rtpmap:8 PCMA/8000
-a=rtpmap:101 telephone-event/8000
-]]></send>
-  <recv request=""ACK"" />
-  <recv request=""BYE"" />
-  <send><![CDATA[
-SIP/2.0 200 OK
-[last_Via:]
-[last_From:]
-[last_To:]
-[last_Call-ID:]
-[last_CSeq:]
-Content-Length: 0
-
-]]></send>
-  <label id=""end"" />
-</scenario>";
+    private static readonly string SippCallee = Scenario("<recv request=\"INVITE\" />\n" + Reply("401 Unauthorized", Challenge) +
+        "<recv request=\"ACK\" />\n" + CheckAuth("ana", Reply("403 Forbidden", "", " next=\"end\"")) + Reply("180 Ringing") +
+        Reply("200 OK", "Contact: <sip:[local_ip]:[local_port]>\n", " retrans=\"500\"", body: string.Format(Sdp, "[media_port]")) +
+        "<recv request=\"ACK\" />\n<recv request=\"BYE\" />\n" + Reply("200 OK", tag: "") + "<label id=\"end\" />\n");
 
     [Fact]
     public void CallsWithSippBothWaysCarryAudio()

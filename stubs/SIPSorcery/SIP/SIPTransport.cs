@@ -37,6 +37,7 @@ public class SIPTransport
         public DateTime Created = DateTime.UtcNow;
         public volatile bool Acked;
         public Action<SIPRequest>? OnCancel;
+        public SIPRequest? CancelPending;   // CANCEL chegou antes de o user agent assumir o INVITE
     }
 
     private readonly ConcurrentDictionary<string, ClientTx> clientTx = new();
@@ -202,7 +203,9 @@ public class SIPTransport
     /// <summary>Where a CANCEL for this INVITE goes.</summary>
     internal void OnCancel(SIPRequest invite, Action<SIPRequest> handler)
     {
-        if (serverTx.TryGetValue(invite.Header.Branch + "|INVITE", out var tx)) tx.OnCancel = handler;
+        if (!serverTx.TryGetValue(invite.Header.Branch + "|INVITE", out var tx)) return;
+        tx.OnCancel = handler;
+        if (tx.CancelPending != null) handler(tx.CancelPending);
     }
 
     // ------------------------------------------------------------------ recepção
@@ -222,14 +225,15 @@ public class SIPTransport
     private void OnResponse(SIPResponse resp)
     {
         SIPResponseInTraceEvent?.Invoke(resp.LocalSIPEndPoint!, resp.RemoteSIPEndPoint!, resp);
-        string key = resp.Header.Branch + "|" + resp.Header.CSeqMethod;
-        if (!clientTx.TryGetValue(key, out var tx))
+        // 200 do INVITE retransmitido (o ACK se perdeu): repete o ACK
+        if (resp.Header.CSeqMethod == SIPMethodsEnum.INVITE && resp.IsSuccessStatusCode
+            && acks2xx.TryGetValue(resp.Header.CallId + "|" + resp.Header.CSeq, out var a))
         {
-            if (resp.Header.CSeqMethod == SIPMethodsEnum.INVITE && resp.IsSuccessStatusCode
-                && acks2xx.TryGetValue(resp.Header.CallId + "|" + resp.Header.CSeq, out var a))
-                _ = SendRequestRaw(a.ack, a.dst);
+            _ = SendRequestRaw(a.ack, a.dst);
             return;
         }
+        string key = resp.Header.Branch + "|" + resp.Header.CSeqMethod;
+        if (!clientTx.TryGetValue(key, out var tx)) return;
         tx.GotResponse = true;
         if (resp.StatusCode < 200)
         {
@@ -289,10 +293,10 @@ public class SIPTransport
 
             if (req.Method == SIPMethodsEnum.CANCEL)
             {
-                if (serverTx.TryGetValue(branch + "|INVITE", out var inv) && inv.OnCancel != null)
+                if (serverTx.TryGetValue(branch + "|INVITE", out var inv) && (inv.Last == null || inv.Last.StatusCode < 200))
                 {
                     _ = SendResponseAsync(SIPResponse.GetResponse(req, SIPResponseStatusCodesEnum.Ok, null));
-                    inv.OnCancel(req);
+                    if (inv.OnCancel != null) inv.OnCancel(req); else inv.CancelPending = req;
                 }
                 else _ = SendResponseAsync(SIPResponse.GetResponse(req, SIPResponseStatusCodesEnum.CallLegTransactionDoesNotExist, null));
                 return;

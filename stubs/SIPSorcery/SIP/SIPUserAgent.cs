@@ -341,8 +341,12 @@ public class SIPUserAgent : IDisposable
             switch (req.Method)
             {
                 case SIPMethodsEnum.ACK:
-                    if (req.Body != null && dlg == Dialogue && media != null && string.IsNullOrEmpty(uas?.Invite.Body)) media.SetRemoteAnswer(req.Body);
-                    if (req.Body != null) media?.StartMedia();
+                    // ACK com SDP: resposta à oferta que mandamos no 200 (INVITE ou re-INVITE sem SDP)
+                    if (req.Body != null && dlg == Dialogue && media != null && media.SetRemoteAnswer(req.Body))
+                    {
+                        media.StartMedia();
+                        if (IsCallActive) CheckRemoteHold();
+                    }
                     ackWait?.TrySetResult(true);
                     break;
                 case SIPMethodsEnum.BYE:
