@@ -88,6 +88,7 @@ public class SIPUserAgent : IDisposable
     private TaskCompletionSource<bool>? ackWait;
     private TaskCompletionSource<bool>? referResult;
     private volatile bool referRinging;
+    private volatile bool transferring, hungUpWhileTransferring;   // REFER recebido em andamento
     private volatile bool remoteOnHold;
     private volatile bool disposed;
     private readonly SemaphoreSlim dialogLock = new(1, 1);
@@ -353,7 +354,9 @@ public class SIPUserAgent : IDisposable
                     Respond(req, SIPResponseStatusCodesEnum.Ok);
                     transport.UnregisterDialog(dlg.CallId, dlg.LocalTag);
                     if (dlg != Dialogue) break;          // diálogo antigo, cedido a uma transferência
-                    IsCallActive = false;
+                    // quem transferiu desligou antes do fim: a chamada segue viva até o resultado da transferência
+                    if (transferring) hungUpWhileTransferring = true;
+                    else IsCallActive = false;
                     OnCallHungup?.Invoke(dlg);
                     break;
                 case SIPMethodsEnum.INVITE:
@@ -516,6 +519,8 @@ public class SIPUserAgent : IDisposable
 
     private async Task RunTransfer(SIPDialogue dlg, SIPRequest refer, SIPUserField referTo)
     {
+        transferring = true;
+        hungUpWhileTransferring = false;
         await Notify(dlg, "SIP/2.0 100 Trying", false);
         var target = referTo.URI.CopyWithoutHeaders();
         var headers = new List<string>();
@@ -535,11 +540,13 @@ public class SIPUserAgent : IDisposable
         try
         {
             if (media != null) media.LocalDirection = "sendrecv";
-            r = await Invite(cd, _ => { }, p => _ = Notify(dlg, $"SIP/2.0 {p.StatusCode} {p.ReasonPhrase}", false));
+            r = await Invite(cd, _ => { }, p => { if (!hungUpWhileTransferring) _ = Notify(dlg, $"SIP/2.0 {p.StatusCode} {p.ReasonPhrase}", false); });
         }
         catch (Exception ex) { r = (null, null, ex.Message); }
         var fin = r.final;
-        await Notify(dlg, fin != null ? $"SIP/2.0 {fin.StatusCode} {fin.ReasonPhrase}" : "SIP/2.0 408 Request Timeout", true);
+        if (!hungUpWhileTransferring) await Notify(dlg, fin != null ? $"SIP/2.0 {fin.StatusCode} {fin.ReasonPhrase}" : "SIP/2.0 408 Request Timeout", true);
+        transferring = false;
+        if (r.dialogue == null && hungUpWhileTransferring) IsCallActive = false;
         if (r.dialogue != null)
         {
             // a chamada continua com o destino; o diálogo antigo só responde ao BYE de quem transferiu
