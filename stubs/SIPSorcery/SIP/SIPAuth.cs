@@ -32,9 +32,10 @@ internal static class SIPAuth
     internal static bool Authorize(SIPRequest req, SIPResponse resp, string? username, string? password)
     {
         bool proxy = resp.StatusCode == 407;
-        string? chal = resp.Header.Get(proxy ? "Proxy-Authenticate" : "WWW-Authenticate");
-        if (chal == null || username == null) return false;
-        var c = ParseChallenge(chal);
+        // com vários desafios (SHA-256, MD5...), fica o MD5
+        var c = resp.Header.GetAll(proxy ? "Proxy-Authenticate" : "WWW-Authenticate").Select(ParseChallenge)
+            .FirstOrDefault(d => !d.TryGetValue("algorithm", out var alg) || alg.Equals("MD5", StringComparison.OrdinalIgnoreCase));
+        if (c == null || username == null) return false;
         if (!c.TryGetValue("nonce", out var nonce)) return false;
         c.TryGetValue("realm", out var realm);
         realm ??= "";
