@@ -145,7 +145,7 @@ public class SipTests
     }
 
     [Fact]
-    public void CallerGivingUpIsMissedAndRejectIsBusyOverTcp()
+    public void CallerGivingUpIsMissedAndRejectOrSingleCallIsBusyOverTcp()
     {
         using var a = new Phone("ana", 15185, s => s.Accounts[0].Transport = "TCP");
         using var b = new Phone("bia", 15186, s => s.Accounts[0].Transport = "TCP");
@@ -157,8 +157,14 @@ public class SipTests
         Assert.Equal((CallKind.Missed, "Chamada perdida"), (rb.Kind, rb.Info));
         Record(a);
 
+        // modo de uma chamada: com uma tocando, a segunda ouve ocupado
+        b.Ui.Run(() => b.Settings.SingleCallMode = true);
         a.Ui.Run(() => a.Sip.Dial(b.Uri));
         var in2 = b.WaitCall(c => c.State == CallState.Incoming);
+        a.Ui.Run(() => a.Sip.Dial(b.Uri));
+        rb = Record(b);
+        Assert.Equal((CallKind.Rejected, "Ocupado"), (rb.Kind, rb.Info));
+        Assert.Equal("Ocupado", Record(a).Info);
         b.Ui.Run(() => b.Sip.Reject(in2));
         Assert.Equal(CallKind.Rejected, Record(b).Kind);
         Assert.Equal("Ocupado", Record(a).Info);
