@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using FentaNor.Core;
 using FentaNor.UI;
 
@@ -17,7 +18,8 @@ internal static class Program
         // link tel:/callto:/sip: (o Windows chama o exe com o link)
         var link = args.FirstOrDefault(a => a.StartsWith("tel:", StringComparison.OrdinalIgnoreCase)
             || a.StartsWith("callto:", StringComparison.OrdinalIgnoreCase) || a.StartsWith("sip:", StringComparison.OrdinalIgnoreCase));
-        link = link == null ? "" : Uri.UnescapeDataString(link);
+        // tel:/callto: viram o número (o sip: fica como endereço)
+        link = link == null ? "" : Regex.Replace(Uri.UnescapeDataString(link), "^(tel:|callto:(//)?)", "", RegexOptions.IgnoreCase);
         // já está aberto: entrega o link (ou só mostra a janela) e sai
         if (HandOver(link)) return 0;
         Application.EnableVisualStyles();
