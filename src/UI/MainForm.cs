@@ -28,6 +28,7 @@ internal sealed partial class MainForm : Form
     internal readonly FlatButton chatButton = HeadButton(Glyphs.Message, "Chat");
 
     static SipEngine? logSip;   // o mesmo log do SipEngine, para NoticeImgLog
+    readonly Dictionary<Color, Icon> trayIcons = new();   // um ícone por estado
     readonly ContextMenuStrip accountMenu = new();
     readonly ToolTip tips = new();
     readonly Label accountLabel = Ui.Label("", Theme.Bold, Theme.HeaderText), regLabel = Ui.Label("", Theme.Small, Theme.HeaderText);
@@ -125,25 +126,25 @@ internal sealed partial class MainForm : Form
         numberRow.Controls.Add(numHost);
         numberRow.Controls.Add(back);
 
-        answer = Action("Atender", Glyphs.Phone, c => { _ = sip.AnswerAsync(c); callList.Focus(); }, Theme.Green, Color.White);
-        reject = Action("Recusar", Glyphs.HangUp, sip.Reject, Theme.Red, Color.White);
-        silence = Action("Silenciar", Glyphs.VolumeMute, sip.SilenceRing);
-        hangup = Action("Desligar", Glyphs.HangUp, c => sip.Hangup(c), Theme.Red, Color.White);
-        hold = Action("Espera", Glyphs.Pause, c => sip.SetHold(c, !c.OnHold));
-        mute = Action("Mudo", Glyphs.MicOff, sip.ToggleMute);
-        transfer = Action("Transferir", Glyphs.Swap, c =>
+        answer = CallAction("Atender", Glyphs.Phone, c => { _ = sip.AnswerAsync(c); callList.Focus(); }, Theme.Green, Color.White);
+        reject = CallAction("Recusar", Glyphs.HangUp, sip.Reject, Theme.Red, Color.White);
+        silence = CallAction("Silenciar", Glyphs.VolumeMute, sip.SilenceRing);
+        hangup = CallAction("Desligar", Glyphs.HangUp, c => sip.Hangup(c), Theme.Red, Color.White);
+        hold = CallAction("Espera", Glyphs.Pause, c => sip.SetHold(c, !c.OnHold));
+        mute = CallAction("Mudo", Glyphs.MicOff, sip.ToggleMute);
+        transfer = CallAction("Transferir", Glyphs.Swap, c =>
         {
             if (AskNumber("Transferir para", "") is { } n) _ = sip.BlindTransferAsync(c, n);
         });
-        consult = Action("Consultar", Glyphs.Forward, c =>
+        consult = CallAction("Consultar", Glyphs.Forward, c =>
         {
             if (AskNumber("Consultar antes de transferir", "") is { } n && sip.StartConsult(c, n) is { } k) callList.SelectedItem = k;
         });
-        complete = Action("Concluir", Glyphs.Check, c => _ = sip.CompleteAttendedTransferAsync(c.ConsultOf!, c));
-        cancelConsult = Action("Cancelar", Glyphs.Cancel, sip.CancelConsult);
-        conference = Action("Conferência", Glyphs.People, _ => sip.Conference());
-        split = Action("Separar", Glyphs.Contact, sip.SplitConference);
-        record = Action("Gravar", Glyphs.Record, c => { if (c.IsRecording) sip.StopRecording(c); else sip.StartRecording(c); });
+        complete = CallAction("Concluir", Glyphs.Check, c => _ = sip.CompleteAttendedTransferAsync(c.ConsultOf!, c));
+        cancelConsult = CallAction("Cancelar", Glyphs.Cancel, sip.CancelConsult);
+        conference = CallAction("Conferência", Glyphs.People, _ => sip.Conference());
+        split = CallAction("Separar", Glyphs.Contact, sip.SplitConference);
+        record = CallAction("Gravar", Glyphs.Record, c => { if (c.IsRecording) sip.StopRecording(c); else sip.StartRecording(c); });
         callList.SelectedIndexChanged += (_, _) => UpdateActions();
         callsPanel.Controls.Add(actions);
         callsPanel.Controls.Add(callList);
@@ -372,7 +373,8 @@ internal sealed partial class MainForm : Form
         dndButton.Checked = settings.DoNotDisturb;
         var color = settings.DoNotDisturb ? Theme.Red : sip.RegState is RegState.Online or RegState.Local ? Theme.Green
             : sip.RegState == RegState.Error ? Theme.Orange : Theme.MutedText;
-        tray.Icon = Theme.MakeAppIcon(color, 32);
+        if (!trayIcons.TryGetValue(color, out var icon)) trayIcons[color] = icon = Theme.MakeAppIcon(color, 32);
+        tray.Icon = icon;
         tray.Text = "FentaNor — " + (sip.RegText.Length > 50 ? sip.RegText[..50] : sip.RegText);
     }
 
@@ -566,7 +568,7 @@ internal sealed partial class MainForm : Form
         callsPanel.Height = callList.Height + actions.Height;
     }
 
-    FlatButton Action(string text, string glyph, Action<SipCall> run, Color? back = null, Color? fore = null)
+    FlatButton CallAction(string text, string glyph, Action<SipCall> run, Color? back = null, Color? fore = null)
     {
         var b = Ui.Button(text, glyph, back, fore);
         b.Size = new Size(112, 32);
