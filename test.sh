@@ -11,11 +11,13 @@ if [ ${#need[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
 dotnet build tests/FentaNor.Tests -nologo -v q
+dotnet build stubs/PanelServer -nologo -v q
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
-export MONO_IOMAP=all
+export MONO_IOMAP=all MONO_WINFORMS_XIM_STYLE=disabled
+export FENTANOR_DATA=$(mktemp -d)
 out=$(mktemp)
 set +e
-xvfb-run -a mono "$runner" tests/FentaNor.Tests/bin/Debug/net48/FentaNor.Tests.dll -noshadow 2>&1 | tee "$out"
+xvfb-run -a mono "$runner" tests/FentaNor.Tests/bin/Debug/net48/FentaNor.Tests.dll -noshadow -parallel none 2>&1 | tee "$out"
 rc=${PIPESTATUS[0]}
 set -e
 total=$(grep -oE 'Total: [0-9]+' "$out" | tail -1 | grep -oE '[0-9]+' || echo 0)
