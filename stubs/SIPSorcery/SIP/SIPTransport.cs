@@ -94,7 +94,7 @@ public class SIPTransport
     public Task SendResponseAsync(SIPResponse resp)
     {
         if (resp.RemoteSIPEndPoint == null) return Task.CompletedTask;
-        string key = resp.Header.Branch + "|" + (resp.Header.CSeqMethod == SIPMethodsEnum.ACK ? "INVITE" : resp.Header.CSeqMethod.ToString());
+        string key = resp.Header.Branch + "|" + resp.Header.CSeqMethod;
         if (serverTx.TryGetValue(key, out var tx))
         {
             tx.Last = resp;
