@@ -11,15 +11,15 @@ public class SIPCallDescriptor
 {
     public string Username { get; set; }
     public string Password { get; set; }
-    public string Uri { get; set; }
+    internal string Uri { get; set; }
     public string From { get; set; }
-    public string To { get; set; }
-    public string? RouteSet { get; set; }
+    internal string To { get; set; }
+    internal string? RouteSet { get; set; }
     public List<string>? CustomHeaders { get; set; }
     public string? AuthUsername { get; set; }
-    public SIPCallDirection CallDirection { get; set; }
-    public string? ContentType { get; set; }
-    public string? Content { get; set; }
+    internal SIPCallDirection CallDirection { get; set; }
+    internal string? ContentType { get; set; }
+    internal string? Content { get; set; }
     public IPAddress? MangleIPAddress { get; set; }
 
     public SIPCallDescriptor(string username, string password, string uri, string from, string to, string? routeSet,
@@ -38,14 +38,14 @@ public class SIPCallDescriptor
 public class SIPDialogue
 {
     public string CallId { get; internal set; } = "";
-    public string LocalTag { get; internal set; } = "";
-    public string RemoteTag { get; internal set; } = "";
-    public SIPUserField LocalUserField { get; internal set; } = new();
-    public SIPUserField RemoteUserField { get; internal set; } = new();
-    public SIPURI RemoteTarget { get; internal set; } = new();
-    public List<string> RouteSet { get; } = new();
-    public int CSeq { get; internal set; }
-    public int RemoteCSeq { get; internal set; }
+    internal string LocalTag { get; set; } = "";
+    internal string RemoteTag { get; set; } = "";
+    internal SIPUserField LocalUserField { get; set; } = new();
+    internal SIPUserField RemoteUserField { get; set; } = new();
+    internal SIPURI RemoteTarget { get; set; } = new();
+    internal List<string> RouteSet { get; } = new();
+    internal int CSeq { get; set; }
+    internal int RemoteCSeq { get; set; }
     internal string LocalContact = "";
     internal SIPEndPoint? Destination;
 

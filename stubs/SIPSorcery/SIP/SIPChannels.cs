@@ -10,13 +10,13 @@ namespace SIPSorcery.SIP;
 
 public abstract class SIPChannel
 {
-    public SIPProtocolsEnum Protocol { get; protected set; }
-    public IPEndPoint ListeningEndPoint { get; protected set; } = new(IPAddress.Any, 0);
+    internal SIPProtocolsEnum Protocol { get; set; }
+    internal IPEndPoint ListeningEndPoint { get; set; } = new(IPAddress.Any, 0);
     internal Action<SIPChannel, SIPEndPoint, SIPEndPoint, byte[], int>? Received;
     protected volatile bool closed;
 
     internal abstract Task SendAsync(IPEndPoint dst, byte[] data, string? serverName);
-    public virtual void Close() { closed = true; }
+    internal virtual void Close() { closed = true; }
 
     /// <summary>Endereço local usado para chegar a <paramref name="dst"/> (o sistema escolhe a rota).</summary>
     internal static IPAddress LocalAddressFor(IPAddress dst)
@@ -66,7 +66,7 @@ public class SIPUDPChannel : SIPChannel
 
     internal override Task SendAsync(IPEndPoint dst, byte[] data, string? serverName) => udp.SendAsync(data, data.Length, dst);
 
-    public override void Close() { base.Close(); udp.Close(); }
+    internal override void Close() { base.Close(); udp.Close(); }
 }
 
 /// <summary>TCP (and, in the subclass, TLS): one connection per remote end point, kept open and reused both ways.</summary>
@@ -172,7 +172,7 @@ public class SIPTCPChannel : SIPChannel
         try { c.Close(); } catch { }
     }
 
-    public override void Close()
+    internal override void Close()
     {
         base.Close();
         try { listener?.Stop(); } catch { }

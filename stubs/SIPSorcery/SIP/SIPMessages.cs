@@ -22,7 +22,7 @@ public enum SIPResponseStatusCodesEnum
     BusyEverywhere = 600, Decline = 603, DoesNotExistAnywhere = 604, NotAcceptableAnywhere = 606
 }
 
-public static class SIPConstants
+internal static class SIPConstants
 {
     public const string CRLF = "\r\n";
     public const int T1 = 500, T2 = 4000, TimerB = 64 * T1;
@@ -47,29 +47,29 @@ public static class SIPConstants
 /// <summary>Protocol + IP + port of one side of a SIP hop.</summary>
 public class SIPEndPoint
 {
-    public SIPProtocolsEnum Protocol { get; }
-    public IPAddress Address { get; }
-    public int Port { get; }
+    internal SIPProtocolsEnum Protocol { get; }
+    internal IPAddress Address { get; }
+    internal int Port { get; }
 
     public SIPEndPoint(SIPProtocolsEnum protocol, IPAddress address, int port) { Protocol = protocol; Address = address; Port = port; }
-    public SIPEndPoint(SIPProtocolsEnum protocol, IPEndPoint ep) : this(protocol, ep.Address, ep.Port) { }
+    internal SIPEndPoint(SIPProtocolsEnum protocol, IPEndPoint ep) : this(protocol, ep.Address, ep.Port) { }
 
-    public IPEndPoint GetIPEndPoint() => new(Address, Port);
+    internal IPEndPoint GetIPEndPoint() => new(Address, Port);
     public override string ToString() => $"{Protocol}:{Address}:{Port}";
 }
 
 /// <summary>sip:user@host:port;params?headers (RFC 3261 19.1).</summary>
 public class SIPURI
 {
-    public SIPSchemesEnum Scheme { get; set; } = SIPSchemesEnum.sip;
+    internal SIPSchemesEnum Scheme { get; set; } = SIPSchemesEnum.sip;
     public string? User { get; set; }
     /// <summary>host[:port]</summary>
     public string Host { get; set; } = "";
-    public Dictionary<string, string?> Parameters { get; } = new(StringComparer.OrdinalIgnoreCase);
+    internal Dictionary<string, string?> Parameters { get; } = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Headers after '?', still escaped (e.g. Replaces=...).</summary>
-    public string? Headers { get; set; }
+    internal string? Headers { get; set; }
 
-    public SIPURI() { }
+    internal SIPURI() { }
     public SIPURI(SIPSchemesEnum scheme, IPAddress address, int port)
     {
         Scheme = scheme;
@@ -91,10 +91,10 @@ public class SIPURI
         }
     }
 
-    public string HostName { get { int c = Host.LastIndexOf(':'); return c > 0 && !Host.EndsWith("]") ? Host.Substring(0, c) : Host; } }
-    public int? Port { get { int c = Host.LastIndexOf(':'); return c > 0 && int.TryParse(Host.Substring(c + 1), out var p) ? p : null; } }
+    internal string HostName { get { int c = Host.LastIndexOf(':'); return c > 0 && !Host.EndsWith("]") ? Host.Substring(0, c) : Host; } }
+    internal int? Port { get { int c = Host.LastIndexOf(':'); return c > 0 && int.TryParse(Host.Substring(c + 1), out var p) ? p : null; } }
 
-    public static SIPURI ParseSIPURI(string s)
+    internal static SIPURI ParseSIPURI(string s)
     {
         s = s.Trim();
         if (s.StartsWith("<") && s.EndsWith(">")) s = s.Substring(1, s.Length - 2);
@@ -136,7 +136,7 @@ public class SIPURI
     }
 
     /// <summary>The URI without its headers part (Refer-To targets).</summary>
-    public SIPURI CopyWithoutHeaders()
+    internal SIPURI CopyWithoutHeaders()
     {
         var u = ParseSIPURI(ToString());
         u.Headers = null;
@@ -159,18 +159,18 @@ public class SIPUserField
 {
     public string? Name { get; set; }
     public SIPURI URI { get; set; } = new();
-    public Dictionary<string, string?> Parameters { get; } = new(StringComparer.OrdinalIgnoreCase);
+    internal Dictionary<string, string?> Parameters { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-    public SIPUserField() { }
-    public SIPUserField(string? name, SIPURI uri) { Name = name; URI = uri; }
+    internal SIPUserField() { }
+    internal SIPUserField(string? name, SIPURI uri) { Name = name; URI = uri; }
 
-    public string? Tag
+    internal string? Tag
     {
         get => Parameters.TryGetValue("tag", out var t) ? t : null;
         set { if (value == null) Parameters.Remove("tag"); else Parameters["tag"] = value; }
     }
 
-    public static SIPUserField ParseSIPUserField(string s)
+    internal static SIPUserField ParseSIPUserField(string s)
     {
         s = s.Trim();
         var f = new SIPUserField();
@@ -224,7 +224,7 @@ public class SIPFromHeader
     internal SIPFromHeader(SIPUserField f) { Field = f; }
     public string? FromName => Field.Name;
     public SIPURI FromURI => Field.URI;
-    public string? FromTag { get => Field.Tag; set => Field.Tag = value; }
+    internal string? FromTag { get => Field.Tag; set => Field.Tag = value; }
     public override string ToString() => Field.ToString();
 }
 
@@ -232,8 +232,7 @@ public class SIPToHeader
 {
     internal SIPUserField Field;
     internal SIPToHeader(SIPUserField f) { Field = f; }
-    public string? ToName => Field.Name;
-    public SIPURI ToURI => Field.URI;
+    internal SIPURI ToURI => Field.URI;
     public string? ToTag { get => Field.Tag; set => Field.Tag = value; }
     public override string ToString() => Field.ToString();
 }
@@ -241,18 +240,18 @@ public class SIPToHeader
 /// <summary>The header section: Via, From, To, Call-ID and CSeq parsed; the rest kept in order by name.</summary>
 public class SIPHeader
 {
-    public List<string> Vias { get; } = new();
-    public SIPFromHeader? From { get; set; }
-    public SIPToHeader? To { get; set; }
-    public string CallId { get; set; } = "";
-    public int CSeq { get; set; }
-    public SIPMethodsEnum CSeqMethod { get; set; }
+    internal List<string> Vias { get; } = new();
+    public SIPFromHeader? From { get; internal set; }
+    public SIPToHeader? To { get; internal set; }
+    internal string CallId { get; set; } = "";
+    internal int CSeq { get; set; }
+    internal SIPMethodsEnum CSeqMethod { get; set; }
     internal List<KeyValuePair<string, string>> Other { get; } = new();
 
-    public string? Get(string name) => Other.FirstOrDefault(h => h.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
-    public IEnumerable<string> GetAll(string name) => Other.Where(h => h.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Select(h => h.Value);
-    public void Add(string name, string value) => Other.Add(new(name, value));
-    public void Set(string name, string? value)
+    internal string? Get(string name) => Other.FirstOrDefault(h => h.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
+    internal IEnumerable<string> GetAll(string name) => Other.Where(h => h.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Select(h => h.Value);
+    internal void Add(string name, string value) => Other.Add(new(name, value));
+    internal void Set(string name, string? value)
     {
         Other.RemoveAll(h => h.Key.Equals(name, StringComparison.OrdinalIgnoreCase));
         if (value != null) Add(name, value);
@@ -260,7 +259,7 @@ public class SIPHeader
 
     public string? Replaces => Get("Replaces");
     public string? Event => Get("Event");
-    public string? Contact => Get("Contact");
+    internal string? Contact => Get("Contact");
 
     /// <summary>branch of the top Via</summary>
     internal string? Branch
@@ -351,10 +350,10 @@ public class SIPHeader
 
 public abstract class SIPMessageBase
 {
-    public SIPHeader Header { get; set; } = new();
-    public string? Body { get; set; }
-    public SIPEndPoint? LocalSIPEndPoint { get; set; }
-    public SIPEndPoint? RemoteSIPEndPoint { get; set; }
+    public SIPHeader Header { get; internal set; } = new();
+    public string? Body { get; internal set; }
+    public SIPEndPoint? LocalSIPEndPoint { get; internal set; }
+    public SIPEndPoint? RemoteSIPEndPoint { get; internal set; }
 
     protected abstract string FirstLine();
 
@@ -367,7 +366,7 @@ public abstract class SIPMessageBase
         return sb.ToString();
     }
 
-    public byte[] GetBytes() => Encoding.UTF8.GetBytes(ToString());
+    internal byte[] GetBytes() => Encoding.UTF8.GetBytes(ToString());
 
     /// <summary>Parses one whole message (headers + Content-Length body); null if it is not SIP.</summary>
     internal static SIPMessageBase? Parse(byte[] data, int count)
@@ -402,9 +401,9 @@ public class SIPRequest : SIPMessageBase
 {
     public SIPMethodsEnum Method { get; }
     internal string MethodText { get; set; }
-    public SIPURI URI { get; set; }
+    internal SIPURI URI { get; set; }
 
-    public SIPRequest(SIPMethodsEnum method, SIPURI uri) { Method = method; MethodText = method.ToString(); URI = uri; }
+    internal SIPRequest(SIPMethodsEnum method, SIPURI uri) { Method = method; MethodText = method.ToString(); URI = uri; }
 
     internal static SIPMethodsEnum ParseMethod(string s) =>
         Enum.TryParse<SIPMethodsEnum>(s.Trim(), true, out var m) ? m : SIPMethodsEnum.UNKNOWN;
@@ -415,10 +414,10 @@ public class SIPRequest : SIPMessageBase
 public class SIPResponse : SIPMessageBase
 {
     public int StatusCode { get; }
-    public string ReasonPhrase { get; set; }
+    public string ReasonPhrase { get; }
     public bool IsSuccessStatusCode => StatusCode >= 200 && StatusCode < 300;
 
-    public SIPResponse(int statusCode, string? reason) { StatusCode = statusCode; ReasonPhrase = reason ?? SIPConstants.ReasonPhrase(statusCode); }
+    internal SIPResponse(int statusCode, string? reason) { StatusCode = statusCode; ReasonPhrase = reason ?? SIPConstants.ReasonPhrase(statusCode); }
 
     /// <summary>A response to <paramref name="req"/> with its Via, From, To (tag added), Call-ID and CSeq, going back the way it came.</summary>
     public static SIPResponse GetResponse(SIPRequest req, SIPResponseStatusCodesEnum status, string? reason)
