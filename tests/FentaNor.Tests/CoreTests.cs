@@ -2,7 +2,6 @@ using FentaNor.Core;
 
 namespace FentaNor.Tests;
 
-[Collection("Pasta de dados")]   // history.json e contacts.json também são dos MainFormTests
 public class CoreTests
 {
     [Fact]

@@ -9,7 +9,7 @@ using FentaNor.UI;
 namespace FentaNor.Tests;
 
 /// <summary>The main window as Program creates it, on a WinForms thread, against a second SipEngine on 127.0.0.1.</summary>
-[Collection("Pasta de dados")]   // history.json e contacts.json também são dos CoreTests
+[Collection("MainForm")]
 public class MainFormTests
 {
     /// <summary>One WinForms thread with a message loop for the whole class.</summary>
