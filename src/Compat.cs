@@ -88,3 +88,35 @@ internal static class Compat
     /// <summary>For the unqualified calls inside a form (the static Using in FentaNor.csproj).</summary>
     public static int LogicalToDeviceUnits(int value) => value;
 }
+
+
+// Updater (issue 8)
+internal static class CompatUpdater
+{
+    extension(Environment)
+    {
+        public static int ProcessId => Process.GetCurrentProcess().Id;
+    }
+
+    extension(HttpClient client)
+    {
+        /// <summary>The status goes into the exception's Data, where HttpRequestException.StatusCode below reads it.</summary>
+        public async Task<string> GetStringAsync(string url, CancellationToken ct)
+        {
+            using var resp = await client.GetAsync(url, ct);
+            if (!resp.IsSuccessStatusCode)
+                throw new HttpRequestException($"{(int)resp.StatusCode} ({resp.ReasonPhrase})") { Data = { ["StatusCode"] = resp.StatusCode } };
+            return await resp.Content.ReadAsStringAsync();
+        }
+    }
+
+    extension(HttpRequestException ex)
+    {
+        public System.Net.HttpStatusCode? StatusCode => ex.Data["StatusCode"] as System.Net.HttpStatusCode?;
+    }
+
+    extension(HttpContent content)
+    {
+        public Task<Stream> ReadAsStreamAsync(CancellationToken ct) => content.ReadAsStreamAsync();
+    }
+}
