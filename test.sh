@@ -14,6 +14,8 @@ dotnet build tests/FentaNor.Tests -nologo -v q
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
 export MONO_IOMAP=all MONO_WINFORMS_XIM_STYLE=disabled
 export FENTANOR_DATA=$(mktemp -d)
+# the window checks for updates when it opens: never at the address in the code, only at this closed port
+export FENTANOR_UPDATE_FEED=http://127.0.0.1:9/
 out=$(mktemp)
 set +e
 xvfb-run -a mono "$runner" tests/FentaNor.Tests/bin/Debug/net48/FentaNor.Tests.dll -noshadow -parallel none 2>&1 | tee "$out"

@@ -56,7 +56,7 @@ public class MainFormTests
         {
             SipPort = port, RtpPortStart = 44000 + (port % 100) * 20, RtpPortEnd = 44019 + (port % 100) * 20,
             WorkStart = "00:00", WorkEnd = "00:00", RunAtStartup = false, MinimizeToTrayOnClose = false,
-            RecordingFolder = TestData.File("rec"),
+            RecordingFolder = TestData.File("rec"), NeverOfferInstall = true,   // sem a oferta de instalar (modal) no Shown
         };
         setup?.Invoke(s);
         Storage.Save("settings.json", s);
