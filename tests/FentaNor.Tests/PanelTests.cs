@@ -268,7 +268,7 @@ public class PanelWindowTests : IDisposable
     [Fact]
     public void LoggedInWindowShowsTeamFollowsAdminSendsMemberRequestAndTakesPanelAccount()
     {
-        Storage.Save("settings.json", new AppSettings { SipPort = 5481, WorkStart = "00:00", WorkEnd = "00:00", RunAtStartup = false, MinimizeToTrayOnClose = false });
+        Storage.Save("settings.json", new AppSettings { SipPort = 5481, WorkStart = "00:00", WorkEnd = "00:00", RunAtStartup = false, MinimizeToTrayOnClose = false, NeverOfferInstall = true });
         var f = Run(() => { var w = new MainForm(); w.Show(); return w; });
         try
         {
