@@ -46,7 +46,7 @@ public class SipTests
         public Phone(string user, int port, Action<AppSettings>? setup = null)
         {
             Settings.SipPort = port;
-            Settings.RtpPortStart = 20000 + (port % 100) * 20;
+            Settings.RtpPortStart = 44000 + (port % 1000) * 20;
             Settings.RtpPortEnd = Settings.RtpPortStart + 19;
             Settings.Accounts.Add(new AccountConfig { Username = user });
             setup?.Invoke(Settings);
@@ -84,8 +84,8 @@ public class SipTests
     [Fact]
     public void CallRingsAnswersCarriesAudioDtmfHoldAndHangsUp()
     {
-        using var a = new Phone("ana", 5181);
-        using var b = new Phone("bia", 5182);
+        using var a = new Phone("ana", 15181);
+        using var b = new Phone("bia", 15182);
         var out1 = a.Ui.Run(() => a.Sip.Dial(b.Uri))!;
         var in1 = b.WaitCall(c => c.State == CallState.Incoming);
         Assert.Equal("ana", in1.Number);
@@ -119,13 +119,13 @@ public class SipTests
     [Fact]
     public void IncomingRulesAnswerWithTheirStatusAndRecord()
     {
-        using var a = new Phone("ana", 5183);
-        using var b = new Phone("bia", 5184);
+        using var a = new Phone("ana", 15183);
+        using var b = new Phone("bia", 15184);
         var cases = new (Action<AppSettings> rule, string caller, CallKind kind, string info)[]
         {
             (s => s.DoNotDisturb = true, "Ocupado", CallKind.DndRejected, "Não perturbe"),
             (s => s.DenyIncoming = true, "Recusada", CallKind.Rejected, "Bloqueada"),
-            (s => { s.ForwardMode = "Sempre"; s.ForwardNumber = "carla@127.0.0.1:5199"; }, "302 Moved Temporarily", CallKind.Missed, "Encaminhada para carla@127.0.0.1:5199"),
+            (s => { s.ForwardMode = "Sempre"; s.ForwardNumber = "carla@127.0.0.1:15199"; }, "302 Moved Temporarily", CallKind.Missed, "Encaminhada para carla@127.0.0.1:15199"),
             (s => b.Sip.ForaDeEscala = true, "Indisponível", CallKind.OutOfSchedule, "Fora da escala de ligações"),
         };
         foreach (var (rule, caller, kind, info) in cases)
@@ -145,10 +145,10 @@ public class SipTests
     }
 
     [Fact]
-    public void CallerGivingUpIsMissedAndRejectIsBusyOverTcp()
+    public void CallerGivingUpIsMissedAndRejectOrSingleCallIsBusyOverTcp()
     {
-        using var a = new Phone("ana", 5185, s => s.Accounts[0].Transport = "TCP");
-        using var b = new Phone("bia", 5186, s => s.Accounts[0].Transport = "TCP");
+        using var a = new Phone("ana", 15185, s => s.Accounts[0].Transport = "TCP");
+        using var b = new Phone("bia", 15186, s => s.Accounts[0].Transport = "TCP");
         var out1 = a.Ui.Run(() => a.Sip.Dial(b.Uri))!;
         b.WaitCall(c => c.State == CallState.Incoming);
         Assert.True(WaitFor(() => out1.State == CallState.Ringing));
@@ -157,8 +157,14 @@ public class SipTests
         Assert.Equal((CallKind.Missed, "Chamada perdida"), (rb.Kind, rb.Info));
         Record(a);
 
+        // modo de uma chamada: com uma tocando, a segunda ouve ocupado
+        b.Ui.Run(() => b.Settings.SingleCallMode = true);
         a.Ui.Run(() => a.Sip.Dial(b.Uri));
         var in2 = b.WaitCall(c => c.State == CallState.Incoming);
+        a.Ui.Run(() => a.Sip.Dial(b.Uri));
+        rb = Record(b);
+        Assert.Equal((CallKind.Rejected, "Ocupado"), (rb.Kind, rb.Info));
+        Assert.Equal("Ocupado", Record(a).Info);
         b.Ui.Run(() => b.Sip.Reject(in2));
         Assert.Equal(CallKind.Rejected, Record(b).Kind);
         Assert.Equal("Ocupado", Record(a).Info);
@@ -179,7 +185,7 @@ public class SipTests
     [Fact]
     public void BlindTransferMovesTheCallerToTheTarget()
     {
-        var (a, b, c, aCall, bCall) = Connected3(5187);
+        var (a, b, c, aCall, bCall) = Connected3(15187);
         using (a) using (b) using (c)
         {
             var ok = b.Ui.Run(() => b.Sip.BlindTransferAsync(bCall, c.Uri));
@@ -198,7 +204,7 @@ public class SipTests
     [Fact]
     public void AttendedTransferReplacesTheConsultCall()
     {
-        var (a, b, c, aCall, bCall) = Connected3(5190);
+        var (a, b, c, aCall, bCall) = Connected3(15190);
         using (a) using (b) using (c)
         {
             var consult = b.Ui.Run(() => b.Sip.StartConsult(bCall, c.Uri))!;
@@ -215,62 +221,22 @@ public class SipTests
         }
     }
 
+    // blocos de cenário do sipp: resposta à última requisição (com tag), e o SDP de áudio PCMA
+    private static string Reply(string status, string extra = "", string attrs = "", string tag = ";tag=[pid]t[call_number]", string body = "") =>
+        $"<send{attrs}><![CDATA[\nSIP/2.0 {status}\n[last_Via:]\n[last_From:]\n[last_To:]{tag}\n[last_Call-ID:]\n[last_CSeq:]\n{extra}" +
+        $"{(body == "" ? "" : "Content-Type: application/sdp\n")}Content-Length: [len]\n\n{body}]]></send>\n";
+    private const string Sdp = "v=0\no=- 1 1 IN IP4 [local_ip]\ns=-\nc=IN IP4 [local_ip]\nt=0 0\nm=audio {0} RTP/AVP 8 101\na=rtpmap:8 PCMA/8000\na=rtpmap:101 telephone-event/8000\n";
+    private static string Scenario(string body) => "<?xml version=\"1.0\" encoding=\"ISO-8859-1\" ?>\n<scenario name=\"t\">\n" + body + "</scenario>";
+    private const string Challenge = "WWW-Authenticate: Digest realm=\"fentanor.test\", nonce=\"[pid]n[call_number]\", qop=\"auth\"\n";
+    private static string CheckAuth(string user, string fail) =>
+        $"<recv request=\"{(user == "200" ? "REGISTER" : "INVITE")}\"><action><verifyauth assign_to=\"ok\" username=\"{user}\" password=\"segredo\" /></action></recv>\n" +
+        "<nop test=\"ok\" next=\"good\" />\n" + fail + "<label id=\"good\" />\n";
+
     /// <summary>sipp as registrar: 401 with a digest challenge, verifyauth, 200 with expires=2, then the refresh.</summary>
-    private const string Registrar = @"<?xml version=""1.0"" encoding=""ISO-8859-1"" ?>
-<scenario name=""registrar"">
-  <recv request=""REGISTER"" />
-  <send><![CDATA[
-SIP/2.0 401 Unauthorized
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]reg[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-WWW-Authenticate: Digest realm=""fentanor.test"", nonce=""[pid]n[call_number]"", qop=""auth"", algorithm=MD5
-Content-Length: 0
-
-]]></send>
-  <recv request=""REGISTER"">
-    <action><verifyauth assign_to=""ok"" username=""200"" password=""segredo"" /></action>
-  </recv>
-  <nop test=""ok"" next=""good"" />
-  <send next=""end""><![CDATA[
-SIP/2.0 401 Unauthorized
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]reg[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-WWW-Authenticate: Digest realm=""fentanor.test"", nonce=""[pid]m[call_number]"", qop=""auth"", algorithm=MD5
-Content-Length: 0
-
-]]></send>
-  <label id=""good"" />
-  <send><![CDATA[
-SIP/2.0 200 OK
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]reg[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-[last_Contact:];expires=2
-Content-Length: 0
-
-]]></send>
-  <recv request=""REGISTER"" />
-  <send><![CDATA[
-SIP/2.0 200 OK
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]reg[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-[last_Contact:];expires=60
-Content-Length: 0
-
-]]></send>
-  <label id=""end"" />
-</scenario>";
+    private static readonly string Registrar = Scenario("<recv request=\"REGISTER\" />\n" + Reply("401 Unauthorized", Challenge) +
+        CheckAuth("200", Reply("401 Unauthorized", Challenge, " next=\"end\"")) +
+        Reply("200 OK", "[last_Contact:];expires=2\n") + "<recv request=\"REGISTER\" />\n" + Reply("200 OK", "[last_Contact:];expires=60\n") +
+        "<label id=\"end\" />\n");
 
     /// <summary>sipp on 127.0.0.1:port running one scenario; killed on Dispose if still running.</summary>
     private sealed class Sipp : IDisposable
@@ -303,18 +269,18 @@ Content-Length: 0
     [Fact]
     public void RegistrationWithDigestRefreshesAndAWrongPasswordFails()
     {
-        using (var sipp = new Sipp(5291, Registrar))
+        using (var sipp = new Sipp(15291, Registrar))
         {
-            using var p = new Phone("200", 5193, s => { s.Accounts[0].Server = "127.0.0.1:5291"; s.Accounts[0].Password = "segredo"; });
+            using var p = new Phone("200", 15193, s => { s.Accounts[0].Server = "127.0.0.1:15291"; s.Accounts[0].Password = "segredo"; });
             Assert.True(WaitFor(() => p.Sip.RegState == RegState.Online), p.Sip.RegText);
-            Assert.Equal("Online — 200@127.0.0.1:5291", p.Sip.RegText);
+            Assert.Equal("Online — 200@127.0.0.1:15291", p.Sip.RegText);
             // o 200 dá expires=2: o registro é renovado antes disso e o sipp termina o cenário
             Assert.True(sipp.Succeeded());
             Assert.Equal(RegState.Online, p.Sip.RegState);
         }
-        using (var sipp = new Sipp(5292, Registrar))
+        using (var sipp = new Sipp(15292, Registrar))
         {
-            using var p = new Phone("200", 5194, s => { s.Accounts[0].Server = "127.0.0.1:5292"; s.Accounts[0].Password = "errada"; });
+            using var p = new Phone("200", 15194, s => { s.Accounts[0].Server = "127.0.0.1:15292"; s.Accounts[0].Password = "errada"; });
             Assert.True(WaitFor(() => p.Sip.RegState == RegState.Error), p.Sip.RegText);
             Assert.Equal("Erro de registro: 401 usuário ou senha incorretos", p.Sip.RegText);
         }
@@ -323,8 +289,8 @@ Content-Length: 0
     [Fact]
     public void MessagesOptionsAndVoicemailNotifyAreAnswered()
     {
-        using var a = new Phone("ana", 5195);
-        using var b = new Phone("bia", 5196);
+        using var a = new Phone("ana", 15195);
+        using var b = new Phone("bia", 15196);
         var got = new TaskCompletionSource<(string, string)>();
         b.Sip.MessageReceived += (from, text) => got.TrySetResult((from, text));
         Assert.True(a.Ui.Run(() => a.Sip.SendMessage(b.Uri, "olá, tudo bem?")));
@@ -336,11 +302,11 @@ Content-Length: 0
         int port = ((IPEndPoint)raw.Client.LocalEndPoint).Port;
         string Send(string method, string extra, string body)
         {
-            var msg = $"{method} sip:bia@127.0.0.1:5196 SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:{port};branch=z9hG4bK{Guid.NewGuid():N}\r\n" +
+            var msg = $"{method} sip:bia@127.0.0.1:15196 SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:{port};branch=z9hG4bK{Guid.NewGuid():N}\r\n" +
                       $"From: <sip:vm@127.0.0.1:{port}>;tag=1\r\nTo: <sip:bia@127.0.0.1>\r\nCall-ID: {Guid.NewGuid():N}\r\nCSeq: 1 {method}\r\n" +
                       extra + $"Content-Length: {Encoding.UTF8.GetByteCount(body)}\r\n\r\n" + body;
             var bytes = Encoding.UTF8.GetBytes(msg);
-            raw.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, 5196));
+            raw.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, 15196));
             IPEndPoint? from = null;
             return Encoding.UTF8.GetString(raw.Receive(ref from)).Split('\r')[0];
         }
@@ -354,10 +320,10 @@ Content-Length: 0
     [Fact]
     public void UdpInviteIsRetransmittedAndABusyAnswerIsAcked()
     {
-        using var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 5197));
+        using var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 15197));
         peer.Client.ReceiveTimeout = 6000;
-        using var a = new Phone("ana", 5198);
-        a.Ui.Run(() => a.Sip.Dial("ze@127.0.0.1:5197"));
+        using var a = new Phone("ana", 15198);
+        a.Ui.Run(() => a.Sip.Dial("ze@127.0.0.1:15197"));
         IPEndPoint? from = null;
         var first = Encoding.UTF8.GetString(peer.Receive(ref from));
         var sw = Stopwatch.StartNew();
@@ -373,147 +339,35 @@ Content-Length: 0
         var bytes = Encoding.UTF8.GetBytes(busy);
         peer.Send(bytes, bytes.Length, from);
         var ack = Encoding.UTF8.GetString(peer.Receive(ref from));
-        Assert.StartsWith("ACK sip:ze@127.0.0.1:5197 SIP/2.0", ack);
+        Assert.StartsWith("ACK sip:ze@127.0.0.1:15197 SIP/2.0", ack);
         Assert.Equal(Header(first, "Via"), Header(ack, "Via"));
         Assert.Equal("Ocupado", Record(a).Info);
     }
 
     // sipp como par real: chama o motor tocando um pcap G.711 e depois desliga
-    private const string SippCaller = @"<?xml version=""1.0"" encoding=""ISO-8859-1"" ?>
-<scenario name=""chamador"">
-  <send retrans=""500""><![CDATA[
-INVITE sip:[service]@[remote_ip]:[remote_port] SIP/2.0
-Via: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]
-From: ""Sipp"" <sip:sipp@[local_ip]:[local_port]>;tag=[pid]c[call_number]
-To: <sip:[service]@[remote_ip]:[remote_port]>
-Call-ID: [call_id]
-CSeq: 1 INVITE
-Contact: sip:sipp@[local_ip]:[local_port]
-Max-Forwards: 70
-Content-Type: application/sdp
-Content-Length: [len]
-
-v=0
-o=user1 53655765 2353687637 IN IP4 [local_ip]
-s=-
-c=IN IP4 [local_ip]
-t=0 0
-m=audio [auto_media_port] RTP/AVP 8 101
-a=rtpmap:8 PCMA/8000
-a=rtpmap:101 telephone-event/8000
-]]></send>
-  <recv response=""100"" optional=""true"" />
-  <recv response=""180"" optional=""true"" />
-  <recv response=""200"" />
-  <send><![CDATA[
-ACK sip:[service]@[remote_ip]:[remote_port] SIP/2.0
-Via: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]
-From: ""Sipp"" <sip:sipp@[local_ip]:[local_port]>;tag=[pid]c[call_number]
-To: <sip:[service]@[remote_ip]:[remote_port]>[peer_tag_param]
-Call-ID: [call_id]
-CSeq: 1 ACK
-Max-Forwards: 70
-Content-Length: 0
-
-]]></send>
-  <nop><action><exec play_pcap_audio=""/usr/share/sip-tester/g711a.pcap"" /></action></nop>
-  <pause milliseconds=""2500"" />
-  <send retrans=""500""><![CDATA[
-BYE sip:[service]@[remote_ip]:[remote_port] SIP/2.0
-Via: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]
-From: ""Sipp"" <sip:sipp@[local_ip]:[local_port]>;tag=[pid]c[call_number]
-To: <sip:[service]@[remote_ip]:[remote_port]>[peer_tag_param]
-Call-ID: [call_id]
-CSeq: 2 BYE
-Max-Forwards: 70
-Content-Length: 0
-
-]]></send>
-  <recv response=""200"" />
-</scenario>";
+    private static string Request(string method, string cseq, string extra = "", string body = "") =>
+        $"<send retrans=\"500\"><![CDATA[\n{method} sip:[service]@[remote_ip]:[remote_port] SIP/2.0\nVia: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]\n" +
+        $"From: \"Sipp\" <sip:sipp@[local_ip]:[local_port]>;tag=[pid]c[call_number]\nTo: <sip:[service]@[remote_ip]:[remote_port]>{(method == "INVITE" ? "" : "[peer_tag_param]")}\n" +
+        $"Call-ID: [call_id]\nCSeq: {cseq} {method}\nContact: sip:sipp@[local_ip]:[local_port]\nMax-Forwards: 70\n{extra}Content-Length: [len]\n\n{body}]]></send>\n";
+    private static readonly string SippCaller = Scenario(
+        Request("INVITE", "1", "Content-Type: application/sdp\n", string.Format(Sdp, "[auto_media_port]")) +
+        "<recv response=\"100\" optional=\"true\" />\n<recv response=\"180\" optional=\"true\" />\n<recv response=\"200\" />\n" +
+        Request("ACK", "1").Replace(" retrans=\"500\"", "") +
+        "<nop><action><exec play_pcap_audio=\"/usr/share/sip-tester/g711a.pcap\" /></action></nop>\n<pause milliseconds=\"2500\" />\n" +
+        Request("BYE", "2") + "<recv response=\"200\" />\n");
 
     // sipp como par real: pede digest (401) no INVITE, atende e devolve o RTP (-rtp_echo) até o BYE
-    private const string SippCallee = @"<?xml version=""1.0"" encoding=""ISO-8859-1"" ?>
-<scenario name=""atendedor"">
-  <recv request=""INVITE"" />
-  <send><![CDATA[
-SIP/2.0 401 Unauthorized
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]a[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-WWW-Authenticate: Digest realm=""fentanor.test"", nonce=""[pid]x[call_number]"", qop=""auth""
-Content-Length: 0
-
-]]></send>
-  <recv request=""ACK"" />
-  <recv request=""INVITE"">
-    <action><verifyauth assign_to=""ok"" username=""ana"" password=""segredo"" /></action>
-  </recv>
-  <nop test=""ok"" next=""good"" />
-  <send next=""end""><![CDATA[
-SIP/2.0 403 Forbidden
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]a[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-Content-Length: 0
-
-]]></send>
-  <label id=""good"" />
-  <send><![CDATA[
-SIP/2.0 180 Ringing
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]a[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-Content-Length: 0
-
-]]></send>
-  <send retrans=""500""><![CDATA[
-SIP/2.0 200 OK
-[last_Via:]
-[last_From:]
-[last_To:];tag=[pid]a[call_number]
-[last_Call-ID:]
-[last_CSeq:]
-Contact: <sip:[local_ip]:[local_port]>
-Content-Type: application/sdp
-Content-Length: [len]
-
-v=0
-o=user1 53655765 2353687637 IN IP4 [local_ip]
-s=-
-c=IN IP4 [local_ip]
-t=0 0
-m=audio [media_port] RTP/AVP 8 101
-a=rtpmap:8 PCMA/8000
-a=rtpmap:101 telephone-event/8000
-]]></send>
-  <recv request=""ACK"" />
-  <recv request=""BYE"" />
-  <send><![CDATA[
-SIP/2.0 200 OK
-[last_Via:]
-[last_From:]
-[last_To:]
-[last_Call-ID:]
-[last_CSeq:]
-Content-Length: 0
-
-]]></send>
-  <label id=""end"" />
-</scenario>";
+    private static readonly string SippCallee = Scenario("<recv request=\"INVITE\" />\n" + Reply("401 Unauthorized", Challenge) +
+        "<recv request=\"ACK\" />\n" + CheckAuth("ana", Reply("403 Forbidden", "", " next=\"end\"")) + Reply("180 Ringing") +
+        Reply("200 OK", "Contact: <sip:[local_ip]:[local_port]>\n", " retrans=\"500\"", body: string.Format(Sdp, "[media_port]")) +
+        "<recv request=\"ACK\" />\n<recv request=\"BYE\" />\n" + Reply("200 OK", tag: "") + "<label id=\"end\" />\n");
 
     [Fact]
     public void CallsWithSippBothWaysCarryAudio()
     {
         var folder = TestData.File("gravacoes");
-        using var a = new Phone("ana", 5199, s => { s.AutoAnswer = true; s.AutoRecord = true; s.RecordingFolder = folder; s.Accounts[0].Password = "segredo"; });
-        using (var caller = new Sipp(5280, SippCaller, "127.0.0.1:5199 -s ana"))
+        using var a = new Phone("ana", 15199, s => { s.AutoAnswer = true; s.AutoRecord = true; s.RecordingFolder = folder; s.Accounts[0].Password = "segredo"; });
+        using (var caller = new Sipp(15280, SippCaller, "127.0.0.1:15199 -s ana"))
         {
             var call = a.WaitCall(c => c.State == CallState.Connected);
             Assert.Equal(("sipp", "Sipp"), (call.Number, call.Name));
@@ -530,9 +384,9 @@ Content-Length: 0
             for (int i = 0; i + 1 < buf.Length; i += 2) peak = Math.Max(peak, Math.Abs((int)BitConverter.ToInt16(buf, i)));
             Assert.True(peak > 2000, "pico " + peak);
         }
-        using (var callee = new Sipp(5281, SippCallee, "-rtp_echo -mp 5282"))
+        using (var callee = new Sipp(15281, SippCallee, "-rtp_echo -mp 15282"))
         {
-            var call = a.Ui.Run(() => a.Sip.Dial("300@127.0.0.1:5281"))!;
+            var call = a.Ui.Run(() => a.Sip.Dial("300@127.0.0.1:15281"))!;
             Assert.True(WaitFor(() => call.State == CallState.Connected));
             // o que o motor envia volta pelo eco do sipp
             Assert.True(WaitFor(() => call.Audio.FramesReceived > 20 && call.Audio.FramesSent > 20), call.Audio.FramesReceived.ToString());

@@ -37,6 +37,7 @@ public class SIPTransport
         public DateTime Created = DateTime.UtcNow;
         public volatile bool Acked;
         public Action<SIPRequest>? OnCancel;
+        public SIPRequest? CancelPending;   // CANCEL chegou antes de o user agent assumir o INVITE
     }
 
     private readonly ConcurrentDictionary<string, ClientTx> clientTx = new();
@@ -66,8 +67,6 @@ public class SIPTransport
                 ?? throw new ApplicationException("Nenhum canal SIP " + protocol + " aberto.");
     }
 
-    internal bool HasChannel(SIPProtocolsEnum protocol) { lock (channels) return channels.Any(c => c.Protocol == protocol); }
-
     /// <summary>Endereço/porta locais que o outro lado vê para <paramref name="dst"/> (Via, Contact, SDP).</summary>
     internal SIPEndPoint GetLocalEndPoint(SIPEndPoint dst)
     {
@@ -95,7 +94,7 @@ public class SIPTransport
     public Task SendResponseAsync(SIPResponse resp)
     {
         if (resp.RemoteSIPEndPoint == null) return Task.CompletedTask;
-        string key = resp.Header.Branch + "|" + (resp.Header.CSeqMethod == SIPMethodsEnum.ACK ? "INVITE" : resp.Header.CSeqMethod.ToString());
+        string key = resp.Header.Branch + "|" + resp.Header.CSeqMethod;
         if (serverTx.TryGetValue(key, out var tx))
         {
             tx.Last = resp;
@@ -153,12 +152,18 @@ public class SIPTransport
     internal async Task<SIPResponse?> SendRequestAsync(SIPRequest req, SIPEndPoint dst, Action<SIPResponse>? provisional = null, int timeoutMs = SIPConstants.TimerB)
     {
         var tx = new ClientTx { Request = req, Dst = dst, Provisional = provisional };
-        try { await SendRequestRaw(req, dst); }
-        catch (Exception) { return null; }
+        if (req.Header.Vias.Count == 0)
+        {
+            var local = GetLocalEndPoint(dst);
+            req.Header.Vias.Add($"SIP/2.0/{dst.Protocol.ToString().ToUpperInvariant()} {local.Address}:{local.Port};branch={SIPConstants.NewBranch()};rport");
+        }
+        // registrada antes de enviar: por TCP/TLS a resposta pode chegar antes do envio terminar
         string key = req.Header.Branch + "|" + req.Method;
         clientTx[key] = tx;
         try
         {
+            try { await SendRequestRaw(req, dst); }
+            catch (Exception) { return null; }
             bool invite = req.Method == SIPMethodsEnum.INVITE;
             int wait = SIPConstants.T1, spent = 0;
             var start = DateTime.UtcNow;
@@ -172,7 +177,7 @@ public class SIPTransport
                 if (spent >= timeoutMs || shutdown) return null;
                 if (dst.Protocol == SIPProtocolsEnum.udp && !tx.GotResponse)
                     try { await SendRequestRaw(req, dst); } catch { }
-                wait = invite ? wait * 2 : Math.Min(wait * 2, tx.GotResponse ? SIPConstants.T2 : SIPConstants.T2);
+                wait = invite ? wait * 2 : Math.Min(wait * 2, SIPConstants.T2);
                 wait = Math.Min(wait, Math.Max(1, timeoutMs - spent));
             }
         }
@@ -198,7 +203,9 @@ public class SIPTransport
     /// <summary>Where a CANCEL for this INVITE goes.</summary>
     internal void OnCancel(SIPRequest invite, Action<SIPRequest> handler)
     {
-        if (serverTx.TryGetValue(invite.Header.Branch + "|INVITE", out var tx)) tx.OnCancel = handler;
+        if (!serverTx.TryGetValue(invite.Header.Branch + "|INVITE", out var tx)) return;
+        tx.OnCancel = handler;
+        if (tx.CancelPending != null) handler(tx.CancelPending);
     }
 
     // ------------------------------------------------------------------ recepção
@@ -218,14 +225,15 @@ public class SIPTransport
     private void OnResponse(SIPResponse resp)
     {
         SIPResponseInTraceEvent?.Invoke(resp.LocalSIPEndPoint!, resp.RemoteSIPEndPoint!, resp);
-        string key = resp.Header.Branch + "|" + resp.Header.CSeqMethod;
-        if (!clientTx.TryGetValue(key, out var tx))
+        // 200 do INVITE retransmitido (o ACK se perdeu): repete o ACK
+        if (resp.Header.CSeqMethod == SIPMethodsEnum.INVITE && resp.IsSuccessStatusCode
+            && acks2xx.TryGetValue(resp.Header.CallId + "|" + resp.Header.CSeq, out var a))
         {
-            if (resp.Header.CSeqMethod == SIPMethodsEnum.INVITE && resp.IsSuccessStatusCode
-                && acks2xx.TryGetValue(resp.Header.CallId + "|" + resp.Header.CSeq, out var a))
-                _ = SendRequestRaw(a.ack, a.dst);
+            _ = SendRequestRaw(a.ack, a.dst);
             return;
         }
+        string key = resp.Header.Branch + "|" + resp.Header.CSeqMethod;
+        if (!clientTx.TryGetValue(key, out var tx)) return;
         tx.GotResponse = true;
         if (resp.StatusCode < 200)
         {
@@ -285,10 +293,10 @@ public class SIPTransport
 
             if (req.Method == SIPMethodsEnum.CANCEL)
             {
-                if (serverTx.TryGetValue(branch + "|INVITE", out var inv) && inv.OnCancel != null)
+                if (serverTx.TryGetValue(branch + "|INVITE", out var inv) && (inv.Last == null || inv.Last.StatusCode < 200))
                 {
                     _ = SendResponseAsync(SIPResponse.GetResponse(req, SIPResponseStatusCodesEnum.Ok, null));
-                    inv.OnCancel(req);
+                    if (inv.OnCancel != null) inv.OnCancel(req); else inv.CancelPending = req;
                 }
                 else _ = SendResponseAsync(SIPResponse.GetResponse(req, SIPResponseStatusCodesEnum.CallLegTransactionDoesNotExist, null));
                 return;
