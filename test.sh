@@ -10,6 +10,7 @@ if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
+dotnet build stubs/PanelServer -nologo -v q
 dotnet build tests/FentaNor.Tests -nologo -v q
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
 export MONO_IOMAP=all MONO_WINFORMS_XIM_STYLE=disabled
