@@ -67,6 +67,7 @@ internal sealed class PanelStandIn : IDisposable
     }
 }
 
+[Collection("Painel")]   // the session file is shared
 public class PanelTests : IDisposable
 {
     private readonly PanelStandIn server = new();
