@@ -1,4 +1,3 @@
-using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using FentaNor.Online;
@@ -15,20 +14,33 @@ public class NoticeTests : IDisposable
     public NoticeTests() => PanelSync.Interval = TimeSpan.FromMinutes(10);
     public void Dispose() => server.Dispose();
 
-    /// <summary>Runs the test on its own STA thread with a WinForms message loop, as the main window runs.</summary>
-    static void OnUi(Func<Task> body)
+    /// <summary>One STA thread with a WinForms message loop for every test here, as the main window runs.</summary>
+    static readonly SynchronizationContext Ui = StartUi();
+
+    static SynchronizationContext StartUi()
     {
-        Exception? error = null;
+        var ready = new TaskCompletionSource<SynchronizationContext>();
         var t = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            body().ContinueWith(r => { error = r.Exception?.InnerException; Application.ExitThread(); }, TaskScheduler.FromCurrentSynchronizationContext());
+            var ctx = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(ctx);
+            ready.SetResult(ctx);
             Application.Run();
-        });
+        }) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
-        Assert.True(t.Join(TimeSpan.FromSeconds(90)), "tempo esgotado");
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        return ready.Task.Result;
+    }
+
+    static void OnUi(Func<Task> body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        Ui.Post(async _ =>
+        {
+            try { await body(); done.SetResult(true); }
+            catch (Exception ex) { done.SetException(ex); }
+        }, null);
+        Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "tempo esgotado");
     }
 
     static Task Until(Func<bool> ok) => Until(() => Task.FromResult(ok()));
