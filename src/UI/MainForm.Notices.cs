@@ -40,7 +40,7 @@ internal sealed partial class MainForm
             foreach (var c in r["comandos"]?.AsArray() ?? [])
                 if (c is not null && commandsSeen.Add((int)c["id"]!)) RunPanelCommand(c);
         }
-        catch (Exception ex) { Trace.WriteLine("avisos: " + ex.Message); }
+        catch (Exception ex) { sip.Log("Avisos do painel: " + ex.Message); }
     }
 
     private async Task ShowNoticeAsync(PanelNotice a)
