@@ -6,7 +6,7 @@ using FentaNor.UI;
 namespace FentaNor.Tests;
 
 /// <summary>Notices, panel commands and the migration download, posted by the stand-in's admin.</summary>
-[Collection("Painel")]
+[Collection("MainForm")]
 public class NoticeTests : IDisposable
 {
     private readonly PanelStandIn server = new();

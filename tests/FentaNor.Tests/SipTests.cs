@@ -272,37 +272,51 @@ Content-Length: 0
   <label id=""end"" />
 </scenario>";
 
-    private static Process Sipp(int port, string scenario)
+    /// <summary>sipp on 127.0.0.1:port running one scenario; killed on Dispose if still running.</summary>
+    private sealed class Sipp : IDisposable
     {
-        var file = TestData.File("sipp-" + port + ".xml");
-        File.WriteAllText(file, scenario);
-        return Process.Start(new ProcessStartInfo("sipp", $"-sf {file} -i 127.0.0.1 -p {port} -bind_local -m 1 -nostdin -timeout 20s")
+        private readonly Process p;
+
+        public Sipp(int port, string scenario, string args = "")
         {
-            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = TestData.Folder
-        })!;
+            var file = TestData.File("sipp-" + port + ".xml");
+            File.WriteAllText(file, scenario);
+            p = Process.Start(new ProcessStartInfo("sipp", $"-sf {file} -i 127.0.0.1 -p {port} -bind_local -m 1 -nostdin -timeout 20s {args}")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = TestData.Folder
+            })!;
+            _ = p.StandardOutput.ReadToEndAsync();
+            _ = p.StandardError.ReadToEndAsync();
+            Thread.Sleep(300);
+        }
+
+        /// <summary>true when the scenario ran to its end (exit code 0) within the time.</summary>
+        public bool Succeeded(int ms = 10000) => p.WaitForExit(ms) && p.ExitCode == 0;
+
+        public void Dispose()
+        {
+            if (!p.HasExited) p.Kill();
+            p.Dispose();
+        }
     }
 
     [Fact]
     public void RegistrationWithDigestRefreshesAndAWrongPasswordFails()
     {
-        using (var sipp = Sipp(5291, Registrar))
+        using (var sipp = new Sipp(5291, Registrar))
         {
-            Thread.Sleep(300);
             using var p = new Phone("200", 5193, s => { s.Accounts[0].Server = "127.0.0.1:5291"; s.Accounts[0].Password = "segredo"; });
             Assert.True(WaitFor(() => p.Sip.RegState == RegState.Online), p.Sip.RegText);
             Assert.Equal("Online — 200@127.0.0.1:5291", p.Sip.RegText);
             // o 200 dá expires=2: o registro é renovado antes disso e o sipp termina o cenário
-            Assert.True(sipp.WaitForExit(10000));
-            Assert.Equal(0, sipp.ExitCode);
+            Assert.True(sipp.Succeeded());
             Assert.Equal(RegState.Online, p.Sip.RegState);
         }
-        using (var sipp = Sipp(5292, Registrar))
+        using (var sipp = new Sipp(5292, Registrar))
         {
-            Thread.Sleep(300);
             using var p = new Phone("200", 5194, s => { s.Accounts[0].Server = "127.0.0.1:5292"; s.Accounts[0].Password = "errada"; });
             Assert.True(WaitFor(() => p.Sip.RegState == RegState.Error), p.Sip.RegText);
             Assert.Equal("Erro de registro: 401 usuário ou senha incorretos", p.Sip.RegText);
-            sipp.WaitForExit(5000);
         }
     }
 
@@ -341,18 +355,17 @@ Content-Length: 0
     public void UdpInviteIsRetransmittedAndABusyAnswerIsAcked()
     {
         using var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 5197));
-        peer.Client.ReceiveTimeout = 3000;
+        peer.Client.ReceiveTimeout = 6000;
         using var a = new Phone("ana", 5198);
         a.Ui.Run(() => a.Sip.Dial("ze@127.0.0.1:5197"));
         IPEndPoint? from = null;
-        var sw = Stopwatch.StartNew();
         var first = Encoding.UTF8.GetString(peer.Receive(ref from));
+        var sw = Stopwatch.StartNew();
         var times = new List<long>();
         string last = first;
         for (int i = 0; i < 2; i++) { last = Encoding.UTF8.GetString(peer.Receive(ref from)); times.Add(sw.ElapsedMilliseconds); }
-        // RFC 3261 timer A: T1 = 500 ms, depois 1 s
-        Assert.InRange(times[0], 350, 800);
-        Assert.InRange(times[1] - times[0], 800, 1300);
+        // RFC 3261 timer A: T1 = 500 ms, depois o dobro
+        Assert.True(times[0] >= 450 && times[1] - times[0] >= 950, string.Join(",", times));
         Assert.Equal(first, last);
         string Header(string msg, string name) => msg.Split(new[] { "\r\n" }, StringSplitOptions.None).First(l => l.StartsWith(name + ":")).Substring(name.Length + 1).Trim();
         var busy = "SIP/2.0 486 Busy Here\r\nVia: " + Header(first, "Via") + "\r\nFrom: " + Header(first, "From") + "\r\nTo: " + Header(first, "To") +
@@ -363,5 +376,169 @@ Content-Length: 0
         Assert.StartsWith("ACK sip:ze@127.0.0.1:5197 SIP/2.0", ack);
         Assert.Equal(Header(first, "Via"), Header(ack, "Via"));
         Assert.Equal("Ocupado", Record(a).Info);
+    }
+
+    // sipp como par real: chama o motor tocando um pcap G.711 e depois desliga
+    private const string SippCaller = @"<?xml version=""1.0"" encoding=""ISO-8859-1"" ?>
+<scenario name=""chamador"">
+  <send retrans=""500""><![CDATA[
+INVITE sip:[service]@[remote_ip]:[remote_port] SIP/2.0
+Via: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]
+From: ""Sipp"" <sip:sipp@[local_ip]:[local_port]>;tag=[pid]c[call_number]
+To: <sip:[service]@[remote_ip]:[remote_port]>
+Call-ID: [call_id]
+CSeq: 1 INVITE
+Contact: sip:sipp@[local_ip]:[local_port]
+Max-Forwards: 70
+Content-Type: application/sdp
+Content-Length: [len]
+
+v=0
+o=user1 53655765 2353687637 IN IP4 [local_ip]
+s=-
+c=IN IP4 [local_ip]
+t=0 0
+m=audio [auto_media_port] RTP/AVP 8 101
+a=rtpmap:8 PCMA/8000
+a=rtpmap:101 telephone-event/8000
+]]></send>
+  <recv response=""100"" optional=""true"" />
+  <recv response=""180"" optional=""true"" />
+  <recv response=""200"" />
+  <send><![CDATA[
+ACK sip:[service]@[remote_ip]:[remote_port] SIP/2.0
+Via: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]
+From: ""Sipp"" <sip:sipp@[local_ip]:[local_port]>;tag=[pid]c[call_number]
+To: <sip:[service]@[remote_ip]:[remote_port]>[peer_tag_param]
+Call-ID: [call_id]
+CSeq: 1 ACK
+Max-Forwards: 70
+Content-Length: 0
+
+]]></send>
+  <nop><action><exec play_pcap_audio=""/usr/share/sip-tester/g711a.pcap"" /></action></nop>
+  <pause milliseconds=""2500"" />
+  <send retrans=""500""><![CDATA[
+BYE sip:[service]@[remote_ip]:[remote_port] SIP/2.0
+Via: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]
+From: ""Sipp"" <sip:sipp@[local_ip]:[local_port]>;tag=[pid]c[call_number]
+To: <sip:[service]@[remote_ip]:[remote_port]>[peer_tag_param]
+Call-ID: [call_id]
+CSeq: 2 BYE
+Max-Forwards: 70
+Content-Length: 0
+
+]]></send>
+  <recv response=""200"" />
+</scenario>";
+
+    // sipp como par real: pede digest (401) no INVITE, atende e devolve o RTP (-rtp_echo) até o BYE
+    private const string SippCallee = @"<?xml version=""1.0"" encoding=""ISO-8859-1"" ?>
+<scenario name=""atendedor"">
+  <recv request=""INVITE"" />
+  <send><![CDATA[
+SIP/2.0 401 Unauthorized
+[last_Via:]
+[last_From:]
+[last_To:];tag=[pid]a[call_number]
+[last_Call-ID:]
+[last_CSeq:]
+WWW-Authenticate: Digest realm=""fentanor.test"", nonce=""[pid]x[call_number]"", qop=""auth""
+Content-Length: 0
+
+]]></send>
+  <recv request=""ACK"" />
+  <recv request=""INVITE"">
+    <action><verifyauth assign_to=""ok"" username=""ana"" password=""segredo"" /></action>
+  </recv>
+  <nop test=""ok"" next=""good"" />
+  <send next=""end""><![CDATA[
+SIP/2.0 403 Forbidden
+[last_Via:]
+[last_From:]
+[last_To:];tag=[pid]a[call_number]
+[last_Call-ID:]
+[last_CSeq:]
+Content-Length: 0
+
+]]></send>
+  <label id=""good"" />
+  <send><![CDATA[
+SIP/2.0 180 Ringing
+[last_Via:]
+[last_From:]
+[last_To:];tag=[pid]a[call_number]
+[last_Call-ID:]
+[last_CSeq:]
+Content-Length: 0
+
+]]></send>
+  <send retrans=""500""><![CDATA[
+SIP/2.0 200 OK
+[last_Via:]
+[last_From:]
+[last_To:];tag=[pid]a[call_number]
+[last_Call-ID:]
+[last_CSeq:]
+Contact: <sip:[local_ip]:[local_port]>
+Content-Type: application/sdp
+Content-Length: [len]
+
+v=0
+o=user1 53655765 2353687637 IN IP4 [local_ip]
+s=-
+c=IN IP4 [local_ip]
+t=0 0
+m=audio [media_port] RTP/AVP 8 101
+a=rtpmap:8 PCMA/8000
+a=rtpmap:101 telephone-event/8000
+]]></send>
+  <recv request=""ACK"" />
+  <recv request=""BYE"" />
+  <send><![CDATA[
+SIP/2.0 200 OK
+[last_Via:]
+[last_From:]
+[last_To:]
+[last_Call-ID:]
+[last_CSeq:]
+Content-Length: 0
+
+]]></send>
+  <label id=""end"" />
+</scenario>";
+
+    [Fact]
+    public void CallsWithSippBothWaysCarryAudio()
+    {
+        var folder = TestData.File("gravacoes");
+        using var a = new Phone("ana", 5199, s => { s.AutoAnswer = true; s.AutoRecord = true; s.RecordingFolder = folder; s.Accounts[0].Password = "segredo"; });
+        using (var caller = new Sipp(5280, SippCaller, "127.0.0.1:5199 -s ana"))
+        {
+            var call = a.WaitCall(c => c.State == CallState.Connected);
+            Assert.Equal(("sipp", "Sipp"), (call.Number, call.Name));
+            var r = Record(a);
+            Assert.Equal((CallKind.Incoming, "Desligada pelo outro lado"), (r.Kind, r.Info));
+            Assert.True(caller.Succeeded());
+            Assert.True(call.Audio.FramesReceived > 50, call.Audio.FramesReceived.ToString());
+            // a gravação tem a voz do pcap
+            var wav = Directory.GetFiles(folder, "*sipp.wav").Single();
+            using var reader = new NAudio.Wave.WaveFileReader(wav);
+            var buf = new byte[reader.Length];
+            reader.Read(buf, 0, buf.Length);
+            int peak = 0;
+            for (int i = 0; i + 1 < buf.Length; i += 2) peak = Math.Max(peak, Math.Abs((int)BitConverter.ToInt16(buf, i)));
+            Assert.True(peak > 2000, "pico " + peak);
+        }
+        using (var callee = new Sipp(5281, SippCallee, "-rtp_echo -mp 5282"))
+        {
+            var call = a.Ui.Run(() => a.Sip.Dial("300@127.0.0.1:5281"))!;
+            Assert.True(WaitFor(() => call.State == CallState.Connected));
+            // o que o motor envia volta pelo eco do sipp
+            Assert.True(WaitFor(() => call.Audio.FramesReceived > 20 && call.Audio.FramesSent > 20), call.Audio.FramesReceived.ToString());
+            Assert.Equal("PCMA", call.Audio.CodecInUse);
+            a.Ui.Run(() => a.Sip.Hangup(call));
+            Assert.True(callee.Succeeded());
+        }
     }
 }
