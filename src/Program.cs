@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using FentaNor.Core;
 using FentaNor.UI;
 
@@ -12,12 +13,16 @@ internal static class Program
     [STAThread]
     static int Main(string[] args)
     {
+        if (Online.Updater.HandleStartup(args)) return 0;
         // Modo administrador pedido por HostsManager.TryGrantPermission: libera o arquivo hosts para os usuários
         if (args.Contains("/conceder-permissao-hosts")) return GrantHostsPermission() ? 0 : 1;
+        // Configurações > Aplicativos > Desinstalar
+        if (args.Contains("/desinstalar")) return Setup.Installer.Uninstall() ? 0 : 1;
         // link tel:/callto:/sip: (o Windows chama o exe com o link)
         var link = args.FirstOrDefault(a => a.StartsWith("tel:", StringComparison.OrdinalIgnoreCase)
             || a.StartsWith("callto:", StringComparison.OrdinalIgnoreCase) || a.StartsWith("sip:", StringComparison.OrdinalIgnoreCase));
-        link = link == null ? "" : Uri.UnescapeDataString(link);
+        // tel:/callto: viram o número (o sip: fica como endereço)
+        link = link == null ? "" : Regex.Replace(Uri.UnescapeDataString(link), "^(tel:|callto:(//)?)", "", RegexOptions.IgnoreCase);
         // já está aberto: entrega o link (ou só mostra a janela) e sai
         if (HandOver(link)) return 0;
         Application.EnableVisualStyles();

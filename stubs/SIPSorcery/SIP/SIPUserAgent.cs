@@ -17,7 +17,6 @@ public class SIPServerUserAgent
     /// <summary>The caller gave up (CANCEL): the INVITE got 487.</summary>
     public event Action<SIPServerUserAgent, SIPRequest>? CallCancelled;
 
-    public SIPRequest ClientTransaction => Invite;
     public bool IsCancelled { get; private set; }
 
     internal SIPServerUserAgent(SIPTransport transport, SIPRequest invite)
@@ -89,14 +88,13 @@ public class SIPUserAgent : IDisposable
     private TaskCompletionSource<bool>? ackWait;
     private TaskCompletionSource<bool>? referResult;
     private volatile bool referRinging;
+    private volatile bool transferring, hungUpWhileTransferring;   // REFER recebido em andamento
     private volatile bool remoteOnHold;
     private volatile bool disposed;
     private readonly SemaphoreSlim dialogLock = new(1, 1);
 
     public SIPDialogue? Dialogue { get; private set; }
     public bool IsCallActive { get; private set; }
-    public bool IsOnLocalHold { get; private set; }
-    public bool IsOnRemoteHold => remoteOnHold;
 
     public event Action<SIPUserAgent, SIPResponse>? ClientCallTrying;
     public event Action<SIPUserAgent, SIPResponse>? ClientCallRinging;
@@ -344,15 +342,21 @@ public class SIPUserAgent : IDisposable
             switch (req.Method)
             {
                 case SIPMethodsEnum.ACK:
-                    if (req.Body != null && dlg == Dialogue && media != null && string.IsNullOrEmpty(uas?.Invite.Body)) media.SetRemoteAnswer(req.Body);
-                    if (req.Body != null) media?.StartMedia();
+                    // ACK com SDP: resposta à oferta que mandamos no 200 (INVITE ou re-INVITE sem SDP)
+                    if (req.Body != null && dlg == Dialogue && media != null && media.SetRemoteAnswer(req.Body))
+                    {
+                        media.StartMedia();
+                        if (IsCallActive) CheckRemoteHold();
+                    }
                     ackWait?.TrySetResult(true);
                     break;
                 case SIPMethodsEnum.BYE:
                     Respond(req, SIPResponseStatusCodesEnum.Ok);
                     transport.UnregisterDialog(dlg.CallId, dlg.LocalTag);
                     if (dlg != Dialogue) break;          // diálogo antigo, cedido a uma transferência
-                    IsCallActive = false;
+                    // quem transferiu desligou antes do fim: a chamada segue viva até o resultado da transferência
+                    if (transferring) hungUpWhileTransferring = true;
+                    else IsCallActive = false;
                     OnCallHungup?.Invoke(dlg);
                     break;
                 case SIPMethodsEnum.INVITE:
@@ -448,17 +452,9 @@ public class SIPUserAgent : IDisposable
         finally { dialogLock.Release(); }
     }
 
-    public void PutOnHold()
-    {
-        IsOnLocalHold = true;
-        _ = ReInvite("sendonly");
-    }
+    public void PutOnHold() => _ = ReInvite("sendonly");
 
-    public void TakeOffHold()
-    {
-        IsOnLocalHold = false;
-        _ = ReInvite("sendrecv");
-    }
+    public void TakeOffHold() => _ = ReInvite("sendrecv");
 
     /// <summary>RFC 4733 telephone-event (0-9, * = 10, # = 11).</summary>
     public Task SendDtmf(byte key) => media?.SendDtmfEvent(key, 100) ?? Task.CompletedTask;
@@ -523,6 +519,8 @@ public class SIPUserAgent : IDisposable
 
     private async Task RunTransfer(SIPDialogue dlg, SIPRequest refer, SIPUserField referTo)
     {
+        transferring = true;
+        hungUpWhileTransferring = false;
         await Notify(dlg, "SIP/2.0 100 Trying", false);
         var target = referTo.URI.CopyWithoutHeaders();
         var headers = new List<string>();
@@ -542,11 +540,13 @@ public class SIPUserAgent : IDisposable
         try
         {
             if (media != null) media.LocalDirection = "sendrecv";
-            r = await Invite(cd, _ => { }, p => _ = Notify(dlg, $"SIP/2.0 {p.StatusCode} {p.ReasonPhrase}", false));
+            r = await Invite(cd, _ => { }, p => { if (!hungUpWhileTransferring) _ = Notify(dlg, $"SIP/2.0 {p.StatusCode} {p.ReasonPhrase}", false); });
         }
         catch (Exception ex) { r = (null, null, ex.Message); }
         var fin = r.final;
-        await Notify(dlg, fin != null ? $"SIP/2.0 {fin.StatusCode} {fin.ReasonPhrase}" : "SIP/2.0 408 Request Timeout", true);
+        if (!hungUpWhileTransferring) await Notify(dlg, fin != null ? $"SIP/2.0 {fin.StatusCode} {fin.ReasonPhrase}" : "SIP/2.0 408 Request Timeout", true);
+        transferring = false;
+        if (r.dialogue == null && hungUpWhileTransferring) IsCallActive = false;
         if (r.dialogue != null)
         {
             // a chamada continua com o destino; o diálogo antigo só responde ao BYE de quem transferiu
