@@ -187,7 +187,7 @@ internal sealed partial class MigrationForm : Form
         if (offer.Sha256.Length > 0)
         {
             string hash;
-            using (var fs = File.OpenRead(path)) // Mono: FileStream sem IAsyncDisposable
+            await using (var fs = File.OpenRead(path))
             {
                 hash = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(fs));
             }
