@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
+using FentaNor.Core;
 using FentaNor.Online;
 using FentaNor.UI;
 
@@ -56,6 +57,7 @@ public class NoticeTests : IDisposable
 
     async Task<MainForm> MainWindowAsync()
     {
+        Storage.Save("settings.json", new AppSettings { RunAtStartup = false, MinimizeToTrayOnClose = false, NeverOfferInstall = true });
         var form = new MainForm();
         form.Show();
         Assert.Null(await form.panel.LoginAsync(server.Url, "ana", "ana123"));
