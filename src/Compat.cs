@@ -10,7 +10,7 @@ internal static class Compat
     {
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-        public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
+        public static long Clamp(long value, long min, long max) => value < min ? min : value > max ? max : value;
     }
 
     extension(Environment)
