@@ -77,7 +77,7 @@ public sealed class AudioEngine : IDisposable
             int n = src.Read(buffer, offset, count);
             // Only the n samples actually read are cleared; the rest of the buffer is left as the
             // source wrote it.
-            if (muted()) Array.Clear(buffer, offset, n);
+            if (muted()) for (int i = 0; i < n; i++) buffer[offset + i] = 0;
             return n;
         }
     }

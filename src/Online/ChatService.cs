@@ -19,7 +19,7 @@ public sealed record ChatMessage(long Id, string Canal, int De, string DeNome, s
 /// Busca mensagens novas enquanto logado, com a janela aberta ou não, para a janela principal avisar.</summary>
 internal sealed class ChatService
 {
-    static readonly JsonSerializerOptions Json = PanelSync.Json;
+    static readonly JsonSerializerOptions Json = PanelJson.Options;
     static readonly HttpClient http = new() { Timeout = TimeSpan.FromMinutes(2) };
 
     private readonly PanelSync panel;

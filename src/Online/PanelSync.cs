@@ -23,6 +23,19 @@ public sealed class SipProvision
 }
 
 /// <summary>
+/// Opções de JSON do painel, num tipo à parte: ler <see cref="PanelSync.AppVersion"/> não carrega System.Text.Json
+/// (o modo administrador da atualização roda o exe baixado sozinho, sem as DLLs ao lado).
+/// </summary>
+internal static class PanelJson
+{
+    internal static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
+    {
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        Converters = { new JsonStringEnumConverter() },
+    };
+}
+
+/// <summary>
 /// Ligação com o painel web: login (token), fila de histórico/transferências em disco, contatos da empresa,
 /// DND/atendimento automático/escala definidos pelo painel, equipe. Protocolo: POST {Url}?acao=nome com JSON,
 /// resposta {"ok":true,...} ou {"ok":false,"erro":"..."}. Só trabalha depois do login.
@@ -32,12 +45,6 @@ internal sealed class PanelSync
     public static string AppVersion => typeof(PanelSync).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
     /// <summary>Intervalo da consulta ao painel enquanto logado.</summary>
     internal static TimeSpan Interval = TimeSpan.FromSeconds(10);
-
-    internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
-    {
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-        Converters = { new JsonStringEnumConverter() },
-    };
 
     sealed class Session
     {
@@ -94,7 +101,9 @@ internal sealed class PanelSync
     public event Action? SettingsChanged;
     public event Action? TeamChanged;
     /// <summary>Cada resposta de "sincronizar" (outros módulos leem seus campos).</summary>
-    internal event Action<JsonObject>? Synced;
+    internal event SyncedHandler? Synced;
+    /// <summary>Delegate próprio: um Action&lt;JsonObject&gt; carregaria System.Text.Json junto com a classe.</summary>
+    internal delegate void SyncedHandler(JsonObject resposta);
 
     /// <summary>"painel.example" → "https://painel.example/api.php"; endereço malformado lança exceção.</summary>
     public static string NormalizeUrl(string text)
@@ -113,7 +122,7 @@ internal sealed class PanelSync
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Post, Url + "?acao=" + Uri.EscapeDataString(acao));
-            req.Content = new StringContent(JsonSerializer.Serialize(dados ?? new { }, Json), Encoding.UTF8, "application/json");
+            req.Content = new StringContent(JsonSerializer.Serialize(dados ?? new { }, PanelJson.Options), Encoding.UTF8, "application/json");
             if (token.Length > 0) req.Headers.Authorization = new("Bearer", token);
             using var resp = await http.SendAsync(req);
             var texto = await resp.Content.ReadAsStringAsync();
@@ -297,7 +306,7 @@ internal sealed class PanelSync
         if (fora != ForaDeEscala) { ForaDeEscala = fora; changed = true; }
         if (changed) SettingsChanged?.Invoke();
 
-        var team = r["equipe"]?.Deserialize<List<TeamMember>>(Json);
+        var team = r["equipe"]?.Deserialize<List<TeamMember>>(PanelJson.Options);
         if (team != null || Team != null)
         {
             Team = team;
@@ -324,7 +333,7 @@ internal sealed class PanelSync
     {
         var (r, erro) = await CallAsync("conta_sip");
         if (erro != null) return (null, erro);
-        return (r!["conta"]?.Deserialize<SipProvision>(Json), null);
+        return (r!["conta"]?.Deserialize<SipProvision>(PanelJson.Options), null);
     }
 
     /// <summary>Pede ao painel para ligar/desligar o DND ou o atendimento automático de um membro da equipe.</summary>

@@ -24,7 +24,7 @@ internal sealed partial class MainForm
     {
         try
         {
-            var avisos = r["avisos"]?.Deserialize<PanelNotice[]>(PanelSync.Json) ?? [];
+            var avisos = r["avisos"]?.Deserialize<PanelNotice[]>(PanelJson.Options) ?? [];
             // retirado pelo painel: o aviso some da lista
             foreach (var id in noticesOpen.Keys.Where(id => avisos.All(a => a.Id != id)).ToList())
                 noticesOpen[id].ForceDismiss();
@@ -34,7 +34,7 @@ internal sealed partial class MainForm
                 if (noticesRead.Contains(a.Id)) _ = panel.CallAsync("aviso_lido", new { id = a.Id });
                 else if (noticesSeen.Add(a.Id)) _ = ShowNoticeAsync(a);
             }
-            var offer = r["migracao"]?.Deserialize<MigrationOffer>(PanelSync.Json);
+            var offer = r["migracao"]?.Deserialize<MigrationOffer>(PanelJson.Options);
             if (offer is not null && migrationsSeen.Add(offer.Uid))
                 new MigrationForm(panel, offer, () => sip.Calls.Count > 0).Show();
             foreach (var c in r["comandos"]?.AsArray() ?? [])

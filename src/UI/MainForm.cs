@@ -157,6 +157,7 @@ internal sealed partial class MainForm : Form
         {
             var key = new DialKey("123456789*0#"[i], letters[i]) { Dock = DockStyle.Fill, Margin = new Padding(5) };
             key.Click += (_, _) => Key(key.Digit);
+            key.DoubleClick += (_, _) => Key(key.Digit);
             pad.Controls.Add(key, i % 3, i / 3);
         }
 

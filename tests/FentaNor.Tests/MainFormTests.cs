@@ -77,6 +77,7 @@ public class MainFormTests
     static T Find<T>(Control root, Func<T, bool> pick) where T : Control => All(root).OfType<T>().First(pick);
     static FlatButton Button(Control root, string text) => Find<FlatButton>(root, b => b.Text == text);
     static void Click(Control c) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, new object[] { EventArgs.Empty });
+    static void DoubleClick(Control c) => typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, new object[] { EventArgs.Empty });
 
     [Fact]
     public void CallFromTheDialPadConnectsSendsDtmfAndLandsInHistory()
@@ -98,6 +99,19 @@ public class MainFormTests
             Assert.Contains(Run(() => Find<ListView>(f, l => l.Columns.Count == 4).Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).ToList()), t => t == to);
         }
         finally { Close(f); Run(() => peer.Dispose()); }
+    }
+
+    [Fact]
+    public void QuickSecondPressOnTheDialPadIsNotLost()
+    {
+        var f = Open(5470);
+        try
+        {
+            // a segunda tecla rápida chega como DoubleClick (no Mono, mesmo em outra tecla)
+            Run(() => { Click(Find<DialKey>(f, k => k.Digit == '3')); DoubleClick(Find<DialKey>(f, k => k.Digit == '0')); });
+            Assert.Equal("30", Run(() => Find<TextBox>(f, t => t.Font == Theme.Title).Text));
+        }
+        finally { Close(f); }
     }
 
     [Fact]

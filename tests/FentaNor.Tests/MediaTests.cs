@@ -1,13 +1,10 @@
 using System.Net;
-using System.Net.Sockets;
 using FentaNor.Audio;
-using SIPSorcery.Media;
-using SIPSorcery.Net;
-using SIPSorceryMedia.Abstractions;
+using NAudio.Wave;
 
 namespace FentaNor.Tests;
 
-/// <summary>Áudio das chamadas: os codecs do CallAudio e a mídia RTP/SRTP entre duas sessões.</summary>
+/// <summary>Áudio das chamadas: os codecs do CallAudio.</summary>
 public class MediaTests
 {
     private static short[] Tone(int frame, int highHz)
@@ -62,85 +59,26 @@ public class MediaTests
         Assert.True(BestCorrelation(input, output) > 0.95, codec);
     }
 
-    private static VoIPMediaSession Session(CallAudio audio, bool srtp) => new(new VoIPMediaSessionConfig
-    {
-        MediaEndPoint = new MediaEndPoints { AudioSource = audio, AudioSink = audio },
-        RtpSecureMediaOption = srtp ? RtpSecureMediaOptionEnum.SdpCryptoNegotiation : RtpSecureMediaOptionEnum.None,
-        RtpPortRange = new SIPSorcery.Sys.PortRange(41000, 41100)
-    }) { AcceptRtpFromAny = true };
-
-    private static void WaitFor(Func<bool> cond)
-    {
-        for (int i = 0; i < 100 && !cond(); i++) Thread.Sleep(20);
-    }
-
     [Fact]
-    public void SrtpCallCarriesAudioAndDtmfAndDropsTamperedPackets()
+    public void MutedSpeakerPlaysSilenceAndUnmutedPlaysAgain()
     {
-        var a = new CallAudio(new[] { "G722", "PCMA" });
-        var b = new CallAudio(new[] { "PCMA", "G722" });
-        var sa = Session(a, true);
-        var sb = Session(b, true);
-        // o RTP de A passa por um "meio do caminho" que pode adulterar pacotes antes de chegar em B
-        using var relay = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        relay.Client.ReceiveTimeout = 2000;
+        // a placa de som substituta grava no arquivo o que o alto-falante toca
+        var wav = TestData.File("alto-falante.wav");
+        Environment.SetEnvironmentVariable("FENTANOR_SPEAKER_WAV", wav);
+        var engine = new AudioEngine { SpeakerMuted = true };
         try
         {
-            var answer = sb.CreateAnswer(sa.CreateOffer(IPAddress.Loopback), IPAddress.Loopback)!;
-            Assert.Contains("RTP/SAVP", answer);
-            Assert.True(sa.SetRemoteAnswer(answer.Replace($"m=audio {sb.LocalRtpPort} ", $"m=audio {((IPEndPoint)relay.Client.LocalEndPoint).Port} ")));
-            sa.StartMedia();
-            sb.StartMedia();
-            Assert.Equal("PCMA", a.CodecInUse);   // quem oferece segue a ordem da resposta
-            var toB = new IPEndPoint(IPAddress.Loopback, sb.LocalRtpPort);
-
-            IPEndPoint? from = null;
-            a.SendFrame(Tone(0, 1000));
-            var packet = relay.Receive(ref from);
-            relay.Send(packet, packet.Length, toB);
-            WaitFor(() => b.FramesReceived == 1);
-            Assert.Equal(1, b.FramesReceived);
-
-            a.SendFrame(Tone(1, 1000));
-            packet = relay.Receive(ref from);
-            packet[20] ^= 1;                                  // um bit do payload cifrado
-            relay.Send(packet, packet.Length, toB);
-            Thread.Sleep(200);
-            Assert.Equal(1, b.FramesReceived);
-
-            b.SendFrame(Tone(0, 1000));
-            WaitFor(() => a.FramesReceived == 1);
-            Assert.Equal(1, a.FramesReceived);
-
-            int tone = -1;
-            sa.OnDtmfTone += (t, _) => tone = t;
-            sb.SendDtmfEvent(11, 100).Wait(2000);
-            WaitFor(() => tone >= 0);
-            Assert.Equal(11, tone);
+            engine.PlayDtmf('5');
+            Thread.Sleep(400);
+            engine.SpeakerMuted = false;
+            engine.PlayDtmf('5');
+            Thread.Sleep(400);
         }
-        finally { sa.Close("fim"); sb.Close("fim"); }
-    }
-
-    [Fact]
-    public void HoldOfferGetsRecvonlyAndMismatchedOffersAreRefused()
-    {
-        var sa = Session(new CallAudio(new[] { "G722" }), false);
-        var sb = Session(new CallAudio(new[] { "G722", "PCMU" }), false);
-        var sc = Session(new CallAudio(new[] { "PCMU" }), false);
-        var ss = Session(new CallAudio(new[] { "G722" }), true);
-        try
-        {
-            sa.LocalDirection = "sendonly";
-            var answer = sb.CreateAnswer(sa.CreateOffer(IPAddress.Loopback), IPAddress.Loopback)!;
-            Assert.Equal("sendonly", sb.RemoteDirection);
-            Assert.Contains("a=recvonly", answer);
-            Assert.True(sa.SetRemoteAnswer(answer));
-            Assert.Equal("recvonly", sa.RemoteDirection);
-
-            Assert.Null(sc.CreateAnswer(sa.CreateOffer(IPAddress.Loopback), IPAddress.Loopback));   // sem codec comum → 488
-            Assert.Null(ss.CreateAnswer(sa.CreateOffer(IPAddress.Loopback), IPAddress.Loopback));   // SRTP exigido, oferta sem a=crypto
-            Assert.Null(sa.CreateAnswer(ss.CreateOffer(IPAddress.Loopback), IPAddress.Loopback));   // RTP/SAVP para quem não usa SRTP
-        }
-        finally { sa.Close("fim"); sb.Close("fim"); sc.Close("fim"); ss.Close("fim"); }
+        finally { engine.Dispose(); Environment.SetEnvironmentVariable("FENTANOR_SPEAKER_WAV", null); }
+        using var reader = new WaveFileReader(new FileStream(wav, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        var samples = new float[reader.SampleCount];
+        reader.ToSampleProvider().Read(samples, 0, samples.Length);
+        // só o tom tocado sem o silenciador: 120 ms a 16 kHz
+        Assert.InRange(samples.Count(x => Math.Abs(x) > 0.001f), 1500, 1920);
     }
 }

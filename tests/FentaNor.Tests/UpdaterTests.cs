@@ -112,6 +112,24 @@ public class UpdaterTests
         finally { running.Stop(); }
     }
 
+    [Fact]
+    public void AdministratorModeRunsTheLoneDownloadedExeAndCopiesItOverTheTarget()
+    {
+        // como em EleveEIInstale: o exe baixado roda sozinho na sua pasta, sem as DLLs ao lado
+        var exe = typeof(Updater).Assembly.Location;
+        var dir = Directory.CreateDirectory(Path.Combine(TestData.Folder, "sozinho")).FullName;
+        var lone = Path.Combine(dir, "FentaNor-9.9.9.exe");
+        File.Copy(exe, lone, true);
+        var target = Path.Combine(TestData.Folder, "instalado.exe");
+        File.WriteAllText(target, "antigo");
+        using var gone = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false })!;
+        gone.WaitForExit(5000);
+        using var app = Process.Start(new ProcessStartInfo("mono", $"\"{lone}\" /instalar-atualizacao:{gone.Id} \"{target}\"") { UseShellExecute = false })!;
+        Assert.True(app.WaitForExit(30000));
+        Assert.Equal(0, app.ExitCode);
+        Assert.Equal(File.ReadAllBytes(exe), File.ReadAllBytes(target));
+    }
+
     /// <summary>Feed de atualização numa pasta temporária, servido em 127.0.0.1 (http ou https).</summary>
     sealed class Feed : IDisposable
     {
