@@ -128,9 +128,9 @@ public sealed class AudioEngine : IDisposable
             call.StopRecording();
             empty = calls.Count == 0;
         }
-        // Stopping is delayed and skipped while ringback or busy tones still play, so the end of a
+        // Stopping is delayed and waits while ringback or busy tones still play, so the end of a
         // call does not cut off its busy tone.
-        if (empty && !Ringback.Active && !BusyTone.Active) StopDevicesLater();
+        if (empty) StopDevicesLater();
     }
 
     /// <summary>Garante o dispositivo de SAÍDA (alto-falante) rodando — não depende de microfone nem de chamada,
@@ -194,8 +194,8 @@ public sealed class AudioEngine : IDisposable
         {
             if (t.IsCanceled) return;
             // Conditions are rechecked under the lock because a call or tone may have started
-            // during the delay.
-            lock (lk) { if (calls.Count > 0 || Ringback.Active || BusyTone.Active) return; StopDevices(); }
+            // during the delay; a tone still playing puts the stop off until it ends.
+            lock (lk) { if (calls.Count > 0) return; if (Ringback.Active || BusyTone.Active) { StopDevicesLater(); return; } StopDevices(); }
         });
     }
 
@@ -224,7 +224,8 @@ public sealed class AudioEngine : IDisposable
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
         long frames = 0;
-        while (running && waveIn == null)
+        // A thread started later (Restart, mic retry) takes over and this one ends.
+        while (running && waveIn == null && silenceThread == Thread.CurrentThread)
         {
             ProcessFrame(new short[FrameSamples]);
             frames++;

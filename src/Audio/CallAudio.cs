@@ -14,9 +14,11 @@ public sealed class CallAudio : IAudioSource, IAudioSink
     public const int FrameSamples = 320;                 // 20 ms
 
     /// <summary>
-    /// One encoder is shared by every call, so all encode and decode go through EncoderLock.
+    /// The shared Encoder only lists the supported formats; each call encodes and decodes with its
+    /// own encoder, so codec state (G.722, Opus) is never mixed between calls.
     /// </summary>
     private static readonly AudioEncoder Encoder = new(false, true);
+    private readonly AudioEncoder encoder = new(false, true);
     private static readonly object EncoderLock = new();
 
     public BufferedWaveProvider Playback { get; }        // áudio recebido → toca
@@ -192,7 +194,7 @@ public sealed class CallAudio : IAudioSource, IAudioSink
         {
             lock (EncoderLock)
             {
-                pcm = Encoder.DecodeAudio(payload, fmt);
+                pcm = encoder.DecodeAudio(payload, fmt);
                 // Opus costuma anunciar 2 canais mesmo falando mono — misturar em mono antes de resamplear
                 if (fmt.Codec == AudioCodecsEnum.OPUS) pcm = ToMono(pcm, fmt.ChannelCount);
                 // Opus is decoded at 48 kHz regardless of its clock rate, then resampled to 16
@@ -252,7 +254,7 @@ public sealed class CallAudio : IAudioSource, IAudioSink
         if (!started || paused || !hasSendFormat || OnAudioSourceEncodedSample is null) return;
         byte[] encoded;
         uint rtpDuration;
-        // serializa com o decode da recepção — encode e decode usam o mesmo encoder compartilhado
+        // serializa com o decode da recepção — encode e decode usam o mesmo encoder da chamada
         try
         {
             lock (EncoderLock)
@@ -273,7 +275,7 @@ public sealed class CallAudio : IAudioSource, IAudioSink
                 }
                 else if (sendFormat.ClockRate != Rate)
                     send = SIPSorcery.Media.PcmResampler.Resample(pcm16k, Rate, sendFormat.ClockRate);
-                encoded = Encoder.EncodeAudio(send, sendFormat);
+                encoded = encoder.EncodeAudio(send, sendFormat);
             }
             // The RTP timestamp step is in the codec's RTP clock. Example: 8000 × 320 / 16000 =
             // 160 for PCMU; G.722 also advertises 8000, giving 160.

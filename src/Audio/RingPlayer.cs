@@ -39,7 +39,12 @@ public sealed class RingPlayer : IDisposable
             output.Init(vol);
             output.Play();
         }
-        catch { Stop(); }
+        catch
+        {
+            Stop();
+            // arquivo de toque corrompido ou não suportado: toca o toque embutido
+            if (!string.IsNullOrWhiteSpace(ringtoneFile)) Start(deviceNumber, null, volumePercent);
+        }
     }
 
     public void Stop()

@@ -145,9 +145,11 @@ public sealed class ContactBook
         {
             var line = raw.Trim();
             if (line.Length == 0) continue;
-            // A line containing any ';' splits on ';', otherwise on ','.
+            // A line containing any ';' splits on ';', otherwise on ','; a separator inside quotes
+            // stays in its field.
             var sep = line.Contains(';') ? ';' : ',';
-            var parts = line.Split(sep).Select(p => p.Trim().Trim('"')).ToArray();
+            var parts = System.Text.RegularExpressions.Regex.Split(line, sep + "(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)")
+                .Select(p => p.Trim().Trim('"').Replace("\"\"", "\"")).ToArray();
             if (parts.Length < 2) continue;
             var (name, number) = (parts[0], parts[1]);
             // A header is skipped only before the first imported contact; a later row named "nome"
@@ -169,9 +171,9 @@ public sealed class ContactBook
     {
         var sb = new System.Text.StringBuilder("Nome;Número;Observação\r\n");
         foreach (var c in Items)
-            sb.Append($"{c.Name};{c.Number};{c.Note}\r\n");
-        // The UTF-8 BOM helps spreadsheet apps read accents; fields are not quoted, so a ';'
-        // inside a name or note shifts the columns.
+            sb.Append(string.Join(";", new[] { c.Name, c.Number, c.Note }.Select(f => "\"" + f.Replace("\"", "\"\"") + "\"")) + "\r\n");
+        // The UTF-8 BOM helps spreadsheet apps read accents; fields are quoted, so a ';' inside a
+        // name or note stays in its column.
         File.WriteAllText(path, sb.ToString(), new System.Text.UTF8Encoding(true));
     }
 }

@@ -89,7 +89,7 @@ public static class Updater
         {
             return (null, ex.StatusCode is { } sc ? $"Servidor de atualização respondeu {(int)sc}." : "Sem conexão com o servidor de atualização.");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return (null, ex.Message);
         }

@@ -483,12 +483,15 @@ public sealed class SipEngine : IDisposable
         calls.Add(call);
         CallsChanged?.Invoke();
         call.Media = CreateMedia(call);
-        if (await ua.Answer(uas, call.Media, publicIp))
+        bool ok;
+        try { ok = await ua.Answer(uas, call.Media, publicIp); }
+        catch (Exception ex) { Log("Falha na transferência: " + ex.Message); ok = false; }
+        if (ok)
             OnConnected(call);
         else
             End(call, "Falha na transferência", CallKind.Incoming, false);
-        // a chamada substituída termina (sem tocar de novo)
-        Hangup(replaced, "Substituída por transferência");
+        // a chamada substituída termina (sem tocar de novo) quando a nova perna foi atendida
+        if (ok) Hangup(replaced, "Substituída por transferência");
     }
 
     // ---------------------------------------------------------------- discagem

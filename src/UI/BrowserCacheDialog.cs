@@ -61,8 +61,8 @@ internal sealed class BrowserCacheDialog : Form
             pe.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             using var fmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
             using var f = new Font("Segoe Fluent Icons", 22);
-            // The brush is created on every paint and never disposed.
-            pe.Graphics.FillRectangle(new SolidBrush(accentColor), 0, 0, 64, 64);
+            using var brush = new SolidBrush(accentColor);
+            pe.Graphics.FillRectangle(brush, 0, 0, 64, 64);
             pe.Graphics.DrawString("\uE74D", f, Brushes.White, new RectangleF(0, 0, 64, 64), fmt);
         };
         icon.MouseDown += DragMouseDown;

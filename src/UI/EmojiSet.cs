@@ -87,9 +87,10 @@ internal static class EmojiSet
         try
         {
             // The stream is disposed on leaving this block while the Bitmap stays in the cache and
-            // is drawn later, so the PNG decode must not depend on the stream staying open.
+            // is drawn later, so the cached Bitmap is a copy that does not depend on the stream.
             using var s = typeof(EmojiSet).Assembly.GetManifestResourceStream($"Emoji.{code}.png");
-            img = s is null ? null : new Bitmap(s);
+            using var tmp = s is null ? null : new Bitmap(s);
+            img = tmp is null ? null : new Bitmap(tmp);
         }
         catch { }
         images[code] = img;

@@ -47,6 +47,7 @@ internal sealed class ImageViewerForm : Form
         };
         btn.FlatAppearance.BorderSize = 0;
         btn.Click += (_, _) => Close();
+        btn.Disposed += (_, _) => btn.Font.Dispose();
         btn.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         // Placed from the final width, then anchored so it stays 14px from the top-right corner.
         btn.Location = new Point(Width - 50, 14);

@@ -371,11 +371,12 @@ if (_recPending && sticker == null)
             // "[img:shot.png:<url>]" on its own line after any typed text.
             var attachText = $"[{tag}:{_attachName}:{url}]";
             text = text.Length > 0 ? text + "\n" + attachText : attachText;
-            ClearAttachment();
         }
         var err = await chat.SendAsync(current, text);
         input.ReadOnly = false; sendBtn.Enabled = true;
         if (err != null) { MessageBox.Show(this, err, "Chat", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+        // o anexo só sai da caixa depois de enviado: numa falha ele continua lá para tentar de novo
+        if (hasAttachment) ClearAttachment();
         if (sticker == null) input.ClearInput();
         input.Focus();
     }
@@ -605,6 +606,7 @@ private async Task UploadRecordingAsync()
     }
     // Voice notes go out as "[audio:name:url]", the same bracket form used for img and arq
     // attachments.
-    await chat.SendAsync(current, $"[audio:{fname}:{url}]");
+    var err = await chat.SendAsync(current, $"[audio:{fname}:{url}]");
+    if (err != null) MessageBox.Show(this, "Erro ao enviar áudio: " + err, "Chat", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 }
 }

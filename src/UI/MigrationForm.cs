@@ -135,6 +135,7 @@ internal sealed partial class MigrationForm : Form
         }
         busy = true;
         btnNow.Enabled = btnLater.Enabled = false;
+        var opened = false;   // instalador aberto: não baixa nem abre de novo
         try
         {
             var file = await DownloadAsync();
@@ -150,6 +151,7 @@ internal sealed partial class MigrationForm : Form
             try
             {
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, args) { UseShellExecute = true, Verb = "runas" });
+                opened = true;
             }
             catch (System.ComponentModel.Win32Exception)
             {
@@ -168,7 +170,8 @@ internal sealed partial class MigrationForm : Form
         finally
         {
             busy = false;
-            btnNow.Enabled = btnLater.Enabled = true;
+            btnNow.Enabled = !opened;
+            btnLater.Enabled = true;
         }
     }
 

@@ -61,6 +61,8 @@ internal sealed class NoticePopupForm : Form
     // ── Win32 ────────────────────────────────────────────────────────────────
     [System.Runtime.InteropServices.DllImport("gdi32.dll")]
     private static extern IntPtr CreateRoundRectRgn(int l, int t, int r, int b, int w, int h);
+    [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+    private static extern bool DeleteObject(IntPtr obj);
 
     private Point _dragOffset;
 
@@ -123,6 +125,8 @@ internal sealed class NoticePopupForm : Form
             };
         }
 
+        // nos slides, o passo que saiu da tela não está no form: é descartado junto com ele
+        Disposed += (_, _) => { _msgPanel?.Dispose(); _imgSlot?.Dispose(); };
         _body = new Panel { Dock = DockStyle.Fill, BackColor = Color.White };
         // Must run after _body exists and before the footer, since MostrarSlide returns early when
         // _body is null.
@@ -154,7 +158,8 @@ internal sealed class NoticePopupForm : Form
         {
             // The +1 on width and height keeps the right and bottom edges from being clipped,
             // because the GDI region excludes its right/bottom bounds.
-            try { Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 12, 12)); }
+            // Region.FromHrgn copies the region, so the GDI handle is deleted right after.
+            try { var hrgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 12, 12); Region = Region.FromHrgn(hrgn); DeleteObject(hrgn); }
             catch { }
         };
     }
@@ -405,7 +410,7 @@ internal sealed class NoticePopupForm : Form
 
         if (IsHandleCreated)
         {
-            try { Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 12, 12)); }
+            try { var hrgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 12, 12); Region = Region.FromHrgn(hrgn); DeleteObject(hrgn); }
             catch { }
         }
     }

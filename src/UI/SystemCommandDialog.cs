@@ -53,7 +53,8 @@ internal sealed class SystemCommandDialog : Form
             pe.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
             using var font = new Font("Segoe UI", 20, FontStyle.Bold);
-            pe.Graphics.FillRectangle(new SolidBrush(accentDark), 0, 0, 64, 64);
+            using var brush = new SolidBrush(accentDark);
+            pe.Graphics.FillRectangle(brush, 0, 0, 64, 64);
             pe.Graphics.DrawString("!", font, Brushes.White, new RectangleF(0, 0, 64, 64), sf);
         };
         logo.MouseDown += drag;

@@ -141,6 +141,8 @@ internal sealed class TeamPanel : Panel
             int idx = list.IndexFromPoint(e.Location);
             if (idx >= 0 && idx < list.Items.Count && list.Items[idx] is TeamMember)
                 list.SelectedIndex = idx;
+            else
+                list.SelectedIndex = -1;
         };
         list.ContextMenuStrip = menu;
 

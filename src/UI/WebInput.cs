@@ -182,7 +182,7 @@ internal sealed class WebInput : Control
 
         fallback = new TextBox { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None,
             BackColor = Theme.Surface, ForeColor = Theme.Text, Font = Theme.Normal,
-            Multiline = true, MaxLength = 2000, ScrollBars = ScrollBars.Vertical };
+            Multiline = true, MaxLength = 2000, ScrollBars = ScrollBars.Vertical, ReadOnly = _readOnly };
         fallback.TextChanged += (_, _) => _text = fallback.Text;
         fallback.KeyDown += (_, ke) =>
         {

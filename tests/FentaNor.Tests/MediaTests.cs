@@ -38,25 +38,55 @@ public class MediaTests
     [InlineData("PCMU", 1270)]
     public void EachOfferedCodecCarriesATone(string codec, int highHz)
     {
-        var send = new CallAudio(new[] { codec });
-        var recv = new CallAudio(new[] { codec });
-        var fmt = send.GetAudioSourceFormats()[0];
-        send.SetAudioSourceFormat(fmt);
-        recv.SetAudioSinkFormat(fmt);
-        send.OnAudioSourceEncodedSample += (_, payload) => recv.GotAudioRtp(new IPEndPoint(IPAddress.Loopback, 1), 1, 1, 1, fmt.FormatID, false, payload);
-        send.StartAudio();
-        var input = new List<short>();
-        var output = new List<short>();
-        for (int k = 0; k < 40; k++)
+        // duas chamadas ao mesmo tempo (como numa conferência), cada uma com o seu tom
+        var calls = new[] { highHz, 300 }.Select(hz =>
         {
-            var frame = Tone(k, highHz);
-            input.AddRange(frame);
-            send.SendFrame(frame);
-            while (recv.TakeRemoteFrame() is { } r) output.AddRange(r);
+            var send = new CallAudio(new[] { codec });
+            var recv = new CallAudio(new[] { codec });
+            var fmt = send.GetAudioSourceFormats()[0];
+            send.SetAudioSourceFormat(fmt);
+            recv.SetAudioSinkFormat(fmt);
+            send.OnAudioSourceEncodedSample += (_, payload) => recv.GotAudioRtp(new IPEndPoint(IPAddress.Loopback, 1), 1, 1, 1, fmt.FormatID, false, payload);
+            send.StartAudio();
+            return (hz, send, recv, input: new List<short>(), output: new List<short>());
+        }).ToList();
+        for (int k = 0; k < 40; k++)
+            foreach (var c in calls)
+            {
+                var frame = Tone(k, c.hz);
+                c.input.AddRange(frame);
+                c.send.SendFrame(frame);
+                while (c.recv.TakeRemoteFrame() is { } r) c.output.AddRange(r);
+            }
+        foreach (var c in calls)
+        {
+            Assert.Equal(codec, c.send.CodecInUse);
+            Assert.True(c.output.Count >= c.input.Count - CallAudio.FrameSamples, $"{c.output.Count} amostras");
+            Assert.True(BestCorrelation(c.input, c.output) > 0.95, codec + " " + c.hz);
         }
-        Assert.Equal(codec, send.CodecInUse);
-        Assert.True(output.Count >= input.Count - CallAudio.FrameSamples, $"{output.Count} amostras");
-        Assert.True(BestCorrelation(input, output) > 0.95, codec);
+    }
+
+    [Fact]
+    public void DevicesCloseAfterTheBusyToneThatEndsTheLastCall()
+    {
+        var engine = new AudioEngine();
+        int frames = 0;
+        engine.MicLevel += _ => Interlocked.Increment(ref frames);
+        var call = new CallAudio(new[] { "PCMA" });
+        try
+        {
+            engine.Register(call);
+            Thread.Sleep(300);
+            Assert.True(frames > 0);
+            // a última chamada termina ocupada (o SipEngine toca o ocupado depois de tirá-la): o microfone fecha depois do tom
+            engine.Unregister(call);
+            engine.BusyTone.Start(2000);
+            Thread.Sleep(3800);
+            Interlocked.Exchange(ref frames, 0);
+            Thread.Sleep(300);
+            Assert.Equal(0, frames);
+        }
+        finally { engine.Dispose(); }
     }
 
     [Fact]

@@ -283,10 +283,11 @@ public class PanelWindowTests : IDisposable
             Assert.True(Run(() => f.settings.DoNotDisturb));
             Assert.True(Storage.Load<AppSettings>("settings.json").DoNotDisturb);
 
+            TeamList Team() => f.teamHost.Controls[0].Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<TeamList>().Single();
             // a click on Bruno's DND pill in the team list
             Run(() =>
             {
-                var list = f.teamHost.Controls[0].Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<TeamList>().Single();
+                var list = Team();
                 int i = list.Items.IndexOf(list.Items.OfType<TeamMember>().Single(m => m.Nome == "Bruno Lima"));
                 var r = list.GetItemRectangle(i);
                 var click = new MouseEventArgs(MouseButtons.Left, 1, r.Right - 8 - 28 - 4 - 14, r.Top + 29 + 8, 0);
@@ -295,6 +296,16 @@ public class PanelWindowTests : IDisposable
             });
             Assert.True(WaitFor(() => admin.CallAsync("admin_dados").Result.resposta!["ramais"]!.AsArray()
                 .Any(u => (string)u!["login"]! == "bruno" && (bool)u["dnd"]!)), "pedido de DND não chegou");
+            // Bruno selected, then a right click on a department header: no member stays selected for the menu
+            Assert.Null(Run(() =>
+            {
+                var list = Team();
+                list.SelectedItem = list.Items.OfType<TeamMember>().Single(m => m.Nome == "Bruno Lima");
+                var r = list.GetItemRectangle(list.Items.IndexOf(list.Items.OfType<TeamList.Group>().First()));
+                typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)!
+                    .Invoke(list, [new MouseEventArgs(MouseButtons.Right, 1, r.Left + 4, r.Top + 4, 0)]);
+                return list.SelectedItem;
+            }));
 
             var (conta, _) = Run(() => f.panel.FetchProvisionAsync());
             Assert.True(Run(() => f.ApplyProvision(conta!, f)));
