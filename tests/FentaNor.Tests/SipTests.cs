@@ -224,26 +224,24 @@ public class SipTests
     [Fact]
     public void ReplacesThatCannotBeAnsweredLeavesTheCallItNamed()
     {
-        using var a = new Phone("ana", 15170);
-        using var b = new Phone("bia", 15171);
-        var aCall = a.Ui.Run(() => a.Sip.Dial(b.Uri))!;
-        var bCall = b.WaitCall(x => x.State == CallState.Incoming);
-        b.Ui.Run(() => b.Sip.AnswerAsync(bCall));
-        Assert.True(WaitFor(() => aCall.State == CallState.Connected && bCall.State == CallState.Connected));
-        // INVITE com Replaces da chamada com A, de um par cujo Contact tem um nome que não resolve
-        using var raw = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        int port = ((IPEndPoint)raw.Client.LocalEndPoint).Port;
-        var sdp = "v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 15172 RTP/AVP 8\r\na=rtpmap:8 PCMA/8000\r\n";
-        var msg = $"INVITE sip:bia@127.0.0.1:15171 SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:{port};branch=z9hG4bK{Guid.NewGuid():N}\r\n" +
-                  $"From: <sip:carla@127.0.0.1:{port}>;tag=1\r\nTo: <sip:bia@127.0.0.1>\r\nCall-ID: {Guid.NewGuid():N}\r\nCSeq: 1 INVITE\r\n" +
-                  $"Contact: <sip:carla@carla.invalid>\r\nReplaces: {bCall.UA.Dialogue!.CallId};to-tag=1;from-tag=2\r\n" +
-                  $"Content-Type: application/sdp\r\nContent-Length: {sdp.Length}\r\n\r\n{sdp}";
-        var bytes = Encoding.UTF8.GetBytes(msg);
-        raw.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, 15171));
-        Assert.Equal("Falha na transferência", Record(b).Info);
-        Assert.Equal(CallState.Connected, b.Ui.Run(() => bCall.State));
-        b.Ui.Run(() => b.Sip.Hangup(bCall));
-        Assert.Equal("Desligada pelo outro lado", Record(a).Info);
+        var (a, b, c, _, bCall) = Connected3(15170);
+        using (a) using (b) using (c)
+        {
+            // INVITE com Replaces da chamada com A, de um par cujo Contact tem um nome que não resolve
+            using var raw = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            int port = ((IPEndPoint)raw.Client.LocalEndPoint).Port;
+            var sdp = "v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 15179 RTP/AVP 8\r\na=rtpmap:8 PCMA/8000\r\n";
+            var msg = $"INVITE sip:bia@127.0.0.1:15171 SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:{port};branch=z9hG4bK{Guid.NewGuid():N}\r\n" +
+                      $"From: <sip:carla@127.0.0.1:{port}>;tag=1\r\nTo: <sip:bia@127.0.0.1>\r\nCall-ID: {Guid.NewGuid():N}\r\nCSeq: 1 INVITE\r\n" +
+                      $"Contact: <sip:carla@carla.invalid>\r\nReplaces: {bCall.UA.Dialogue!.CallId};to-tag=1;from-tag=2\r\n" +
+                      $"Content-Type: application/sdp\r\nContent-Length: {sdp.Length}\r\n\r\n{sdp}";
+            var bytes = Encoding.UTF8.GetBytes(msg);
+            raw.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, 15171));
+            Assert.Equal("Falha na transferência", Record(b).Info);
+            Assert.Equal(CallState.Connected, b.Ui.Run(() => bCall.State));
+            b.Ui.Run(() => b.Sip.Hangup(bCall));
+            Assert.Equal("Desligada pelo outro lado", Record(a).Info);
+        }
     }
 
     // blocos de cenário do sipp: resposta à última requisição (com tag), e o SDP de áudio PCMA
