@@ -140,7 +140,7 @@ public sealed class ContactBook
     /// <summary>Importa de CSV neste formato: nome;número;observação</summary>
     public int ImportCsv(string path)
     {
-        int n = 0;
+        int imported = 0;
         foreach (var raw in File.ReadAllLines(path, System.Text.Encoding.UTF8))
         {
             var line = raw.Trim();
@@ -154,17 +154,17 @@ public sealed class ContactBook
             var (name, number) = (parts[0], parts[1]);
             // A header is skipped only before the first imported contact; a later row named "nome"
             // is skipped too while nothing was imported.
-            if (n == 0 && (name.Equals("nome", StringComparison.OrdinalIgnoreCase) || name.Equals("name", StringComparison.OrdinalIgnoreCase)))
+            if (imported == 0 && (name.Equals("nome", StringComparison.OrdinalIgnoreCase) || name.Equals("name", StringComparison.OrdinalIgnoreCase)))
                 continue;
             // Duplicates are judged by exact number text against existing and newly imported
             // contacts, so formatting variants are both kept.
             if (string.IsNullOrWhiteSpace(number) || Items.Any(c => c.Number == number)) continue;
             Items.Add(new Contact { Name = name, Number = number, Note = parts.Length > 2 ? parts[2] : "" });
-            n++;
+            imported++;
         }
         // Saves and raises Changed even when nothing was imported.
         Save();
-        return n;
+        return imported;
     }
 
     public void ExportCsv(string path)

@@ -86,7 +86,7 @@ public sealed class AppSettings
     public int AutoAnswerDelay { get; set; }
     public bool DoNotDisturb { get; set; }
     public bool DenyIncoming { get; set; }
-    public string ForwardMode { get; set; } = "Desligado";   // Desligado | Sempre | Quando não atender
+    public string ForwardMode { get; set; } = "Desligado";   // Desligado | Sempre | Ocupado | SemResposta
     public string ForwardNumber { get; set; } = "";
     public int ForwardNoAnswerSeconds { get; set; } = 20;
     public bool SingleCallMode { get; set; }

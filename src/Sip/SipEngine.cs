@@ -132,9 +132,9 @@ public sealed class SipEngine : IDisposable
             }
 
             // Proxy de saída (se configurado e diferente do servidor de registro)
-            string? pxy = !string.IsNullOrWhiteSpace(account.Proxy) ? account.Proxy
+            string? proxyHost = !string.IsNullOrWhiteSpace(account.Proxy) ? account.Proxy
                         : SameHost(account.EffectiveDomain, account.Server) ? null : account.Server;
-            outboundProxy = pxy != null ? await ResolveEndPoint(pxy) : null;
+            outboundProxy = proxyHost != null ? await ResolveEndPoint(proxyHost) : null;
         }
         catch (Exception ex)
         {
@@ -166,8 +166,8 @@ public sealed class SipEngine : IDisposable
         hostPort = hostPort.Split(';')[0];
         string host = hostPort;
         int port = protocol == SIPSorcery.SIP.SIPProtocolsEnum.tls ? 5061 : 5060;
-        int _c = hostPort.LastIndexOf(':');
-        if (_c > 0 && int.TryParse(hostPort[(_c + 1)..], out var p)) { host = hostPort[.._c]; port = p; }
+        int colon = hostPort.LastIndexOf(':');
+        if (colon > 0 && int.TryParse(hostPort[(colon + 1)..], out var p)) { host = hostPort[..colon]; port = p; }
         if (!IPAddress.TryParse(host, out var ip))
         {
             var addrs = await Dns.GetHostAddressesAsync(host);
@@ -429,7 +429,7 @@ public sealed class SipEngine : IDisposable
             Number = number, Name = name, State = CallState.Incoming, Status = "Chamada recebida"
         };
         HookCall(call);
-        uas.CallCancelled += (a, b) => Post(() => End(call, "Chamada perdida", CallKind.Missed));   // chamadora desistiu
+        uas.CallCancelled += (_, _) => Post(() => End(call, "Chamada perdida", CallKind.Missed));   // chamadora desistiu
         try { uas.Progress(SIPResponseStatusCodesEnum.Ringing, null, null, null, null); } catch { }
 
         calls.Add(call);
@@ -466,8 +466,7 @@ public sealed class SipEngine : IDisposable
 
     private async void HandleReplaces(SIPUserAgent ua, SIPServerUserAgent uas, SIPRequest req)
     {
-        var repl = req.Header.Replaces!;
-        string callId = repl.Split(';')[0].Trim();
+        string callId = req.Header.Replaces!.Split(';')[0].Trim();
         var replaced = Calls.FirstOrDefault(c => c.UA.Dialogue?.CallId == callId);
         if (replaced == null) { uas.Reject(SIPResponseStatusCodesEnum.CallLegTransactionDoesNotExist, null); ua.Dispose(); return; }
 
@@ -979,13 +978,13 @@ public sealed class SipEngine : IDisposable
     /// <summary>Conferência de 3 vias: reúne todas as chamadas conectadas numa só mistura.</summary>
     public void Conference()
     {
-        var calls3 = Calls.Where(c => c.State == CallState.Connected).ToList();
-        if (calls3.Count < 2)
+        var connected = Calls.Where(c => c.State == CallState.Connected).ToList();
+        if (connected.Count < 2)
         {
             Notice?.Invoke("É preciso ter pelo menos duas chamadas conectadas para a conferência.");
             return;
         }
-        foreach (var c in calls3)
+        foreach (var c in connected)
         {
             if (c.OnHold) { try { c.UA.TakeOffHold(); } catch { } c.Audio.OnHold = false; }
             c.Audio.InConference = true;
