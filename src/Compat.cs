@@ -90,7 +90,7 @@ internal static class Compat
 }
 
 
-// Updater (issue 8)
+// Updater
 internal static class CompatUpdater
 {
     extension(Environment)

@@ -213,11 +213,11 @@ public sealed class AudioEngine : IDisposable
     /// <summary>Reinicia microfone e saída com os dispositivos atuais (aplica mudança em Configurações).</summary>
     public void Restart()
     {
-        bool had;
+        bool hadCalls;
         // Whether calls existed is read before stopping; with no calls the devices stay closed
         // until the next Register.
-        lock (lk) { had = calls.Count > 0; StopDevices(); }
-        if (had) EnsureRunning();
+        lock (lk) { hadCalls = calls.Count > 0; StopDevices(); }
+        if (hadCalls) EnsureRunning();
     }
 
     private void SilenceLoop()

@@ -8,7 +8,7 @@ namespace FentaNor.Audio;
 /// </summary>
 public sealed class DtmfFeedback : ISampleProvider
 {
-    static readonly Dictionary<char, (double a, double b)> Map = new()
+    static readonly Dictionary<char, (double low, double high)> Map = new()
     {
         ['1'] = (697, 1209), ['2'] = (697, 1336), ['3'] = (697, 1477),
         ['4'] = (770, 1209), ['5'] = (770, 1336), ['6'] = (770, 1477),
@@ -16,7 +16,7 @@ public sealed class DtmfFeedback : ISampleProvider
         ['*'] = (941, 1209), ['0'] = (941, 1336), ['#'] = (941, 1477)
     };
     readonly int rate;
-    (double a, double b) current;
+    (double low, double high) current;
     long remaining;
     long pos;
     readonly object lk = new();
@@ -31,10 +31,10 @@ public sealed class DtmfFeedback : ISampleProvider
 
     public void Play(char digit)
     {
-        if (!Map.TryGetValue(digit, out var t)) return;
+        if (!Map.TryGetValue(digit, out var tone)) return;
         // 120 ms of tone, e.g. 44100 Hz gives 5292 samples; pressing another key restarts the tone
         // rather than queueing it.
-        lock (lk) { current = t; remaining = rate * 120 / 1000; pos = 0; }
+        lock (lk) { current = tone; remaining = rate * 120 / 1000; pos = 0; }
     }
 
     public int Read(float[] buffer, int offset, int count)
@@ -50,7 +50,7 @@ public sealed class DtmfFeedback : ISampleProvider
                     double t = pos++ / (double)rate;
                     // Each sine peaks at 1, so the sum stays within ±0.24 and cannot clip.
                     buffer[offset + i] = 0.12f * (float)(
-                        Math.Sin(2 * Math.PI * current.a * t) + Math.Sin(2 * Math.PI * current.b * t));
+                        Math.Sin(2 * Math.PI * current.low * t) + Math.Sin(2 * Math.PI * current.high * t));
                     remaining--;
                 }
                 else buffer[offset + i] = 0f;

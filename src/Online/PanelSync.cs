@@ -71,7 +71,7 @@ internal sealed class PanelSync
     private string token;
     private string lastShared = "";
     private PanelSnapshot? snapshot;
-    private CancellationTokenSource? loop;
+    private CancellationTokenSource? loopCts;
 
     public PanelSync(Func<AppSettings> settings, ContactBook contacts)
     {
@@ -171,8 +171,8 @@ internal sealed class PanelSync
     /// <summary>Fim da sessão: para a consulta, esquece o token, a fila e os contatos da empresa.</summary>
     private void EndSession()
     {
-        loop?.Cancel();
-        loop = null;
+        loopCts?.Cancel();
+        loopCts = null;
         token = "";
         session.Token = "";
         session.Versao = 0;
@@ -194,9 +194,9 @@ internal sealed class PanelSync
     /// <summary>Começa a consulta periódica (sessão salva ou login novo).</summary>
     public void Start()
     {
-        if (!LoggedIn || loop != null) return;
-        loop = new CancellationTokenSource();
-        _ = LoopAsync(loop.Token);
+        if (!LoggedIn || loopCts != null) return;
+        loopCts = new CancellationTokenSource();
+        _ = LoopAsync(loopCts.Token);
     }
 
     private async Task LoopAsync(CancellationToken ct)

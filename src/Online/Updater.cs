@@ -213,7 +213,7 @@ public static class Updater
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
         {
-            return EleveEIInstale(newExe, atual, pid, allowElevation);
+            return ElevateAndInstall(newExe, atual, pid, allowElevation);
         }
         catch (Exception ex)
         {
@@ -221,19 +221,18 @@ public static class Updater
         }
     }
 
-    static string? EleveEIInstale(string newExe, string alvo, int pid, bool allowElevation)
+    static string? ElevateAndInstall(string newExe, string alvo, int pid, bool allowElevation)
     {
         if (!allowElevation) return "A atualização precisa da permissão de administrador do Windows.";
         try
         {
             // The downloaded installer is started elevated and copies itself over the target path;
             // the caller should then close, as on success.
-            var info = new ProcessStartInfo(newExe, $"/instalar-atualizacao:{pid} \"{alvo}\"")
+            Process.Start(new ProcessStartInfo(newExe, $"/instalar-atualizacao:{pid} \"{alvo}\"")
             {
                 UseShellExecute = true,
                 Verb = "runas",
-            };
-            Process.Start(info);
+            });
             return null;
         }
         catch (System.ComponentModel.Win32Exception)

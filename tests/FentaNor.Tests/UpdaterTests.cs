@@ -115,7 +115,7 @@ public class UpdaterTests
     [Fact]
     public void AdministratorModeRunsTheLoneDownloadedExeAndCopiesItOverTheTarget()
     {
-        // como em EleveEIInstale: o exe baixado roda sozinho na sua pasta, sem as DLLs ao lado
+        // como em ElevateAndInstall: o exe baixado roda sozinho na sua pasta, sem as DLLs ao lado
         var exe = typeof(Updater).Assembly.Location;
         var dir = Directory.CreateDirectory(Path.Combine(TestData.Folder, "sozinho")).FullName;
         var lone = Path.Combine(dir, "FentaNor-9.9.9.exe");
