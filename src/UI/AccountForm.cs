@@ -37,12 +37,12 @@ internal sealed class AccountForm : DialogBase
         display = Field("Nome de exibição", Text_(c.DisplayName), "Nome que aparece para quem recebe sua chamada.");
         voicemail = Field("Nº do correio de voz", Text_(c.VoicemailNumber), "Número usado pelo botão Correio de voz, ex.: *97.");
         prefix = Field("Prefixo de discagem", Text_(c.DialingPrefix), "Adicionado automaticamente antes de cada número discado, ex.: 0.");
-        hideId = (CheckBox)Field("", Check("Ocultar identificador de chamadas", c.HideCallerId));
+        hideId = Field("", Check("Ocultar identificador de chamadas", c.HideCallerId));
 
         Section("Transporte e segurança");
-        transport = (ComboBox)Field("Transporte", Combo(new[] { "UDP", "TCP", "TLS" }, c.Transport));
-        tlsIgnore = (CheckBox)Field("", Check("Aceitar certificado TLS não confiável", c.TlsIgnoreCertErrors));
-        encryption = (ComboBox)Field("Criptografia de mídia", Combo(new[] { "Desabilitado", "SRTP" }, c.MediaEncryption),
+        transport = Field("Transporte", Combo(new[] { "UDP", "TCP", "TLS" }, c.Transport));
+        tlsIgnore = Field("", Check("Aceitar certificado TLS não confiável", c.TlsIgnoreCertErrors));
+        encryption = Field("Criptografia de mídia", Combo(new[] { "Desabilitado", "SRTP" }, c.MediaEncryption),
             "SRTP (SDES) criptografa o áudio. Use apenas se o servidor suportar — normalmente junto com TLS.");
 
         Section("Rede / NAT");
@@ -50,14 +50,14 @@ internal sealed class AccountForm : DialogBase
         stun = Field("Servidor STUN", Text_(c.StunServer), "Opcional. Descobre o IP público automaticamente, ex.: stun.l.google.com:19302.");
         // The register interval is kept within 60..86400 s. The keep-alive is kept within 0..3600
         // s, where 0 turns it off.
-        refresh = (NumericUpDown)Field("Atualizar registro (s)", Number(c.RegisterRefresh, 60, 86400));
-        keepAlive = (NumericUpDown)Field("Manter ativo (s)", Number(c.KeepAlive, 0, 3600), "Intervalo para manter a conexão aberta no NAT. 0 desativa.");
+        refresh = Field("Atualizar registro (s)", Number(c.RegisterRefresh, 60, 86400));
+        keepAlive = Field("Manter ativo (s)", Number(c.KeepAlive, 0, 3600), "Intervalo para manter a conexão aberta no NAT. 0 desativa.");
 
         Hint("* Campos obrigatórios. Dúvidas? Peça ao seu provedor SIP os dados da conta.");
 
         if (existing != null)
         {
-            FlatButton del = Ui.Button("Remover conta", "\uE74D", null, Theme.Red);
+            FlatButton del = Ui.Button("Remover conta", Glyphs.Delete, null, Theme.Red);
             // The 60 px right margin separates this button from Cancel in the right-to-left bar.
             del.Width = 140; del.Height = 34; del.Margin = new Padding(0, 0, 60, 0);
             del.Click += (_, _) =>

@@ -63,7 +63,7 @@ internal sealed class BrowserCacheDialog : Form
             using var f = new Font("Segoe Fluent Icons", 22);
             using var brush = new SolidBrush(accentColor);
             pe.Graphics.FillRectangle(brush, 0, 0, 64, 64);
-            pe.Graphics.DrawString("\uE74D", f, Brushes.White, new RectangleF(0, 0, 64, 64), fmt);
+            pe.Graphics.DrawString(Glyphs.Delete, f, Brushes.White, new RectangleF(0, 0, 64, 64), fmt);
         };
         icon.MouseDown += DragMouseDown;
         var lbKicker = new Label

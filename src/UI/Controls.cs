@@ -250,12 +250,12 @@ internal sealed class CallList : ListBox
 
         // right-side status glyphs
         var glyphs = new List<(string g, Color c)>();
-        if (c.IsRecording) glyphs.Add(("\uE7C8", Theme.Red));
-        if (c.Muted) glyphs.Add(("\uEC54", Theme.Red));
-        if (c.OnHold) glyphs.Add(("\uE769", Theme.Orange));
-        if (c.InConference) glyphs.Add(("\uE716", Theme.Accent));
-        if (c.Incoming) glyphs.Add(("\uE896", Theme.MutedText));
-        else glyphs.Add(("\uE898", Theme.MutedText));
+        if (c.IsRecording) glyphs.Add((Glyphs.Record, Theme.Red));
+        if (c.Muted) glyphs.Add((Glyphs.MicOff, Theme.Red));
+        if (c.OnHold) glyphs.Add((Glyphs.Pause, Theme.Orange));
+        if (c.InConference) glyphs.Add((Glyphs.People, Theme.Accent));
+        if (c.Incoming) glyphs.Add((Glyphs.Incoming, Theme.MutedText));
+        else glyphs.Add((Glyphs.Outgoing, Theme.MutedText));
         // Status glyphs are laid right to left in 18px slots, so the direction glyph always added
         // last sits leftmost and sets where the text width ends.
         int gx = e.Bounds.Right - 8;
@@ -271,10 +271,9 @@ internal sealed class CallList : ListBox
 
         // text
         int tx = av.Right + 10, tw = gx - tx - 4;
-        var nameFont = Theme.Bold;
-        TextRenderer.DrawText(g, c.Display, nameFont, new Rectangle(tx, e.Bounds.Y + 7, tw, 18),
+        TextRenderer.DrawText(g, c.Display, Theme.Bold, new Rectangle(tx, e.Bounds.Y + 7, tw, 18),
             Theme.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
-        string detail = c.State == CallState.Connected ? c.StateText : c.StateText; // keep detail simple
+        string detail = c.StateText;
         // The number is shown only when a separate name already fills the top line.
         if (!string.IsNullOrEmpty(c.Name) && c.Name != c.Number) detail = c.Number + "  ·  " + detail;
         if (c.ConsultOf != null) detail = "Consulta  ·  " + detail;

@@ -44,7 +44,7 @@ internal class DialogBase : Form
             Padding = new Padding(12, 10, 12, 10),
             BackColor = Theme.Surface,
         };
-        OkButton = Ui.Primary("Salvar", "\uE8FB");
+        OkButton = Ui.Primary("Salvar", Glyphs.Check);
         OkButton.Width = 110;
         CancelBtn = Ui.Button("Cancelar");
         CancelBtn.Width = 100;

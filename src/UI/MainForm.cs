@@ -24,7 +24,7 @@ internal sealed partial class MainForm : Form
     internal readonly ContactBook contacts = new();
     internal readonly NotifyIcon tray = new() { Text = "FentaNor" };
     internal readonly ContextMenuStrip menu = new();
-    internal readonly Panel teamHost = new() { Dock = DockStyle.Right, Width = 250, Visible = false };
+    internal readonly Panel teamHost = new() { Dock = DockStyle.Right, Width = TeamPanel.ExpandedWidth, Visible = false };
     internal readonly FlatButton chatButton = HeadButton(Glyphs.Message, "Chat");
 
     static SipEngine? logSip;   // o mesmo log do SipEngine, para NoticeImgLog
@@ -400,9 +400,9 @@ internal sealed partial class MainForm : Form
     /// <summary>Expediente (WorkStart..WorkEnd): fora dele liga o não perturbe; só age quando muda.</summary>
     void CheckSchedule()
     {
-        if (!TimeSpan.TryParse(settings.WorkStart, out var a) || !TimeSpan.TryParse(settings.WorkEnd, out var b) || a == b) return;
+        if (!TimeSpan.TryParse(settings.WorkStart, out var start) || !TimeSpan.TryParse(settings.WorkEnd, out var end) || start == end) return;
         var now = DateTime.Now.TimeOfDay;
-        bool outside = a < b ? now < a || now >= b : now < a && now >= b;
+        bool outside = start < end ? now < start || now >= end : now < start && now >= end;
         if (outside == outOfHours) return;
         outOfHours = outside;
         AutoDnd(DndAutoReason.Schedule, outside);
@@ -826,8 +826,8 @@ internal sealed class NumberDialog : DialogBase
         get
         {
             var t = number.Text.Trim();
-            int a = t.LastIndexOf('<');
-            return a >= 0 && t.EndsWith(">") ? t[(a + 1)..^1].Trim() : t;
+            int open = t.LastIndexOf('<');
+            return open >= 0 && t.EndsWith(">") ? t[(open + 1)..^1].Trim() : t;
         }
     }
 

@@ -44,7 +44,7 @@ internal sealed class PanelForm : DialogBase
             password = Field("Senha", Text_("", true), null);
             Full(error);
             OkButton.Text = "Entrar";
-            OkButton.Glyph = "\uE8FB";
+            OkButton.Glyph = Glyphs.Check;
             // Enter on the fields is handled by the KeyDown handlers below, with no AcceptButton.
             AcceptButton = null; // Enter é tratado manualmente abaixo
             // SuppressKeyPress stops the beep and stops Enter from reaching the text box.
@@ -78,7 +78,7 @@ internal sealed class PanelForm : DialogBase
                 sync.Enabled = true;
                 UpdateStatus();
             };
-            var openPanel = Ui.Button("Abrir painel", "\uE72A", null, null);
+            var openPanel = Ui.Button("Abrir painel", Glyphs.Forward, null, null);
             openPanel.Width = 120;
             openPanel.Height = 32;
             openPanel.Click += (_, _) =>
@@ -86,7 +86,7 @@ internal sealed class PanelForm : DialogBase
                 try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(panel.WebUrl) { UseShellExecute = true }); }
                 catch { /* sem navegador associado: ignora */ }
             };
-            var sipBtn = Ui.Button("Receber conta SIP", "\uE8FB", null, null);
+            var sipBtn = Ui.Button("Receber conta SIP", Glyphs.Check, null, null);
             sipBtn.Width = 150;
             sipBtn.Height = 32;
             sipBtn.Click += async (_, _) => await FetchProvisionAsync(sipBtn);
@@ -101,7 +101,7 @@ internal sealed class PanelForm : DialogBase
                  "(a configuração manual continua disponível).");
             OkButton.Text = "Fechar";
             CancelBtn.Visible = false;
-            var logout = Ui.Button("Sair da conta", "\uE711", null, Theme.Red);
+            var logout = Ui.Button("Sair da conta", Glyphs.Cancel, null, Theme.Red);
             logout.Width = 130;
             logout.Height = 34;
             logout.Margin = new Padding(0, 0, 40, 0);

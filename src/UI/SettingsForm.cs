@@ -1,10 +1,6 @@
 using System.Windows.Forms;
 
-using DiagnosticsProcess = System.Diagnostics.Process;
-using DiagnosticsProcessStartInfo = System.Diagnostics.ProcessStartInfo;
-using DrawingColor = System.Drawing.Color;
-using DrawingSize = System.Drawing.Size;
-using FileClass = System.IO.File;
+using System.Diagnostics;
 using FentaNor.Audio;
 using FentaNor.Core;
 
@@ -61,7 +57,7 @@ internal sealed class SettingsForm : Form
         MaximizeBox = MinimizeBox = false;
         ShowInTaskbar = false;
         StartPosition = FormStartPosition.CenterParent;
-        ClientSize = new DrawingSize(560, 600);
+        ClientSize = new Size(560, 600);
         Icon = Theme.MakeAppIcon(Theme.Accent, 32);
 
         // Áudio
@@ -238,10 +234,10 @@ internal sealed class SettingsForm : Form
         int i = codecs.SelectedIndex, to = i + dir;
         if (i < 0 || to < 0 || to >= codecs.Items.Count) return;
         object item = codecs.Items[i];
-        bool ch = codecs.GetItemChecked(i);
+        bool wasChecked = codecs.GetItemChecked(i);
         codecs.Items.RemoveAt(i);
         codecs.Items.Insert(to, item);
-        codecs.SetItemChecked(to, ch);
+        codecs.SetItemChecked(to, wasChecked);
         codecs.SelectedIndex = to;
     }
     private void MoveCodecUp() => MoveCodec(-1);
@@ -291,7 +287,7 @@ internal sealed class SettingsForm : Form
         Label l = Ui.Label(text, Theme.Small, Theme.MutedText);
         // A width cap with zero height lets the hint wrap to as many lines as needed; the cap is
         // scaled to the display DPI.
-        l.MaximumSize = new DrawingSize(LogicalToDeviceUnits(440), 0);
+        l.MaximumSize = new Size(LogicalToDeviceUnits(440), 0);
         l.Margin = new Padding(0, 6, 0, 6);
         t.Controls.Add(l, 0, t.RowCount); t.SetColumnSpan(l, 2);
         t.RowCount++;
@@ -304,8 +300,8 @@ internal sealed class SettingsForm : Form
         {
             // Text boxes and panels share the leftover width, while buttons and other controls
             // take only their own size.
-            bool fixedSize = controls[i] is TextBox || controls[i] is Panel;
-            row.ColumnStyles.Add(fixedSize
+            bool stretches = controls[i] is TextBox || controls[i] is Panel;
+            row.ColumnStyles.Add(stretches
                 ? new ColumnStyle(SizeType.Percent, 100)
                 : new ColumnStyle(SizeType.AutoSize));
             controls[i].Anchor = AnchorStyles.Left | AnchorStyles.Right;
@@ -340,8 +336,8 @@ internal sealed class SettingsForm : Form
 
     private void ShowLog()
     {
-        if (FileClass.Exists(Storage.LogFile))
-            DiagnosticsProcess.Start(new DiagnosticsProcessStartInfo(Storage.LogFile) { UseShellExecute = true });
+        if (File.Exists(Storage.LogFile))
+            Process.Start(new ProcessStartInfo(Storage.LogFile) { UseShellExecute = true });
         else
             MessageBox.Show(this, "O arquivo de log ainda não existe.", "Log");
     }
