@@ -92,7 +92,7 @@ internal sealed class EmojiPicker : ToolStripDropDown
         {
             // Failures returned through the HRESULT are ignored; the picker then just keeps square
             // corners.
-            int pref = 2;   // DWMWCP_ROUND
+            int pref = DWMWCP_ROUND;
             DwmSetWindowAttribute(Handle, DWMWA_WINDOW_CORNER_PREFERENCE, ref pref, sizeof(int));
             int bc = ColorRef(Theme.Border);
             DwmSetWindowAttribute(Handle, DWMWA_BORDER_COLOR, ref bc, sizeof(int));
@@ -141,12 +141,11 @@ internal sealed class EmojiPicker : ToolStripDropDown
                 Margin = new Padding(1),
             };
             tips.SetToolTip(b, it.Name);
-            string captured = it.Code;
             b.Click += (_, _) =>
             {
                 // A sticker closes the picker before raising its event. An emoji leaves it open,
                 // so several can be inserted in a row.
-                if (stickers) { Close(); StickerChosen?.Invoke(captured); }
+                if (stickers) { Close(); StickerChosen?.Invoke(it.Code); }
                 else EmojiChosen?.Invoke(it.Text);
             };
             grid.Controls.Add(b);

@@ -49,21 +49,21 @@ internal sealed class EmojiTextPanel : Control
         {
             // cada "token" é um emoji, um URL ou um trecho de texto; emojis SEMPRE como token único
             var pieces = new List<(string p, string? key, bool url)>();
-            foreach (var (word, key) in EmojiSet.Segments(rawLine))
+            foreach (var (segment, key) in EmojiSet.Segments(rawLine))
             {
                 if (key is not null)
                 {
-                    pieces.Add((word, key, false));
+                    pieces.Add((segment, key, false));
                     continue;
                 }
                 int last = 0;
-                foreach (Match m in UrlRx.Matches(word))
+                foreach (Match m in UrlRx.Matches(segment))
                 {
-                    if (m.Index > last) pieces.Add((word[last..m.Index], null, false));
+                    if (m.Index > last) pieces.Add((segment[last..m.Index], null, false));
                     pieces.Add((m.Value, null, true)); // o URL inteiro como token único (não parte entre tokens)
                     last = m.Index + m.Length;
                 }
-                if (last < word.Length) pieces.Add((word[last..], null, false));
+                if (last < segment.Length) pieces.Add((segment[last..], null, false));
             }
             foreach (var (p, key, url) in pieces)
             {

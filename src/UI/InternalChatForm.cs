@@ -91,12 +91,12 @@ private FlatButton? _micBtn;
         var header = new Panel { Dock = DockStyle.Top, Height = 54, BackColor = Theme.Surface };
         title = Ui.Label("", Theme.Bold, Theme.Text); title.Location = new Point(14, 8);
         subtitle = Ui.Label("", Theme.Small, Theme.MutedText); subtitle.Location = new Point(14, 30);
-        callBtn = Ui.Button("Ligar", "\uE717"); callBtn.Size = new Size(90, 32); callBtn.Visible = false;
+        callBtn = Ui.Button("Ligar", Glyphs.Phone); callBtn.Size = new Size(90, 32); callBtn.Visible = false;
         // Calls dial only the person's extension, so group channels with no Person do nothing.
         callBtn.Click += (_, _) => { if (current != null) { var m = Find(current)?.Person; if (m != null && !string.IsNullOrEmpty(m.Ramal)) DialRequested?.Invoke(m.Ramal); } };
         header.Controls.AddRange(new Control[] { title, subtitle, callBtn });
         header.Resize += (_, _) => callBtn.Location = new Point(header.Width - callBtn.Width - 12, (header.Height - callBtn.Height) / 2);
-        var fill = new Panel { Dock = DockStyle.Top, Height = 1, BackColor = Theme.Border };
+        var headerLine = new Panel { Dock = DockStyle.Top, Height = 1, BackColor = Theme.Border };
         messagesView = new MessageList(chat) { Dock = DockStyle.Fill };
         empty = Ui.Label("Escolha uma conversa à esquerda.", Theme.Normal, Theme.MutedText);
         empty.AutoSize = false; empty.Dock = DockStyle.Fill; empty.TextAlign = ContentAlignment.MiddleCenter;
@@ -113,19 +113,19 @@ private FlatButton? _micBtn;
         input = new WebInput { Dock = DockStyle.Fill };
         input.EnterPressed += async (_, _) => await SendAsync();
         inputHost.Controls.Add(input);
-        sendBtn = Ui.Primary("", "\uE72A"); sendBtn.Dock = DockStyle.Right; sendBtn.Width = 44;
+        sendBtn = Ui.Primary("", Glyphs.Forward); sendBtn.Dock = DockStyle.Right; sendBtn.Width = 44;
         sendBtn.Click += async (_, _) => await SendAsync();
         emojiBtn = new FlatButton { Glyph = "\uE76E", GlyphSize = 15, Dock = DockStyle.Left, Width = 44, BaseColor = Theme.Surface, ForeColor = Theme.MutedText, Radius = 10 };
         new ToolTip().SetToolTip(emojiBtn, "Emojis e figurinhas");
         emojiBtn.Click += (_, _) => ShowEmojiPicker();
-        var attachBtn = new FlatButton { Glyph = "\uE723", GlyphSize = 14f, Dock = DockStyle.Left, Width = 44, BaseColor = Theme.Surface, ForeColor = Theme.MutedText, Radius = 10 };
+        var attachBtn = new FlatButton { Glyph = Glyphs.Attach, GlyphSize = 14f, Dock = DockStyle.Left, Width = 44, BaseColor = Theme.Surface, ForeColor = Theme.MutedText, Radius = 10 };
         new ToolTip().SetToolTip(attachBtn, "Anexar arquivo (máx 25 MB)");
         attachBtn.Click += (_, _) => PickAttachment();
         input.ImagePasted += (data, name) => SetAttachment(data, name);
 
-        var rightGap2 = new Panel { Dock = DockStyle.Right, Width = 8, BackColor = Theme.Surface };
+        var micSendGap = new Panel { Dock = DockStyle.Right, Width = 8, BackColor = Theme.Surface };
 
-        _micBtn = new FlatButton { Glyph = "\uE720", GlyphSize = 14f, Dock = DockStyle.Right, Width = 44, BaseColor = Theme.Surface, ForeColor = Theme.MutedText, Radius = 10 };
+        _micBtn = new FlatButton { Glyph = Glyphs.Mic, GlyphSize = 14f, Dock = DockStyle.Right, Width = 44, BaseColor = Theme.Surface, ForeColor = Theme.MutedText, Radius = 10 };
         new ToolTip().SetToolTip(_micBtn, "Gravar mensagem de áudio");
         _micBtn.Click += (_, _) => StartRecording();
 
@@ -142,7 +142,7 @@ private FlatButton? _micBtn;
         _inputRow = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Surface };
         _inputRow.Controls.Add(inputHost);       // Fill (largest free space, added first)
         _inputRow.Controls.Add(_micBtn);          // Right
-        _inputRow.Controls.Add(rightGap2);        // Right  (8px gap between mic and send)
+        _inputRow.Controls.Add(micSendGap);       // Right  (8px gap between mic and send)
         _inputRow.Controls.Add(sendBtn);          // Right
         _inputRow.Controls.Add(attachBtn);        // Left
         _inputRow.Controls.Add(emojiBtn);         // Left
@@ -151,7 +151,7 @@ private FlatButton? _micBtn;
 
         _stopRecBtn = new FlatButton
         {
-            Glyph = "\uE7C8", GlyphSize = 16f, Dock = DockStyle.Left, Width = 56,
+            Glyph = Glyphs.Record, GlyphSize = 16f, Dock = DockStyle.Left, Width = 56,
             BaseColor = Color.FromArgb(210, 40, 40), ForeColor = Color.White, Radius = 8
         };
         new ToolTip().SetToolTip(_stopRecBtn, "Parar gravação");
@@ -200,7 +200,7 @@ private FlatButton? _micBtn;
         _attachBar.Controls.Add(attachCancel);
 
         main.Controls.Add(messagesView); main.Controls.Add(empty); main.Controls.Add(barDiv);
-        main.Controls.Add(_replyBar); main.Controls.Add(_attachBar); main.Controls.Add(inputBar); main.Controls.Add(fill); main.Controls.Add(header);
+        main.Controls.Add(_replyBar); main.Controls.Add(_attachBar); main.Controls.Add(inputBar); main.Controls.Add(headerLine); main.Controls.Add(header);
         Controls.Add(main); Controls.Add(divider); Controls.Add(side);
         ResumeLayout(true);
 
@@ -304,10 +304,10 @@ private FlatButton? _micBtn;
         // Groups are sorted by their newest message time. Channels with no messages use MinValue
         // and sort last.
         var groups = chat.Channels.Where(c => c.Kind != "dm" && Match(c)).OrderByDescending(c => chat.Messages(c.Key).LastOrDefault()?.Quando ?? DateTimeOffset.MinValue).ToList();
-        var withHistory = chat.Channels.Where(c => c.Kind == "dm" && Match(c)).ToList();
+        var people = chat.Channels.Where(c => c.Kind == "dm" && Match(c)).ToList();
         // Outside a search, direct conversations appear only if they have history or unread
         // messages. A search shows every matching person.
-        var shown = (searching ? withHistory : withHistory.Where(c => chat.Messages(c.Key).Count > 0 || chat.Unread(c.Key) > 0))
+        var shown = (searching ? people : people.Where(c => chat.Messages(c.Key).Count > 0 || chat.Unread(c.Key) > 0))
                     .OrderByDescending(c => chat.Messages(c.Key).LastOrDefault()?.Quando ?? DateTimeOffset.MinValue).ToList();
         if (groups.Count > 0) channels.Items.Add(new ChannelList.Header("Grupos"));
         foreach (var c in groups) channels.Items.Add(c);

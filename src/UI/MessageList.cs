@@ -147,10 +147,10 @@ internal sealed class MessageList : Panel
         }
         foreach (var line in lines)
         {
-            var t = TagRx.Match(line.Trim());
-            if (!t.Success || t.Length != line.Trim().Length) { run.Add(line); continue; }
+            var tag = TagRx.Match(line.Trim());
+            if (!tag.Success || tag.Length != line.Trim().Length) { run.Add(line); continue; }
             Flush();
-            string kind = t.Groups[1].Value, fname = t.Groups[2].Value, url = t.Groups[3].Value;
+            string kind = tag.Groups[1].Value, fname = tag.Groups[2].Value, url = tag.Groups[3].Value;
             if (kind == "img") yy = Place(ImageFor(url), mine, left, right, yy) + 2;
             else
             {

@@ -363,7 +363,7 @@ internal sealed class NoticePopupForm : Form
                        ?? new Rectangle(0, 0, 1366, 768);
         // Body cap = working height minus header, footer and 60px margin, kept between 120 and
         // 560. On a 768px-high area: 768-72-84-60 = 552.
-        int maxWinH = Math.Max(BODY_MIN_H, Math.Min(BODY_MAX_H,
+        int maxBodyH = Math.Max(BODY_MIN_H, Math.Min(BODY_MAX_H,
                                     wa.Height - HEADER_H - FOOTER_H - 60));
 
         // Must match the choice in MostrarSlide: the image step is whichever step does not show
@@ -380,12 +380,12 @@ internal sealed class NoticePopupForm : Form
         if (isImageView && _imgSlot is not null)
         {
             int availW = POPUP_W - 40;
-            bodyH = _imgSlot.CalcPreferredHeight(availW, maxWinH);
+            bodyH = _imgSlot.CalcPreferredHeight(availW, maxBodyH);
         }
         else if (_msgPanel is not null)
         {
             int needed = _msgPanel.CalcHeight(POPUP_W);
-            bodyH = Math.Max(BODY_MIN_H, Math.Min(maxWinH, needed));
+            bodyH = Math.Max(BODY_MIN_H, Math.Min(maxBodyH, needed));
         }
         else
         {
@@ -395,7 +395,7 @@ internal sealed class NoticePopupForm : Form
         int totalH = HEADER_H + bodyH + FOOTER_H;
         // Keeps at least a 120px body and leaves 40px free within the working area, even if the
         // body calculation asked for more.
-        totalH = Math.Max(HEADER_H + FOOTER_H + 120, Math.Min(wa.Height - 40, totalH));
+        totalH = Math.Max(HEADER_H + FOOTER_H + BODY_MIN_H, Math.Min(wa.Height - 40, totalH));
 
         // Size and location are applied under suspended layout so the docked children lay out
         // once, at the final size.

@@ -26,7 +26,7 @@ internal sealed class SystemCommandDialog : Form
         bool reboot = cmd == "reiniciar";
         Color accent = reboot ? Color.FromArgb(245, 158, 11) : Color.FromArgb(220, 38, 38);
         Color accentDark = reboot ? Color.FromArgb(202, 122, 0) : Color.FromArgb(160, 20, 20);
-        string verb = reboot ? "Reinicialização" : "Desligamento";
+        string acao = reboot ? "Reinicialização" : "Desligamento";
         string verbo = reboot ? "reinicializar" : "desligar";
 
         FormBorderStyle = FormBorderStyle.None;
@@ -59,18 +59,18 @@ internal sealed class SystemCommandDialog : Form
         };
         logo.MouseDown += drag;
 
-        var ctx = new Label
+        var lbKicker = new Label
         {
             Text = "AÇÃO DO PAINEL", AutoSize = false, Size = new Size(410, 20), Location = new Point(70, 10),
             Font = new Font("Segoe UI", 7.5f, FontStyle.Bold), ForeColor = Color.FromArgb(210, 255, 255, 255), BackColor = Color.Transparent
         };
         var title = new Label
         {
-            Text = $"{verb} do computador", AutoSize = false, Size = new Size(410, 28), Location = new Point(70, 28),
+            Text = $"{acao} do computador", AutoSize = false, Size = new Size(410, 28), Location = new Point(70, 28),
             Font = new Font("Segoe UI Semibold", 13f), ForeColor = Color.White, BackColor = Color.Transparent
         };
-        ctx.MouseDown += drag; title.MouseDown += drag;
-        head.Controls.Add(logo); head.Controls.Add(ctx); head.Controls.Add(title);
+        lbKicker.MouseDown += drag; title.MouseDown += drag;
+        head.Controls.Add(logo); head.Controls.Add(lbKicker); head.Controls.Add(title);
 
         var content = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(22, 16, 22, 0) };
         var body = new Label

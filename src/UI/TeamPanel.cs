@@ -201,15 +201,15 @@ internal sealed class TeamPanel : Panel
         if (user) CollapsedChanged?.Invoke(value);
     }
 
-    public void SetMembers(List<TeamMember> list)
+    public void SetMembers(List<TeamMember> newMembers)
     {
-        members = list;
+        members = newMembers;
         // "online" here is anyone reachable: online plus in a call plus ringing. Three online, two
         // in a call and one ringing shows "6 online · 1 recebendo · 2 em ligação".
-        int online = Count("online") + Count("em_chamada") + Count("recebendo"), chamando = Count("em_chamada"), recebendo = Count("recebendo");
+        int online = Count("online") + Count("em_chamada") + Count("recebendo"), emLigacao = Count("em_chamada"), recebendo = Count("recebendo");
         summary.Text = members.Count == 0
             ? "Ninguém nos seus departamentos"
-            : $"{online} online{(recebendo > 0 ? $" · {recebendo} recebendo" : "")} · {chamando} em ligação · {Count("dnd")} não perturbe";
+            : $"{online} online{(recebendo > 0 ? $" · {recebendo} recebendo" : "")} · {emLigacao} em ligação · {Count("dnd")} não perturbe";
         Fill();
         strip.Invalidate();
     }

@@ -216,8 +216,8 @@ internal sealed class WebInput : Control
             else
             {
                 // setEnabled takes "enabled", the inverse of ReadOnly.
-                string ch = value ? "false" : "true";
-                ExecScript($"setEnabled({ch})");
+                string enabled = value ? "false" : "true";
+                ExecScript($"setEnabled({enabled})");
             }
         }
     }
@@ -264,12 +264,12 @@ internal sealed class WebInput : Control
     string BuildHtml()
     {
         // Alpha is ignored. R=30, G=30, B=30 gives "#1e1e1e".
-        static string H(Color c) => "#" + c.R.ToString("x2") + c.G.ToString("x2") + c.B.ToString("x2");
+        static string Hex(Color c) => "#" + c.R.ToString("x2") + c.G.ToString("x2") + c.B.ToString("x2");
 
-        string surface = H(Theme.Surface);
-        string text = H(Theme.Text);
-        string muted = H(Theme.MutedText);
-        string border = H(Theme.Border);
+        string surface = Hex(Theme.Surface);
+        string text = Hex(Theme.Text);
+        string muted = Hex(Theme.MutedText);
+        string border = Hex(Theme.Border);
 
         // With $$, single braces in the CSS and JS stay literal, and only {{...}} is interpolated.
         return $$"""
